@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+
+using Solrovia.Peripheral.Common;
+using Solrovia.Peripheral.Common.Configuration;
+
+namespace Solrovia.Peripheral.Website.Views
+{
+    /// <summary>
+    /// Writes a new card blacklist to the configuration after a delay, then saves the configuration
+    /// file.
+    /// </summary>
+    public class SamBlackListApply
+    {
+        public Dictionary<ConfigurationItem, Object> ConfigurationItems;
+
+        /// <summary>
+        /// This timer is shared by all instances, so a second Apply before the first fires replaces
+        /// the reference the callback later disposes.
+        /// </summary>
+        private static System.Threading.Timer timer;
+
+        public void Apply(Int32 delay)
+        {
+            if (ConfigurationItems == null)
+                return;
+
+            // A negative delay would make the Timer constructor throw, so it is clamped to fire at
+            // once.
+            if (delay < 0)
+                delay = 0;
+
+            // Period Infinite makes the timer fire only once; keeping it in a field stops it being
+            // collected before it fires.
+            timer = new System.Threading.Timer(new System.Threading.TimerCallback(requestConfigurationUpdate), null, delay, System.Threading.Timeout.Infinite);
+        }
+
+        private void requestConfigurationUpdate(object state)
+        {
+            // The changes are made inside the changer's scope, which closes before the file update
+            // below.
+            using (ConfigurationManager.ConfigurationChanger changer = ConfigurationManager.Instance.CreateConfigurationChanger())
+            {
+            foreach (ConfigurationItem item in ConfigurationItems.Keys)
+            {
+                switch (item)
+                {
+                    case ConfigurationItem.SamBlackList:
+                        // The stored value must be a List<SamBlackListItem> or the cast throws on
+                        // the timer thread.
+                        ConfigurationManager.Instance.SamBlackList = (List<SamBlackListItem>)ConfigurationItems[item];
+                        break;
+                    default:
+                        break;
+                }
+            }
+            }
+
+            ConfigurationManager.Instance.UpdateConfigFile(ConfigurationUpdateReason.Upload);
+            timer.Dispose();
+        }
+    }
+}
