@@ -441,13 +441,13 @@ namespace Rs232Library
                     flag2 = true;
                 }
             }
-            if (flag2)
-            {
-                return false;
-            }
             if (flag && (this.linkFailed != null))
             {
                 this.linkFailed(this, new EventArgs());
+            }
+            if (flag2)
+            {
+                return false;
             }
             // Wakes the worker to refresh clear-to-send and to watch for the buffer draining.
             this.sendDataEvent.Set();
@@ -605,27 +605,6 @@ namespace Rs232Library
                 {
                     return this.serialPort.BytesToWrite;
                 }
-            }
-        }
-    }
-
-    public class ReadCompleteEventArgs : EventArgs
-    {
-        private readonly byte[] data;
-
-        /// <summary>
-        /// Keeps the array as passed. readNewData allocates a fresh one for each read.
-        /// </summary>
-        public ReadCompleteEventArgs(byte[] data)
-        {
-            this.data = data;
-        }
-
-        public byte[] Data
-        {
-            get
-            {
-                return this.data;
             }
         }
     }

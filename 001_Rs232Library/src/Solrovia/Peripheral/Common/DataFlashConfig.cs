@@ -10,15 +10,6 @@ namespace Solrovia.Peripheral.Common
         ImageB = 2
     }
 
-    public enum LoggingLevel
-    {
-        Critical = 0,
-        Error = 1,
-        Warn = 2,
-        Debug = 3,
-        TracedComms = 4
-    }
-
     public class DataFlashConfig
     {
         /// <summary>
@@ -26,6 +17,14 @@ namespace Solrovia.Peripheral.Common
         /// </summary>
         private const int dataFlashConfigSize = 136;
         private byte[] data;
+
+        /// <summary>
+        /// Where the block sits in the data flash is not in the code: the plainest place, the
+        /// start of page 0.
+        /// </summary>
+        private const int configPage = 0;
+        private const int configOffset = 0;
+        private readonly IDataFlash dataFlash;
 
         public BootImageConfig[] BootImageConfig;        
 
@@ -37,6 +36,19 @@ namespace Solrovia.Peripheral.Common
             BootImageConfig[0] = new BootImageConfig(data, 44);
             BootImageConfig[1] = new BootImageConfig(data, 72);
             BootImageConfig[2] = new BootImageConfig(data, 100);
+        }
+
+        /// <summary>
+        /// Reads the block from the data flash into the buffer the entries share. A failed read
+        /// leaves zeros, so BootloaderVersion.Major is 0.
+        /// </summary>
+        public DataFlashConfig(IDataFlash dataFlash) : this()
+        {
+            this.dataFlash = dataFlash;
+            if (dataFlash != null)
+            {
+                dataFlash.ReadData(configPage, configOffset, data);
+            }
         }
 
         public FirmwareVersion BootloaderVersion
@@ -126,27 +138,10 @@ namespace Solrovia.Peripheral.Common
             set { if (value) data[41] = 1; else data[41] = 0; }
         }
 
-        public BootImage BootImage
+        public BootImage8603 BootImage
         {
-            get
-            {
-                // Any stored value other than 0 or 1 reads as ImageB.
-                switch (data[128])
-                {
-                    case 0: return BootImage.RescueImage;
-                    case 1: return BootImage.ImageA;
-                    default: return BootImage.ImageB;
-                }
-            }
-            set
-            {
-                switch (value)
-                {
-                    case BootImage.RescueImage: data[128] = 0; break;
-                    case BootImage.ImageA: data[128] = 1; break;
-                    case BootImage.ImageB: data[128] = 2; break;
-                }
-            }
+            get { return (BootImage8603)data[128]; }
+            set { data[128] = (byte)value; }
         }
 
         public LoggingLevel LoggingLevel
@@ -163,9 +158,9 @@ namespace Solrovia.Peripheral.Common
 
         /// <summary>
         /// Call after the last setter change and before sending GetBytes, or the stored CRC is
-        /// stale.
+        /// stale. Over a data flash it also writes the block back; returns false if that fails.
         /// </summary>
-        public void Update()
+        public bool Update()
         {
             uint crc = computeCrc();
             // Written little-endian, so Crc reads it back unchanged on a little-endian host.
@@ -173,6 +168,7 @@ namespace Solrovia.Peripheral.Common
             data[133] = (byte)((crc & 0xFF00) >> 8);
             data[134] = (byte)((crc & 0xFF0000) >> 16);
             data[135] = (byte)((crc & 0xFF000000) >> 24);
+            return dataFlash == null || dataFlash.WriteAndVerifyData(configPage, configOffset, data);
         }
 
         /// <summary>

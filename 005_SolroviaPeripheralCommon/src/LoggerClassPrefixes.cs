@@ -1,0 +1,25 @@
+namespace Solrovia.Peripheral.Common
+{
+	/// <summary>
+	/// The part of the program a log line comes from; written at the start of the line.
+	/// </summary>
+	public enum LoggerClassPrefixes
+	{
+		General,
+		COM,
+		UserApplicationLogger,
+		CommandProcessor,
+		DeviceResponseProcessor,
+		HttpSamBlackLists,
+		Website,
+		Cri,
+		WinCeFirewall,
+		FirmwareUpdate,
+		NandFlash,
+		InputPointsManager,
+		Hal,
+		UserInterface,
+		Spi,
+		UsbDevice
+	}
+}

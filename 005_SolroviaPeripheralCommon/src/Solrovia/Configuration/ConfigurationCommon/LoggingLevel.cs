@@ -1,0 +1,32 @@
+// One LoggingLevel for the whole program: the bare name resolves to it in every file, whichever
+// of the two namespaces it imports.
+global using LoggingLevel = Solrovia.Configuration.ConfigurationCommon.LoggingLevel;
+
+namespace Solrovia.Configuration.ConfigurationCommon
+{
+    /// <summary>
+    /// The five log levels (kept as byte 129 of DataFlashConfig). The other names are the
+    /// spellings older parts use for the same levels.
+    /// </summary>
+    public enum LoggingLevel
+    {
+        Critical = 0,
+        Error = 1,
+        Warn = 2,
+        Debug = 3,
+        TracedComms = 4,
+
+        Fatal = Critical,
+        Exceptions = Error,
+        ERROR_ALARM = Error,
+        Warning = Warn,
+        Info = Debug,
+        INFORMATION = Debug,
+        Normal = Debug,
+        DEBUG = Debug,
+        CARD_READER = Debug,
+        Trace = TracedComms,
+        TraceCommands = TracedComms,
+        RUNTIME_TRACE = TracedComms
+    }
+}

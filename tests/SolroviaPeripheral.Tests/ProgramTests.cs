@@ -1,0 +1,58 @@
+namespace SolroviaPeripheral.Tests
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Text;
+    using System.Threading;
+    using Xunit;
+
+    /// <summary>
+    /// The start as the README runs it: the program in its own process and working folder.
+    /// </summary>
+    public class ProgramTests
+    {
+        [Fact]
+        public void StartsLogsThatItRunsAndStopsCleanlyOnCtrlC()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "solrovia-start-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string program = Path.Combine(AppContext.BaseDirectory, "SolroviaPeripheral.dll");
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + program + "\"")
+            {
+                WorkingDirectory = folder,
+                RedirectStandardOutput = true,
+                UseShellExecute = false
+            };
+            StringBuilder output = new StringBuilder();
+            ManualResetEvent running = new ManualResetEvent(false);
+            using (Process process = Process.Start(start))
+            {
+                process.OutputDataReceived += (s, e) =>
+                {
+                    lock (output) output.AppendLine(e.Data);
+                    if (e.Data != null && e.Data.Contains("Solrovia peripheral running"))
+                    {
+                        running.Set();
+                    }
+                };
+                process.BeginOutputReadLine();
+                try
+                {
+                    Assert.True(running.WaitOne(60000), "no start line in: " + output);
+                    Process.Start("kill", "-INT " + process.Id).WaitForExit();
+                    Assert.True(process.WaitForExit(30000), "still running after Ctrl+C: " + output);
+                    Assert.Equal(0, process.ExitCode);
+                    Assert.Contains("Solrovia peripheral stopped", output.ToString());
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                    {
+                        process.Kill();
+                    }
+                }
+            }
+        }
+    }
+}
