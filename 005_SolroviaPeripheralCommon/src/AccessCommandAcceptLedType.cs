@@ -23,7 +23,11 @@ namespace Solrovia.Peripheral.Common
         /// <summary>
         /// 指示灯闪烁。
         /// </summary>
-        Flashing = 0x02
+        Flashing = 0x02,
+        /// <summary>
+        /// The card reader code's name for Flashing.
+        /// </summary>
+        Flash = Flashing
     }
     #endregion
 }

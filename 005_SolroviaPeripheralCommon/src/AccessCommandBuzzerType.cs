@@ -22,7 +22,11 @@ namespace Solrovia.Peripheral.Common
         /// <summary>
         /// 蜂鸣器断续鸣响。
         /// </summary>
-        Pulse = 0x02
+        Pulse = 0x02,
+        /// <summary>
+        /// The card reader code's name for Pulse.
+        /// </summary>
+        Flash = Pulse
     }
     #endregion
 }

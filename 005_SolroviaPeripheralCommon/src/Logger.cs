@@ -93,7 +93,7 @@ namespace Solrovia.Peripheral.Common
 			{
 				text = "(log message failed: " + e.Message + ")";
 			}
-			string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1} [{2}] {3}", DateTime.Now, level, prefix, text);
+			string line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}: {1} [{2}] {3}", DateTime.Now, level, prefix, text);
 			List<string> entries = logOf(level);
 			lock (logLock)
 			{

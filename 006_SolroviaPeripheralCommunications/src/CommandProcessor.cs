@@ -20,6 +20,9 @@ namespace Solrovia.Peripheral.Communications
     using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Solrovia8603;
 
     using Solrovia.Peripheral.Hal;
+    // Hal has its own FileAccess/FileShare (the CE flags); the file stream here wants System.IO's.
+    using FileAccess = System.IO.FileAccess;
+    using FileShare = System.IO.FileShare;
 
     /// <summary>
     /// Command Processor - Parses device loop command messages from the controller and executes them.
@@ -1706,10 +1709,15 @@ namespace Solrovia.Peripheral.Communications
 
             status = SerialNumberAgent.Instance.Read(ref readData);
 
-            if (readData.SequenceEqual(serialNumberData))
+            if (status && readData.SequenceEqual(serialNumberData))
             {
                 ConfigurationManager.Instance.SerialNumber = setSerialNumberCommand.SerialNumber;
                 status = String.Compare(ConfigurationManager.Instance.SerialNumber, setSerialNumberCommand.SerialNumber, CultureInfo.InvariantCulture, CompareOptions.None) == 0;
+            }
+            else
+            {
+                // A serial number that does not read back as written was not set: no MAC is written.
+                status = false;
             }
 
             if (status)

@@ -256,17 +256,18 @@ namespace Solrovia.Peripheral.Communications
             var ecBase = ExpansionCardManager.Instance.GetExpansionCard(owner - OwnerType.Solrovia8204InputCard1);
             if (owner == OwnerType.ENCPowerExtender1)
             {
-                // This count is overwritten below whenever a card is found, so only the card type
-                // decides the returned length.
                 inputCount = 124;
                 ecBase = ExpansionCardManager.Instance.FirstSartExpansionCard;
             }
 
             if (ecBase != null)
             {
-                // Only Solrovia8204InputCard reports inputs here; any other card type yields an
-                // empty array.
-                inputCount = ecBase is Solrovia8204InputCard ? 8 : 0;
+                // A Solrovia8204InputCard reports its 8 inputs and the power extender the 124
+                // counted above; any other card type yields an empty array.
+                if (owner != OwnerType.ENCPowerExtender1)
+                {
+                    inputCount = ecBase is Solrovia8204InputCard ? 8 : 0;
+                }
 
                 var inputStatus = new InputStatus[inputCount];
                 for (var i = 0; i < inputCount; i++)
@@ -362,11 +363,11 @@ namespace Solrovia.Peripheral.Communications
                     try
                     {
                         // A null or unparsable firmware version reports 0.0.0; a two-part version
-                        // such as "2.5" gives Build -1.
+                        // such as "2.5" has no build (Build -1) and reports build 0.
                         var version = new Version(reader.FirmwareVersion);
                         major = version.Major;
                         minor = version.Minor;
-                        build = version.Build;
+                        build = Math.Max(0, version.Build);
                     }
                     catch
                     {

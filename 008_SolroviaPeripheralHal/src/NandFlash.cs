@@ -90,7 +90,11 @@ namespace Solrovia.Peripheral.Hal
                 }
                 Logger.LogDebugMessage(LoggerClassPrefixes.FirmwareUpdate, () => String.Format("Writing to Nand flash at offset {0}.", (int)imageConfig.OffsetInFlash));
 
-                WriteFromFile((int)imageConfig.OffsetInFlash, filePath);
+                if (!WriteFromFile((int)imageConfig.OffsetInFlash, filePath))
+                {
+                    // A failed write leaves the boot configuration as it was.
+                    return false;
+                }
 
                 Logger.LogDebugMessage(LoggerClassPrefixes.FirmwareUpdate, () => "Finished writing to Nand flash. Updating bootloader configuration.");
 

@@ -293,7 +293,7 @@ namespace Solrovia.Peripheral.Hal
     }
 
     [Flags]
-    internal enum ExpansionCardStatusByte
+    public enum ExpansionCardStatusByte
     {
         /// <summary>
         /// Online is zero, so it names the state with no bits set. status &amp; Online is always

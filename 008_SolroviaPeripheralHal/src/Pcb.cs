@@ -496,6 +496,7 @@ namespace Solrovia.Peripheral.Hal
                     // True from the pin is taken as Closed.
                     currentTamperStatus = port1Word15Value ? TamperStatus.Closed : TamperStatus.Open;
                     StatusManager.Instance.Device.LocalTamperActive = currentTamperStatus == TamperStatus.Closed;
+                    Logger.LogDebugMessage(LoggerClassPrefixes.Hal, () => "Tamper switch " + currentTamperStatus + ".");
                 }
             }
             else
@@ -571,7 +572,7 @@ namespace Solrovia.Peripheral.Hal
 
             // Battery changes are debounced by time, not by count. They go to low voltage after
             // 120 from Detected or 1000 otherwise, to Detected after 1000, and to neither after
-            // 120000.
+            // 120000. Only the battery bits change; the AC and charger bits are kept.
             if ((localPowerSupplyStatus & batteryStatusMask) != (PowerSupplyStatus & batteryStatusMask))
             {
                 if (batteryStatusPending)
@@ -582,14 +583,14 @@ namespace Solrovia.Peripheral.Hal
                         {
                             if (pendingSince.ElapsedTime >= 120)
                             {
-                                PowerSupplyStatus = (PowerSupplyStatus & acStatusMask) | PowerSupplyStatus.BatteryLowVoltage;
+                                PowerSupplyStatus = (PowerSupplyStatus & ~batteryStatusMask) | PowerSupplyStatus.BatteryLowVoltage;
                             }
                         }
                         else
                         {
                             if (pendingSince.ElapsedTime >= 1000)
                             {
-                                PowerSupplyStatus = (PowerSupplyStatus & acStatusMask) | PowerSupplyStatus.BatteryLowVoltage;
+                                PowerSupplyStatus = (PowerSupplyStatus & ~batteryStatusMask) | PowerSupplyStatus.BatteryLowVoltage;
                             }
                         }
                     }
@@ -599,14 +600,14 @@ namespace Solrovia.Peripheral.Hal
                         {
                             if (pendingSince.ElapsedTime >= 1000)
                             {
-                                PowerSupplyStatus = (PowerSupplyStatus & acStatusMask) | (localPowerSupplyStatus & batteryStatusMask);
+                                PowerSupplyStatus = (PowerSupplyStatus & ~batteryStatusMask) | (localPowerSupplyStatus & batteryStatusMask);
                             }
                         }
                         else
                         {
                             if (pendingSince.ElapsedTime >= 120000)
                             {
-                                PowerSupplyStatus = PowerSupplyStatus & acStatusMask;
+                                PowerSupplyStatus = PowerSupplyStatus & ~batteryStatusMask;
                             }
                         }
                     }

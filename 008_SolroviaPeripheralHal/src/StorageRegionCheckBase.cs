@@ -661,7 +661,7 @@ namespace Solrovia.Peripheral.Hal
 
                                 // The partition is remounted afterwards whatever the scan results
                                 // were, as long as the dismount step succeeded; isScanned is set
-                                // from that mount.
+                                // from that mount and the scan results.
                                 if (result)
                                 {
                                     if (fats == ScanPartitionType.BothFatTables || fats == ScanPartitionType.SecondFatTable)
@@ -698,7 +698,7 @@ namespace Solrovia.Peripheral.Hal
                                 // Mount Partition
                                 if (NativeStorageManager.MountPartition(hPart))
                                 {
-                                    isScanned = true;
+                                    isScanned = result;
                                 }
                             }
                         }
@@ -711,11 +711,11 @@ namespace Solrovia.Peripheral.Hal
             }
             finally
             {
-                if (scanParamsFat2Pointer.ToInt32() > 0)
+                if (scanParamsFat2Pointer.ToInt64() > 0)
                     Marshal.FreeHGlobal(scanParamsFat2Pointer);
-                if (scanParamsFat1Pointer.ToInt32() > 0)
+                if (scanParamsFat1Pointer.ToInt64() > 0)
                     Marshal.FreeHGlobal(scanParamsFat1Pointer);
-                if (lpiPointer.ToInt32() > 0)
+                if (lpiPointer.ToInt64() > 0)
                     Marshal.FreeHGlobal(lpiPointer);
                 if (hPart.ToInt32() > 0)
                     NativeStorageManager.CloseHandle(hPart);

@@ -465,8 +465,9 @@ namespace Solrovia.Peripheral.Protocol
             // Serialize sends
             lock (receivedData)
             {
-                // Refused while received items are still undelivered.
-                if (receivedData.Count != 0)
+                // Refused while received items are still undelivered, or while the echo of a send
+                // that timed out is still awaited (writing stays set until it is in).
+                if (receivedData.Count != 0 || writing)
                 {
                     return false;
                 }
@@ -512,11 +513,14 @@ namespace Solrovia.Peripheral.Protocol
             }
 
             // An exception during the write is treated as loss of the port.
-            if (baseConnectionLost && ConnectionStateChanged != null)
+            if (baseConnectionLost)
             {
                 Gpio.ClearOutput(GpioPort.Port0, 28);
                 ConnectionState = ConnectionState.Disconnected;
-                ConnectionStateChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Disconnected));
+                if (ConnectionStateChanged != null)
+                {
+                    ConnectionStateChanged(this, new ConnectionStateChangedEventArgs(ConnectionState.Disconnected));
+                }
             }
 
             if (failure)
@@ -534,9 +538,10 @@ namespace Solrovia.Peripheral.Protocol
             }
             else
             {
-                // On a timeout or a collision the pin is released here.
+                // On a timeout or a collision the pin is released here. writing stays as the
+                // reader left it: after a timeout the echo is still awaited, so a late echo is
+                // matched and dropped rather than passed up as received data.
                 Gpio.ClearOutput(GpioPort.Port0, 28);
-                writing = false;
                 return false;
             }
         }
@@ -588,6 +593,8 @@ namespace Solrovia.Peripheral.Protocol
             }
 
             closing = true;
+            // Wake the delivery thread from its wait so it sees closing and exits within the join.
+            dataReceived.Set();
 
 
             // Close serial port - will cause serial thread to wake up

@@ -176,8 +176,7 @@ namespace Solrovia.Peripheral.Website
         {
             foreach (string resourceName in GetType().Assembly.GetManifestResourceNames())
             {
-                // The match ignores case, but the later stream lookup uses the exact name, so a
-                // case mismatch can report a resource that then reads as empty.
+                // The match ignores case, as the stream lookup in getEmbeddedResource does.
                 if (resourceName.ToLower() == name.ToLower())
                     return true;
             }
@@ -185,6 +184,8 @@ namespace Solrovia.Peripheral.Website
         }
         private byte[] getEmbeddedResource(string name)
         {
+            // The stream is opened under the manifest's spelling of the name, found ignoring case.
+            name = Array.Find(GetType().Assembly.GetManifestResourceNames(), n => n.ToLower() == name.ToLower()) ?? name;
             using (Stream responseStream = GetType().Assembly.GetManifestResourceStream(name))
             {
                 // A missing resource yields an empty array, never null.

@@ -1,4 +1,3 @@
-using Solrovia.Peripheral.Common.NvramData;
  
 using Solrovia.Peripheral.Hal;
 

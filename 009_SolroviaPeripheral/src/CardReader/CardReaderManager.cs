@@ -6,10 +6,10 @@ using Solrovia.Peripheral.Common;
 using Solrovia.Peripheral.Hal;
 using Solrovia.Peripheral.Messaging;
 using Solrovia.Peripheral.Messaging.DeviceLoopMessages;
-using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Solrovia8501;
 using Solrovia.Peripheral.Communications;
 using System.Threading;
-using Solrovia.Peripheral.Messaging.DeviceLoopMessages.CSoft;
+using Solrovia.Peripheral.AccessControl;
+using StatusManager = Solrovia.Peripheral.Common.Status.StatusManager;
 
 namespace Solrovia.Peripheral.CardReader
 {
@@ -163,7 +163,7 @@ namespace Solrovia.Peripheral.CardReader
             OnboardInputs.InputChangedStatus +=
                 new EventHandler<InputChangedStatusEventArgs>(inputs_InputChangedStatus);
             //Subscribe to communications manager event change
-            CommunicationsManager.Offline += new EventHandler<EventArgs>(CommunicationsManager_Offline);
+            CommunicationsManager.Instance.Offline += new EventHandler<EventArgs>(CommunicationsManager_Offline);
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace Solrovia.Peripheral.CardReader
                         inputStatusChange.EgressState = peripheralInputStates[egressStateIndex];
                         inputStatusChange.StrikeState = peripheralInputStates[strikeStateIndex];
                         inputStatusChange.SpareState = peripheralInputStates[spareStateIndex];
-                        CommunicationsManager.SendMessage(
+                        CommunicationsManager.Instance.SendMessage(
                             new CardReaderInputChangeAlarm(CardReaderManager.EntryReader, inputStatusChange));
 
                         // process egress (i.e. trigger strike if the controller
@@ -575,11 +575,11 @@ namespace Solrovia.Peripheral.CardReader
                 }
                 if (newState)
                 {
-                    OnboardOutputs.SetOutput(strikeOutputNumber);
+                    OnboardOutputs.Instance.SetOutput(strikeOutputNumber);
                 }
                 else
                 {
-                    OnboardOutputs.ClearOutput(strikeOutputNumber);
+                    OnboardOutputs.Instance.ClearOutput(strikeOutputNumber);
                 }   
             }
         }
@@ -605,11 +605,11 @@ namespace Solrovia.Peripheral.CardReader
                 // set the state
                 if (e.OutputState)
                 {
-                    OnboardOutputs.SetOutput(spareOutputNumber);
+                    OnboardOutputs.Instance.SetOutput(spareOutputNumber);
                 }
                 else
                 {
-                     OnboardOutputs.ClearOutput(spareOutputNumber);
+                     OnboardOutputs.Instance.ClearOutput(spareOutputNumber);
                 }   
             }
         }
@@ -633,11 +633,11 @@ namespace Solrovia.Peripheral.CardReader
             {
                 if (e.BuzzerState)
                 {
-                    OnboardOutputs.SetOutput(buzzerOutputNumber);
+                    OnboardOutputs.Instance.SetOutput(buzzerOutputNumber);
                 }
                 else
                 {
-                    OnboardOutputs.ClearOutput(buzzerOutputNumber);
+                    OnboardOutputs.Instance.ClearOutput(buzzerOutputNumber);
                 }   
             }
         }
@@ -661,11 +661,11 @@ namespace Solrovia.Peripheral.CardReader
             {
                 if (e.LedState)
                 {
-                    OnboardOutputs.SetOutput(redLedOutputNumber);
+                    OnboardOutputs.Instance.SetOutput(redLedOutputNumber);
                 }
                 else
                 {
-                    OnboardOutputs.ClearOutput(redLedOutputNumber);
+                    OnboardOutputs.Instance.ClearOutput(redLedOutputNumber);
                 }   
             }
         }
@@ -690,11 +690,11 @@ namespace Solrovia.Peripheral.CardReader
                 // set the state
                 if (e.LedState)
                 {
-                    OnboardOutputs.SetOutput(greenLedOutputNumber);
+                    OnboardOutputs.Instance.SetOutput(greenLedOutputNumber);
                 }
                 else
                 {
-                    OnboardOutputs.ClearOutput(greenLedOutputNumber);
+                    OnboardOutputs.Instance.ClearOutput(greenLedOutputNumber);
                 }   
             }
         }
@@ -727,8 +727,12 @@ namespace Solrovia.Peripheral.CardReader
             )
         {
             // An invalid format still gives invalid-scan feedback. Scans outside 4 to 256 bits,
-            // and scans on a reader with no configuration or no type, are dropped with no LED,
-            // buzzer or message.
+            // and scans on a reader other than Reader1 and Reader2 or with no configuration or no
+            // type, are dropped with no LED, buzzer or message.
+            if (readerNumber != CardReaderPortType.Reader1 && readerNumber != CardReaderPortType.Reader2)
+            {
+                return;
+            }
             if (!valid)
             {
                 // invalid card format
@@ -972,8 +976,8 @@ namespace Solrovia.Peripheral.CardReader
                         }
                     }
                     // A nonzero BuzzerCurrentTime plays a temporary pattern for that many seconds;
-                    // 2 gives 2000 ms. With a zero time, the normal pattern is still set from
-                    // BuzzerModifyNormalType even when BuzzerModifyNormal is false. Unknown types
+                    // 2 gives 2000 ms. With a zero time, the normal pattern is set from
+                    // BuzzerModifyNormalType only when BuzzerModifyNormal is set. Unknown types
                     // switch the buzzer off.
                     if (command.BuzzerCurrentTime != 0)
                     {
@@ -997,7 +1001,7 @@ namespace Solrovia.Peripheral.CardReader
                                 break;
                         }
                     }
-                    else
+                    else if (command.BuzzerModifyNormal)
                     {
                         switch (command.BuzzerModifyNormalType)
                         {
@@ -1046,7 +1050,7 @@ namespace Solrovia.Peripheral.CardReader
                     }
                     // The accept LED follows the same rules as the buzzer. A nonzero time gives a
                     // temporary pattern in seconds. A zero time sets the normal pattern from
-                    // AcceptLedModifyNormalType, whatever AcceptLedModifyNormal says.
+                    // AcceptLedModifyNormalType only when AcceptLedModifyNormal is set.
                     if (command.AcceptLedCurrentTime != 0)
                     {
                         switch (command.AcceptLedCurrentType)
@@ -1069,7 +1073,7 @@ namespace Solrovia.Peripheral.CardReader
                                 break;
                         }
                     }
-                    else
+                    else if (command.AcceptLedModifyNormal)
                     {
                         switch (command.AcceptLedModifyNormalType)
                         {
@@ -1118,7 +1122,7 @@ namespace Solrovia.Peripheral.CardReader
                     }
                     // The denied LED follows the same rules. A nonzero time gives a temporary
                     // pattern in seconds. A zero time sets the normal pattern from
-                    // DeniedLedModifyNormalType.
+                    // DeniedLedModifyNormalType only when DeniedLedModifyNormal is set.
                     if (command.DeniedLedCurrentTime != 0)
                     {
                         switch (command.DeniedLedCurrentType)
@@ -1141,7 +1145,7 @@ namespace Solrovia.Peripheral.CardReader
                                 break;
                         }
                     }
-                    else
+                    else if (command.DeniedLedModifyNormal)
                     {
                         switch (command.DeniedLedModifyNormalType)
                         {
@@ -1208,6 +1212,7 @@ namespace Solrovia.Peripheral.CardReader
                         config.LastRequestToController.CardData,
                         config.LastRequestToController.CardLength
                         );
+                    degradedMemory.ProcessCommand(DegradedMemoryAgentCommand.ModifyMemory);
                 }
             }
             finally
@@ -1317,7 +1322,7 @@ namespace Solrovia.Peripheral.CardReader
             // own when an entry completes.
             if (result != LegacyCardProcessingResult.NotFound && command != null)
             {
-                CommunicationsManager.SendMessage(
+                CommunicationsManager.Instance.SendMessage(
                     new CardReaderCardDataSendAlarm(readerNumber, command));
                 return true;
             }
@@ -1365,7 +1370,7 @@ namespace Solrovia.Peripheral.CardReader
             card.NumberOfBits = cardLength;
             card.ReaderType = config.DeviceLoopConfig.ReaderInitializationRecord.ReaderType;
             card.Data = dataCopy;
-            CommunicationsManager.SendMessage(
+            CommunicationsManager.Instance.SendMessage(
                 new CardReaderCardDataRawSendAlarm(readerNumber, card));
 
             return true;
@@ -2012,7 +2017,7 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 config.KeypadState.PrefixWithKey();
                             }
-                            CommunicationsManager.SendMessage(
+                            CommunicationsManager.Instance.SendMessage(
                                 new CardReaderNumberInputAlarm(
                                 readerNumber,
                                 readerType,
@@ -2029,11 +2034,11 @@ namespace Solrovia.Peripheral.CardReader
                     }
                 default:
                     {
-                        // Digits are buffered while fewer than KeypadNoDigitsToEnter are held, and
-                        // each one restarts the inactivity timer. The digit that arrives when the
-                        // buffer is already full is appended and the whole entry is sent. So with
-                        // KeypadNoDigitsToEnter of 4, the fifth key sends five digits.
-                        if (config.KeypadState.KeyCount < config.DeviceLoopConfig.ReaderInitializationRecord.KeypadNoDigitsToEnter)
+                        // Digits are buffered until one short of KeypadNoDigitsToEnter, and each
+                        // one restarts the inactivity timer. The digit that completes the entry is
+                        // appended and the whole entry is sent. So with KeypadNoDigitsToEnter of 4,
+                        // the fourth key sends four digits.
+                        if (config.KeypadState.KeyCount + 1 < config.DeviceLoopConfig.ReaderInitializationRecord.KeypadNoDigitsToEnter)
                         {
                             config.KeypadState.AddKeyPress(key);
                             // One second is added to the configured inactivity time. An inactivity
@@ -2054,7 +2059,7 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 config.KeypadState.PrefixWithKey();
                             }
-                            CommunicationsManager.SendMessage(
+                            CommunicationsManager.Instance.SendMessage(
                                 new CardReaderNumberInputAlarm(
                                 readerNumber,
                                 readerType,
@@ -2196,7 +2201,7 @@ namespace Solrovia.Peripheral.CardReader
         /// versions stored in the internal records so the object configuration
         /// is current each time the peripheral modules are open.
         /// </summary>
-        public void InitializeReader(CardReaderPortType readerNumber, ReaderInitializationConfig config)
+        public void InitializeReader(CardReaderPortType readerNumber, ReaderInitializationConfig config, bool configFieldWasPresent)
         {
             internalInitializeReader(readerNumber, config, InitializationSource.Controller);
         }
@@ -2354,10 +2359,11 @@ namespace Solrovia.Peripheral.CardReader
         /// </summary>
         void degradedMemory_CardLoadingFinished(object sender, System.EventArgs e)
         {
-            // Runs only when no connection is valid, so saved settings never override a controller
+            // Runs only when no connection is valid (or the communications manager, made after
+            // this manager, does not exist yet), so saved settings never override a controller
             // that is already connected. Reader records are applied first, which enters degraded
             // mode, then master cards, masks and parity.
-            if (CommunicationsManager.IsAnyConnectionValid() == false)
+            if (CommunicationsManager.Instance == null || CommunicationsManager.Instance.IsAnyConnectionValid() == false)
             {
                 if (degradedMemory.Reader1InitializationConfig != null)
                 {
@@ -2435,18 +2441,20 @@ namespace Solrovia.Peripheral.CardReader
         /// </summary>
         void degradedMemory_RequestReadersConfiguration(object sender, System.EventArgs e)
         {
-            // Hands the agent the current reader records and master cards, but only while a
-            // connection is valid. Masks and parity are not passed here.
-            if (CommunicationsManager.IsAnyConnectionValid() == true)
+            // Hands the agent the current reader records, master cards and card formats (masks
+            // and parity), but only while a connection is valid.
+            if (CommunicationsManager.Instance.IsAnyConnectionValid() == true)
             {
                 degradedMemory.Reader1InitializationConfig =
                     accessPointConfiguration[0].DeviceLoopConfig.ReaderInitializationRecord;
+                degradedMemory.Reader1AccessPointFormatConfig = accessPointConfiguration[0].DeviceLoopConfig.AccessPointCardFormats;
                 degradedMemory.SetReader1MasterCard(
                     accessPointConfiguration[(int)CardReaderPortType.Reader1].DeviceLoopConfig.MasterCard.Code, 
                     accessPointConfiguration[(int)CardReaderPortType.Reader1].DeviceLoopConfig.MasterCard.Issue, 
                     accessPointConfiguration[(int)CardReaderPortType.Reader1].DeviceLoopConfig.MasterCard.Facility);
                 degradedMemory.Reader2InitializationConfig =
                     accessPointConfiguration[1].DeviceLoopConfig.ReaderInitializationRecord;
+                degradedMemory.Reader2AccessPointFormatConfig = accessPointConfiguration[1].DeviceLoopConfig.AccessPointCardFormats;
                 degradedMemory.SetReader2MasterCard(
                     accessPointConfiguration[(int)CardReaderPortType.Reader2].DeviceLoopConfig.MasterCard.Code,
                     accessPointConfiguration[(int)CardReaderPortType.Reader2].DeviceLoopConfig.MasterCard.Issue,
@@ -2480,27 +2488,27 @@ namespace Solrovia.Peripheral.CardReader
         /// </summary>
         private static bool controllerOnline()
         {
-            return CommunicationsManager.IsAnyConnectionValid();
+            return CommunicationsManager.Instance.IsAnyConnectionValid();
         }
 
         private static void enterDegradedMode()
         {
             
-            StatusManager.SetStatus("CardReaderInDegradedMode", true);
+            StatusManager.Instance.SetStatus("CardReaderInDegradedMode", true);
         }
         private static void exitDegradedMode()
         {
-            StatusManager.SetStatus("CardReaderInDegradedMode", false);
+            StatusManager.Instance.SetStatus("CardReaderInDegradedMode", false);
         }
 
         private static void enterCardReaderMode()
         {
-            StatusManager.SetStatus("CardReaderConfigured", true);
+            StatusManager.Instance.SetStatus("CardReaderConfigured", true);
         }
 
         private static void exitCardReaderMode()
         {
-            StatusManager.SetStatus("CardReaderConfigured", false);
+            StatusManager.Instance.SetStatus("CardReaderConfigured", false);
         }
 
         /// <summary>
@@ -2595,7 +2603,8 @@ namespace Solrovia.Peripheral.CardReader
         /// </summary>
         public void ProcessDegradedModeLegacyCodeActionForThisDevice(
             CardReaderPortType readerNumber, 
-            ReaderDegradedMemoryConfig degConfig
+            ReaderDegradedMemoryConfig degConfig,
+            byte[] firstCardRaw
             )
         {
             ProcessDegradedModeLegacyCodeAction(readerNumber, degConfig);
@@ -2604,9 +2613,70 @@ namespace Solrovia.Peripheral.CardReader
         /// <summary>
         /// Degraded code action for all devices.
         /// </summary>
-        public void ProcessDegradedModeLegacyCodeActionBroadcast(ReaderDegradedMemoryConfig degConfig)
+        public void ProcessDegradedModeLegacyCodeActionBroadcast(ReaderDegradedMemoryConfig degConfig, byte[] firstCardRaw)
         {
             ProcessDegradedModeLegacyCodeAction(CardReaderPortType.Unknown, degConfig);
+        }
+
+        /// <summary>
+        /// Deletes a card from degraded memory for all devices. A card named by code, issue and
+        /// facility (degConfig) is dropped as the broadcast single drop does; otherwise the raw
+        /// card (32 bytes and its length in bits) is deleted and the change saved.
+        /// </summary>
+        public void ProcessDeleteCardBroadcast(ReaderDegradedMemoryConfig degConfig, byte[] cardNumber, int cardBitLength)
+        {
+            if (degConfig != null)
+            {
+                ProcessDegradedModeLegacyCodeAction(CardReaderPortType.Unknown, degConfig);
+            }
+            else if (degradedMemory.DeleteCard(cardNumber, cardBitLength) == DegradedMemoryAgentResultCode.Successful)
+            {
+                degradedMemory.ProcessCommand(DegradedMemoryAgentCommand.ModifyMemory);
+            }
+        }
+
+        /// <summary>
+        /// The controller names a format's parity by the format's number of data bits: the parity
+        /// goes to each configurable format whose mask has that many bits.
+        /// </summary>
+        void ICardReaderManager.ProcessFormatParity(CardReaderPortType readerNumber, CardFormatParityConfig parity, int numberOfDataBits)
+        {
+            if (readerNumber != CardReaderPortType.Reader1 && readerNumber != CardReaderPortType.Reader2)
+            {
+                return;
+            }
+            for (int index = 0; index < 4; index++)
+            {
+                if (accessPointConfiguration[(int)readerNumber].DeviceLoopConfig.AccessPointCardFormats[index].Mask.NumberOfWiegandBits == numberOfDataBits)
+                {
+                    ProcessFormatParity(readerNumber, parity, index);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows the controller's security level at a reader (0 = reader 1, 1 = reader 2) as the
+        /// normal pattern of its LEDs: level 0 both off, 1 green on, 2 green flashing, 3 red
+        /// flashing, 4 and above red on. Readers without a type are left alone.
+        /// </summary>
+        public void ProcessDisplaySecurityLevelCommand(byte readerNumber, CardReaderDisplaySecurityLevelConfig config)
+        {
+            if (config == null || readerNumber > (int)CardReaderPortType.Reader2 ||
+                accessPointConfiguration[readerNumber].DeviceLoopConfig.ReaderInitializationRecord.ReaderType == CardReaderType.ReaderIsNotSet)
+            {
+                return;
+            }
+            int level = config.SecurityLevel;
+            accessPointPeripherals.SetNormalGreenLed(level == 1 ? CardReaderLedType.On : level == 2 ? CardReaderLedType.Flash : CardReaderLedType.Off, 0, level == 2 ? 500 : 0);
+            accessPointPeripherals.SetNormalRedLed(level >= 4 ? CardReaderLedType.On : level == 3 ? CardReaderLedType.Flash : CardReaderLedType.Off, 0, level == 3 ? 500 : 0);
+        }
+
+        /// <summary>
+        /// The number of cards held in degraded memory.
+        /// </summary>
+        public int CountCardholder()
+        {
+            return degradedMemory.ActiveCards;
         }
 
         /// <summary>
@@ -2875,7 +2945,7 @@ namespace Solrovia.Peripheral.CardReader
                 while (degradedEvents.Count() > 0)
                 {
                     //Are we still connected to the controller?
-                    if (CommunicationsManager.IsAnyConnectionValid() == false)
+                    if (CommunicationsManager.Instance.IsAnyConnectionValid() == false)
                     {
                         // The connection has been lost, stop sending and
                         // keep the remaining events queued.
@@ -2885,7 +2955,7 @@ namespace Solrovia.Peripheral.CardReader
                     // We don't want to flood the comm manager with more that we
                     // can handle, so if we have more than 5 messges in the send
                     // queue, we do we wait till its below 5.
-                    if (CommunicationsManager.SendMessageQueueCount < 5)
+                    if (CommunicationsManager.Instance.SendMessageQueueCount < 5)
                     {
                         // With the 5-message limit and the 50 ms pause on each pass, at most 20
                         // events go out per second, so 5001 events take over four minutes.
@@ -2903,7 +2973,7 @@ namespace Solrovia.Peripheral.CardReader
 
                             // Only the time of day and weekday are sent, in UTC. DayOfWeek runs
                             // from 0 for Sunday to 6 for Saturday.
-                            CommunicationsManager.SendMessage(
+                            CommunicationsManager.Instance.SendMessage(
                                 new CardReaderEventMessageAlarm(new CardReaderEventDataConfig()
                                 {
                                     ReaderNumber = tempEvent.ReaderNumber,
@@ -2922,7 +2992,7 @@ namespace Solrovia.Peripheral.CardReader
                             AccessPointEventRecordRaw tempEvent = eventRec as AccessPointEventRecordRaw;
 
                             // Only granted scans are queued, so AccessDenied is always false.
-                            CommunicationsManager.SendMessage(
+                            CommunicationsManager.Instance.SendMessage(
                                 new CardReaderEventMessageRawAlarm(new CardReaderEventRawDataConfig()
                                 {
                                     ReaderNumber = tempEvent.ReaderNumber,

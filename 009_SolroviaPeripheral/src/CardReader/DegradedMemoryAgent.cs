@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using Solrovia.Peripheral.AccessControl;
 using Solrovia.Peripheral.Common;
 using Solrovia.Peripheral.Hal;
 
@@ -1045,14 +1046,14 @@ namespace Solrovia.Peripheral.CardReader
                                         {
                                             lock (cardsLock)
                                             {
-                                                // Dictionary.Add throws if two valid slots on flash
-                                                // give the same key, or if the key is null. The
-                                                // outer catch then clears every record and takes the
-                                                // agent offline. PageNumber gets cardIndex, the slot
-                                                // position 0 to 5 within the page, and CardExists
-                                                // hands this value back as its pageIndex.
-                                                cards.Add(CardReaderUtilityFunctions.ConstructCardkey(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits),
-                                                    new CardMetadataRecord { LastUsed = cardsRecord.Cards[cardIndex].LastUsed, NewCard = false, PageNumber = cardIndex });
+                                                // A card held in two valid slots on flash (deleted and
+                                                // added again before a save) is listed once. A null
+                                                // key throws, and the outer catch then clears every
+                                                // record and takes the agent offline. PageNumber gets
+                                                // cardIndex, the slot position 0 to 5 within the page,
+                                                // and CardExists hands this value back as its pageIndex.
+                                                cards[CardReaderUtilityFunctions.ConstructCardkey(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits)] =
+                                                    new CardMetadataRecord { LastUsed = cardsRecord.Cards[cardIndex].LastUsed, NewCard = false, PageNumber = cardIndex };
                                             }
                                         }
                                     }

@@ -14,6 +14,9 @@ namespace Solrovia.Peripheral.WebServer.Views
 
         private partial class ContentTypeParser
         {
+            private bool multipartFormData;
+            private string boundary;
+
             public bool MultipartFormData
             {
                 get { return multipartFormData; }
@@ -63,6 +66,9 @@ namespace Solrovia.Peripheral.WebServer.Views
 
         private partial class ContentDispositionParser
         {
+            private bool attachment;
+            private string filename;
+
             public bool Attachment
             {
                 get { return attachment; }
@@ -111,6 +117,10 @@ namespace Solrovia.Peripheral.WebServer.Views
 
         private partial class ContentRangeParser
         {
+            private int chunkStart;
+            private int chunkEnd;
+            private int totalSize;
+
             public int ChunkStart
             {
                 get { return chunkStart; }
@@ -272,8 +282,7 @@ namespace Solrovia.Peripheral.WebServer.Views
                         if (elements != null && elements.Length == 1)
                         {
                             // The stored name comes from the multipart element, not from the
-                            // Content-Disposition header. It is URL-decoded here and decoded once
-                            // more when the write path is built.
+                            // Content-Disposition header. It is URL-decoded here, once.
                             filename = HttpUtility.UrlDecode(elements[0].FileName);
 
                             FirmwareUpdaterManager.CleanupDownloadLocation();
@@ -348,7 +357,7 @@ namespace Solrovia.Peripheral.WebServer.Views
 
                     // if it is a file, write it to a file!
                     string downloadFolder = "\\RestrictedRegion\\Download";
-                    string writeFilename = System.IO.Path.Combine(downloadFolder, HttpUtility.UrlDecode(filename));
+                    string writeFilename = System.IO.Path.Combine(downloadFolder, filename);
                     // Rejects any name that, once combined and resolved to a full path, lands
                     // outside the download folder, such as one containing parent-directory
                     // segments.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Net;
 using Solrovia.Peripheral.Hal;
 using Solrovia.Peripheral.Common.Configuration;
 using CodeBetter.Json;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Net;
 using Solrovia.Configuration.ConfigurationCommon;
 using Solrovia.Peripheral.Common;
 using CodeBetter.Json;
@@ -46,7 +47,7 @@ namespace Solrovia.Peripheral.Website.Views
                     // Every parameter has a default, so it fails only when given a value that does
                     // not parse.
                     Int32 logTypeValue = 0;
-                    if (string.IsNullOrEmpty(logTypeString) || !ParseAssistant.TryParse(logTypeString, ref logTypeValue))
+                    if (string.IsNullOrEmpty(logTypeString) || !ParseAssistant.TryParse(logTypeString, out logTypeValue))
                     {
                         statusCode = (int)HttpStatusCode.InternalServerError;
                         return new Byte[0];
@@ -58,7 +59,7 @@ namespace Solrovia.Peripheral.Website.Views
 
                     String firstLogPositionString = RequestParameter.Get(ref requestGet, attributeNameFirstLogPosition, 0.ToString());
                     Int32 firstLogPosition = 0;
-                    if (string.IsNullOrEmpty(firstLogPositionString) || !ParseAssistant.TryParse(firstLogPositionString, ref firstLogPosition))
+                    if (string.IsNullOrEmpty(firstLogPositionString) || !ParseAssistant.TryParse(firstLogPositionString, out firstLogPosition))
                     {
                         statusCode = (int)HttpStatusCode.InternalServerError;
                         return new Byte[0];
@@ -71,7 +72,7 @@ namespace Solrovia.Peripheral.Website.Views
 
                     String pageSizeString = RequestParameter.Get(ref requestGet, attributeNamePageSize, 10.ToString());
                     Int32 pageSize = 0;
-                    if (string.IsNullOrEmpty(pageSizeString) || !ParseAssistant.TryParse(pageSizeString, ref pageSize))
+                    if (string.IsNullOrEmpty(pageSizeString) || !ParseAssistant.TryParse(pageSizeString, out pageSize))
                     {
                         statusCode = (int)HttpStatusCode.InternalServerError;
                         return new Byte[0];
@@ -79,7 +80,7 @@ namespace Solrovia.Peripheral.Website.Views
 
                     String directionString = RequestParameter.Get(ref requestGet, attributeNameDirection, 0.ToString());
                     Int32 direction = 0;
-                    if (string.IsNullOrEmpty(directionString) || !ParseAssistant.TryParse(directionString, ref direction))
+                    if (string.IsNullOrEmpty(directionString) || !ParseAssistant.TryParse(directionString, out direction))
                     {
                         statusCode = (int)HttpStatusCode.InternalServerError;
                         return new Byte[0];
@@ -159,13 +160,13 @@ namespace Solrovia.Peripheral.Website.Views
                         firstEventLogItemIndex = 0;
                     }
 
-                    Int32 lastEventLogItemIndex = firstEventLogItemIndex - pageSize;
-                    // Near the oldest end the page restarts from index pageSize, or from the last
-                    // entry when the log is shorter than one page.
+                    Int32 lastEventLogItemIndex = firstEventLogItemIndex - pageSize + 1;
+                    // Near the oldest end the page restarts from index pageSize - 1, or from the
+                    // last entry when the log is not longer than one page.
                     if (lastEventLogItemIndex < 0)
                     {
                         lastEventLogItemIndex = 0;
-                        firstEventLogItemIndex = logItems.Count < pageSize ? (logItems.Count - 1) : pageSize;
+                        firstEventLogItemIndex = logItems.Count <= pageSize ? (logItems.Count - 1) : pageSize - 1;
                     }
 
                     // Construct response...
@@ -173,8 +174,8 @@ namespace Solrovia.Peripheral.Website.Views
                     LogEvents logEvents = new LogEvents();
                     logEvents.PageNumber = firstLogPosition < 0 ? 0 : firstLogPosition;
 
-                    // The loop includes both bounds, so a page can hold pageSize + 1 entries.
-                    // Example: 19 down to 9 is 11 entries.
+                    // The loop includes both bounds, so a page holds pageSize entries. Example:
+                    // 19 down to 10 is 10 entries.
                     for (Int32 index = firstEventLogItemIndex; index >= lastEventLogItemIndex; index--)
                     {
                         String logItem = logItems[index];

@@ -1,6 +1,7 @@
 using System;
 using Solrovia.Peripheral.WebServer;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using CodeBetter.Json;
 using Solrovia.Peripheral.Common;
@@ -90,7 +91,7 @@ namespace Solrovia.Peripheral.Website.Views
                 Dictionary<ConfigurationItem, object> newConfigItems =
                     new Dictionary<ConfigurationItem, object>();
                 {
-                    newConfigItems.Add(ConfigurationItem.SamBlackListItems, cfgSamBlackList);
+                    newConfigItems.Add(ConfigurationItem.SamBlackList, cfgSamBlackList);
                 }
 
                 // Apply changes to device

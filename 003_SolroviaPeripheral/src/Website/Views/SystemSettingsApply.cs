@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Solrovia.Peripheral.Common;
 using Solrovia.Peripheral.Common.Configuration;
-using Solrovia.Peripheral.Common.FileHandlers;
 using System.Net;
 
 namespace Solrovia.Peripheral.Website.Views
@@ -17,10 +16,11 @@ namespace Solrovia.Peripheral.Website.Views
         public Dictionary<ConfigurationItem, Object> ConfigurationItems;
 
         /// <summary>
-        /// Static, so overlapping Apply calls share one timer field and the last one created is the
-        /// one disposed.
+        /// Each Apply has its own timer, kept in the static list until it has fired so that it is
+        /// not collected first; overlapping Apply calls all run.
         /// </summary>
-        private static System.Threading.Timer timer;
+        private System.Threading.Timer timer;
+        private static readonly List<System.Threading.Timer> pendingTimers = new List<System.Threading.Timer>();
 
         public void Apply(Int32 delay)
         {
@@ -35,6 +35,7 @@ namespace Solrovia.Peripheral.Website.Views
             // Fires once; the delay lets the HTTP response go out before network or web-server
             // changes take effect.
             timer = new System.Threading.Timer(new System.Threading.TimerCallback(requestConfigurationUpdate), null, delay, System.Threading.Timeout.Infinite);
+            lock (pendingTimers) pendingTimers.Add(timer);
         }
 
         private void requestConfigurationUpdate(object state)
@@ -132,6 +133,7 @@ namespace Solrovia.Peripheral.Website.Views
             // Runs only after the changer is disposed, so every change is saved in one file
             // update.
             ConfigurationManager.Instance.UpdateConfigFile(ConfigurationUpdateReason.Upload);
+            lock (pendingTimers) pendingTimers.Remove(timer);
             timer.Dispose();
         }
     }

@@ -15,6 +15,19 @@ namespace Solrovia.Peripheral.Website.Views
 {
 	internal class SystemSettingsPage : StrongTypedViewBase
 	{
+        /// <summary>
+        /// Shown instead of the web-server password and the OSDP key; posted back, it means
+        /// "unchanged".
+        /// </summary>
+        private const string constpassword = "********";
+
+        public SystemSettingsPage(string viewName, HttpServerMethod requestMethod, string requestUrl, byte[] postBody, HttpHeader[] requestHeaders, RequestParameter[] requestGet, RequestParameter[] requestPost, ref SessionData session) :
+            base(viewName, requestMethod, requestUrl, postBody, requestHeaders, requestGet, requestPost, ref session)
+        {
+            // The JSON comes from GenerateRaw, so it is the whole answer.
+            CustomResponseBody = true;
+        }
+
         public override string Generate(
 			ref int statusCode,
 			ref HttpHeader[] responseAdditionalHeaders,
@@ -176,6 +189,7 @@ namespace Solrovia.Peripheral.Website.Views
             int discoveryNumber = settings.AutoDiscoveryControllerNumber;
             if (discoveryNumber != 0xffff) 
             {
+                // We subtract 1 before storing because the RCP-PROT-102 does not allow 0 to be a valid controller number
                 discoveryNumber -= 1;
             }
             NetworkAddress controllerIpAddress = new NetworkAddress(settings.ControllerIPAddress);
@@ -211,7 +225,7 @@ namespace Solrovia.Peripheral.Website.Views
 
             if (bUseDHCP != ConfigurationManager.Instance.UseDHCPServer)
             {
-                newConfigItems.Add(ConfigurationItem.UseUsbDhcpServer, bUseDHCP);
+                newConfigItems.Add(ConfigurationItem.UseDHCPServer, bUseDHCP);
             }
 
             if (!subnetAddress.Equals(ConfigurationManager.Instance.SubnetMask))
@@ -238,8 +252,8 @@ namespace Solrovia.Peripheral.Website.Views
             SerialConnectionConfiguration conSerial = ConfigurationManager.Instance.ConnectionSerial;
             if (conSerial != null && conSerial.ConnectionRequired != bUseLoop)
             {
-                SerialConnectionConfiguration cfgSerial = new SerialConnectionConfiguration(bUseLoop, conSerial.BaudRate, ConfigurationManager.Instance.DeviceLoopAddress(DeviceLoopAddressType.IPAddress));
-                newConfigItems.Add(ConfigurationItem.SerialConnection, cfgSerial);
+                SerialConnectionConfiguration cfgSerial = new SerialConnectionConfiguration(bUseLoop, conSerial.BaudRate, ConfigurationManager.Instance.DeviceLoopAddress(DeviceLoopAddressType.Comms));
+                newConfigItems.Add(ConfigurationItem.Connection_Serial, cfgSerial);
             }
             if (webEnabled != ConfigurationManager.Instance.WebServerEnabled)
             {
@@ -261,14 +275,14 @@ namespace Solrovia.Peripheral.Website.Views
             {
                 IPConnectionConfiguration cfgTcp = new IPConnectionConfiguration(bUseTCPIP, bUseAutoDiscovery, NetworkAddress.CreateAddressAny(), portNumber,
 												 discoveryNumber, ConfigurationManager.Instance.DeviceLoopAddress(DeviceLoopAddressType.Tcp));
-                newConfigItems.Add(ConfigurationItem.IPDiscoveryConnection, cfgTcp);
+                newConfigItems.Add(ConfigurationItem.Connection_TCP, cfgTcp);
                 newConfigItems.Add(ConfigurationItem.UseAutoDiscovery, true);
             }
             else
             {
                 IPConnectionConfiguration cfgTcp = new IPConnectionConfiguration(bUseTCPIP, bUseAutoDiscovery, controllerIpAddress, portNumber,
 												 discoveryNumber, ConfigurationManager.Instance.DeviceLoopAddress(DeviceLoopAddressType.Tcp));
-                newConfigItems.Add(ConfigurationItem.IPDiscoveryConnection, cfgTcp);
+                newConfigItems.Add(ConfigurationItem.Connection_TCP, cfgTcp);
                 newConfigItems.Add(ConfigurationItem.UseAutoDiscovery, false);
             }
 
@@ -284,7 +298,7 @@ namespace Solrovia.Peripheral.Website.Views
 
             if (ConfigurationManager.Instance.LoggingLevel != logLevel)
             {
-                newConfigItems.Add(ConfigurationItem.LoggingLevel, (int)logLevel);
+                newConfigItems.Add(ConfigurationItem.Logging, (int)logLevel);
             }
 
             if (ConfigurationManager.Instance.AllowReaderLedsToTurnOff != bAllowLedToTurnOff)
@@ -303,7 +317,7 @@ namespace Solrovia.Peripheral.Website.Views
             }
 
             List<DoorConfigurationItems> ItemsDoor = new List<DoorConfigurationItems>();
-            newConfigItems.Add(ConfigurationItem.Doors, ItemsDoor);
+            newConfigItems.Add(ConfigurationItem.DegradedMemoryEnabled, ItemsDoor);
 
             if (ConfigurationManager.Instance.Doors[1].DegradedMemoryEnabled != bDegradedModeDoor1 ||
                 ConfigurationManager.Instance.Doors[1].IsSupervisedEgress != settings.SupervisedInputForEgressDoor1)
@@ -339,7 +353,7 @@ namespace Solrovia.Peripheral.Website.Views
 
             if (!syslogAddress.Equals(ConfigurationManager.Instance.SyslogServerIPAddress))
             {
-                newConfigItems.Add(ConfigurationItem.SysLogServerIPAddress, syslogAddress);
+                newConfigItems.Add(ConfigurationItem.SyslogServerIPAddress, syslogAddress);
             }
 
             // Apply changes to device

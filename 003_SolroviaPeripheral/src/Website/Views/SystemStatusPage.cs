@@ -6,10 +6,11 @@ using System.Net;
 using Solrovia.Peripheral.Website.Views.Json;
 using Solrovia.Peripheral.Common;
 using Solrovia.Peripheral.Common.Status;
-using Configuration = Solrovia.Peripheral.Common.Configuration;
-
 namespace Solrovia.Peripheral.Website.Views
 {
+    // Inside the namespace, so the alias is found before the namespace Solrovia.Configuration.
+    using Configuration = Solrovia.Peripheral.Common.Configuration;
+
     /// <summary>
     /// Returns device status as UTF-8 JSON built from the status and configuration singletons.
     /// </summary>
@@ -119,7 +120,7 @@ namespace Solrovia.Peripheral.Website.Views
                 result.StatusIP[1].ControllerIP = result.StatusIP[0].ControllerIP;
                 result.StatusIP[1].ControllerPort = result.StatusIP[0].ControllerPort;
 
-                result.CardsCount = AccessControl.CardReaderManager.Instance.CountCardholder();
+                result.CardsCount = CardReader.CardReaderManager.Instance.CountCardholder();
 
                 if (SDCardLocations.IsSDCardMounted())
                 {
