@@ -160,6 +160,18 @@ namespace Solrovia.Peripheral.Hal
                 line = client;
             }
 
+            // The echo comes back as the bytes go out, so before any answer to them.
+            byte[] echo = new byte[count];
+            Array.Copy(data, echo, count);
+            if (EchoDelay > 0)
+            {
+                System.Threading.Tasks.Task.Delay(EchoDelay).ContinueWith(task => addEcho(echo));
+            }
+            else
+            {
+                addEcho(echo);
+            }
+
             if (line != null)
             {
                 try
@@ -170,17 +182,6 @@ namespace Solrovia.Peripheral.Hal
                 {
                     dropLine(line);
                 }
-            }
-
-            byte[] echo = new byte[count];
-            Array.Copy(data, echo, count);
-            if (EchoDelay > 0)
-            {
-                System.Threading.Tasks.Task.Delay(EchoDelay).ContinueWith(task => addEcho(echo));
-            }
-            else
-            {
-                addEcho(echo);
             }
 
             return count;

@@ -203,15 +203,21 @@ namespace SolroviaPeripheral.Tests
         [Fact]
         public void InputStatesAreSentInTheFormTheMessagingFlagsSelect()
         {
+            // An input card in slot 0.
+            byte[] identity = { 8, (byte)ExpansionCardType.CardOfInputs, 1, 0, 0, 0, 0, 0 };
+            ExpansionCardBase.SetChecksum(identity);
+            Board.SetExpansionCard(0, identity, null);
+            ExpansionCardManager.Instance.DetectExpansionCards();
             start();
             Board.SetAdc(AdcDevice.ControllerPrimary, 2, 600);
             OnboardInputs.Instance.Scan();
 
-            // Legacy: the eight onboard states (input 2 open).
+            // Legacy: the eight onboard states (input 2 open), then the card's at points 8-15.
             send(0x01);
             byte[] onboard = legacyInputs(8, (byte)InputStatus.Closed);
             onboard[2] = (byte)InputStatus.Open;
             Assert.Equal(onboard, expect(0x01));
+            Assert.Equal(Enumerable.Range(8, 8).SelectMany(p => new[] { (byte)p, (byte)InputStatus.Closed }), expect(0x08));
 
             // Per owner: the main card's analog readings, then its states from point 0.
             ConfigurationManager.Instance.ControllerMessaging = MessagingFlags.AllInputPoints;
@@ -219,6 +225,8 @@ namespace SolroviaPeripheral.Tests
             byte[] analog = expect(0x62);
             Assert.Equal(new byte[] { 0, 600 >> 8, 600 & 0xFF }, analog.Take(1).Concat(analog.Skip(5).Take(2)));
             Assert.Equal(new byte[] { 0, 0 }.Concat(onboard), expect(0x60));
+            Assert.Equal((byte)OwnerType.Solrovia8204InputCard1, expect(0x62)[0]);
+            Assert.Equal(new byte[] { 1, 0 }.Concat(legacyInputs(8, (byte)InputStatus.Closed)), expect(0x60));
         }
 
         [Fact]
@@ -273,6 +281,7 @@ namespace SolroviaPeripheral.Tests
         {
             start();
             send(0x15, 1, 1);
+            send(0x16, 1);
             send(0x49, 0, 0, 0, (byte)MessagingFlags.LocalCommunications);
             send(0x4D, 0, 0, 0, (byte)DeviceFlags.BeepReaderWhenCardPresent);
             send(0x4B, 0, 0, 0x96, 0x00);
@@ -283,6 +292,7 @@ namespace SolroviaPeripheral.Tests
             ConfigurationManager settings = ConfigurationManager.Instance;
             Assert.Equal(MessagingFlags.LocalCommunications, settings.ControllerMessaging);
             Assert.False(settings.Inputs[1].ReportPoint);
+            Assert.False(settings.Outputs[1].IsConfigured);
             Assert.Equal(20000, settings.Inputs[2].AlarmResistance);
             Assert.True(settings.BeepReaderWhenCardPresent);
             Assert.Equal(38400, settings.OsdpBaudRate);
@@ -420,6 +430,25 @@ namespace SolroviaPeripheral.Tests
             send(0x04);
             byte[] counts = expect(0x04);
             Assert.Equal(checksumErrors + 1, (counts[2] << 8) | counts[3]);
+        }
+
+        [Fact]
+        public void TheTcpIpLinkReportsTheControllerGoneAndConnectsAgain()
+        {
+            start();
+            int offline = 0;
+            communications.Offline += (s, e) => offline++;
+            link.Close();
+            Assert.True(SpinWait.SpinUntil(() => !StatusManager.Instance.Device.TcpIPConnectionValid, 5000));
+            Assert.Equal(1, offline);
+            Assert.Null(StatusManager.Instance.Device.CurrentConnectionTcp);
+
+            Assert.True(SpinWait.SpinUntil(controller.Pending, 5000));
+            link = controller.AcceptTcpClient();
+            new Thread(readFrames) { IsBackground = true }.Start(link);
+            send(0x05);
+            expect(0x05);
+            Assert.True(StatusManager.Instance.Device.TcpIPConnectionValid);
         }
 
         [Fact]

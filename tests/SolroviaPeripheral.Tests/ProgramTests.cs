@@ -42,6 +42,8 @@ namespace SolroviaPeripheral.Tests
                     Assert.True(running.WaitOne(60000), "no start line in: " + output);
                     Process.Start("kill", "-INT " + process.Id).WaitForExit();
                     Assert.True(process.WaitForExit(30000), "still running after Ctrl+C: " + output);
+                    // The untimed wait lets the last output lines arrive.
+                    process.WaitForExit();
                     Assert.Equal(0, process.ExitCode);
                     Assert.Contains("Solrovia peripheral stopped", output.ToString());
                 }

@@ -134,7 +134,7 @@ namespace SolroviaPeripheral.Tests
                 settings.TamperHitCount = 7;
                 settings.PowerSupplyType = PowerSupplyType.BatteryMains;
                 settings.ControllerMessaging = MessagingFlags.AllInputPoints | MessagingFlags.InputResistanceValues;
-                settings.ConnectionTcp = new IPConnectionConfiguration(true, false, new NetworkAddress("127.0.0.2"), 4001, 3, 5);
+                settings.ConnectionTcp = new IPConnectionConfiguration(true, false, new NetworkAddress("127.0.0.1"), 4001, 3, 5);
                 settings.SamBlackList = new List<SamBlackListItem> { new SamBlackListItem(1234u, 5u) };
                 settings.Inputs[settings.Inputs.LogicalInputId(OwnerType.Solrovia8204InputCard1, 2)].HitCount = 9;
                 settings.Doors[2].DegradedMemoryEnabled = true;
@@ -147,7 +147,8 @@ namespace SolroviaPeripheral.Tests
             Assert.Equal(7, again.TamperHitCount);
             Assert.Equal(PowerSupplyType.BatteryMains, again.PowerSupplyType);
             Assert.Equal(MessagingFlags.AllInputPoints | MessagingFlags.InputResistanceValues, again.ControllerMessaging);
-            Assert.Equal(IPAddress.Parse("127.0.0.2"), again.ConnectionTcp.ControllerAddress.Address);
+            Assert.Equal(IPAddress.Loopback, again.ConnectionTcp.ControllerAddress.Address);
+            Assert.Equal(3, again.ConnectionTcp.ControllerNumber);
             Assert.Equal(4001, again.ConnectionTcp.Port);
             Assert.Equal(1234u, again.SamBlackList[0].SerialNumber);
             Assert.Equal(9, again.Inputs[11].HitCount);

@@ -72,6 +72,8 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages
     /// </summary>
     public class SetSystemTimeCommand : DeviceLoopMessageBase
     {
+        const int dataLength = 7;
+
         public SetSystemTimeCommand(byte[] frame) : base(frame)
         {
         }
@@ -81,17 +83,22 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages
         /// </summary>
         public bool GetConfiguration(out DateTime time)
         {
-            return SystemTimeData.Read(this, out time);
-        }
+            time = DateTime.MinValue;
+            if (Length < dataLength)
+            {
+                return false;
+            }
 
-        internal int Field(int index)
-        {
-            return ByteAt(index);
-        }
+            try
+            {
+                time = new DateTime(UInt16At(0), ByteAt(2), ByteAt(3), ByteAt(4), ByteAt(5), ByteAt(6), DateTimeKind.Utc);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                time = DateTime.MinValue;
+            }
 
-        internal int Year
-        {
-            get { return UInt16At(0); }
+            return true;
         }
     }
 
@@ -102,35 +109,6 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages
     {
         public SetSystemTimeBroadcastCommand(byte[] frame) : base(frame)
         {
-        }
-    }
-
-    /// <summary>
-    /// Reads the time fields that both time commands carry.
-    /// </summary>
-    static class SystemTimeData
-    {
-        public const int Length = 7;
-
-        public static bool Read(SetSystemTimeCommand command, out DateTime time)
-        {
-            time = DateTime.MinValue;
-            if (command.Length < Length)
-            {
-                return false;
-            }
-
-            try
-            {
-                time = new DateTime(command.Year, command.Field(2), command.Field(3), command.Field(4),
-                    command.Field(5), command.Field(6), DateTimeKind.Utc);
-            }
-            catch (ArgumentOutOfRangeException)
-            {
-                time = DateTime.MinValue;
-            }
-
-            return true;
         }
     }
 
