@@ -220,6 +220,8 @@ namespace SolroviaPeripheral.Tests
         /// </summary>
         void grant(int strikeSeconds, bool store)
         {
+            // The controller's answer comes after the device has taken note of the card it sent.
+            Thread.Sleep(100);
             send(0x1C, 0, (byte)(0x0F | (store ? 0x20 : 0)), (byte)CardReaderStrikeType.SetTime, 0, (byte)strikeSeconds, 0,
                 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0);
         }
@@ -341,8 +343,8 @@ namespace SolroviaPeripheral.Tests
 
             grant(2, false);
             waitFor(() => outputs() == (strike | green | buzzer));
-            Thread.Sleep(1300);
-            Assert.Equal(strike, outputs());
+            // LED and buzzer go back after their second, the strike after its two.
+            waitFor(() => outputs() == strike, 1500);
             waitFor(() => outputs() == 0, 2000);
             Thread.Sleep(300);
             Assert.Equal(0, outputs());
@@ -391,6 +393,27 @@ namespace SolroviaPeripheral.Tests
             Assert.Equal(new byte[] { 0, (byte)CardReaderType.ProximityReaderFormat052, 1, 2, 3, 4 }, expect(0x1B));
             present(new byte[] { 0x50 }, 4);
             Assert.DoesNotContain(0x1B, sync());
+        }
+
+        [Fact]
+        public void APinEnteredAfterACardLeavesThatCardToBeStored()
+        {
+            start();
+            initialize((byte)CardReaderType.ProximityReaderFormat052);
+            present(wiegand26(12, 2000), 26);
+            expect(0x18);
+            foreach (byte key in new byte[] { 1, 2, 3, 4 })
+            {
+                present(new byte[] { (byte)(key << 4) }, 4);
+                Thread.Sleep(100);
+            }
+            expect(0x1B);
+            grant(0, true);
+            sync();
+
+            disconnect();
+            present(wiegand26(12, 2000), 26);
+            waitFor(() => (outputs() & strike) != 0);
         }
 
         [Fact]
@@ -474,6 +497,26 @@ namespace SolroviaPeripheral.Tests
                 SecondCard = new ReaderDegradedCardRecord { Code = Enumerable.Repeat((byte)0xFF, 5).ToArray(), Facility = new byte[] { 0xFF, 0xFF }, Issue = new byte[] { 0xFF } }
             }, null);
             Assert.Equal(0, restarted.CountCardholder());
+        }
+
+        [Fact]
+        public void TheCodeMasksAreKeptWithTheCardsForAnOfflineRestart()
+        {
+            start();
+            initialize(configurable);
+            send(0x24, 0, 1, 34, 7, 8, 9, 1, 16, 0, 0, 17, 16);
+            sync();
+            byte[] card = bits(parity((0x1234L << 16) | 0x5678, 32), 34);
+            present(card, 34);
+            expect(0x18);
+            grant(0, true);
+            sync();
+            Thread.Sleep(1500);
+
+            disconnect();
+            CardReaderManager restarted = restart();
+            restarted.ProcessScan(CardReaderPortType.Reader1, 34, card, true);
+            waitFor(() => (outputs() & strike) != 0);
         }
 
         [Fact]

@@ -68,6 +68,8 @@ namespace SolroviaPeripheral.Tests
             controller.Stop();
             SerialPortStandIn.SetLine(Program.DeviceLoopPort, null);
             SerialPortStandIn.EchoDelay = 0;
+            Board.Reset();
+            ExpansionCardManager.Instance.DetectExpansionCards();
             Directory.SetCurrentDirectory(previousFolder);
             Directory.Delete(folder, true);
         }
@@ -203,10 +205,13 @@ namespace SolroviaPeripheral.Tests
         [Fact]
         public void InputStatesAreSentInTheFormTheMessagingFlagsSelect()
         {
-            // An input card in slot 0.
+            // An input card in slot 0, a power extender (star coupler) in slot 1.
             byte[] identity = { 8, (byte)ExpansionCardType.CardOfInputs, 1, 0, 0, 0, 0, 0 };
             ExpansionCardBase.SetChecksum(identity);
             Board.SetExpansionCard(0, identity, null);
+            identity = new byte[] { 8, (byte)ExpansionCardType.Solrovia8207StarCoupler, 1, 0, 0, 0, 0, 0 };
+            ExpansionCardBase.SetChecksum(identity);
+            Board.SetExpansionCard(1, identity, null);
             ExpansionCardManager.Instance.DetectExpansionCards();
             start();
             Board.SetAdc(AdcDevice.ControllerPrimary, 2, 600);
@@ -227,6 +232,12 @@ namespace SolroviaPeripheral.Tests
             Assert.Equal(new byte[] { 0, 0 }.Concat(onboard), expect(0x60));
             Assert.Equal((byte)OwnerType.Solrovia8204InputCard1, expect(0x62)[0]);
             Assert.Equal(new byte[] { 1, 0 }.Concat(legacyInputs(8, (byte)InputStatus.Closed)), expect(0x60));
+
+            // The power extender's 124 points, in parts of at most 50.
+            foreach (int part in new[] { 0, 50, 100 })
+            {
+                Assert.Equal(new byte[] { (byte)OwnerType.ENCPowerExtender1, (byte)part }.Concat(legacyInputs(Math.Min(50, 124 - part), (byte)InputStatus.Closed)), expect(0x60));
+            }
         }
 
         [Fact]

@@ -361,6 +361,7 @@ namespace SolroviaPeripheral.Tests
                     HttpResponseMessage response = device.Send(new HttpRequestMessage(HttpMethod.Post, "FirmwareDownload") { Content = upload("fw.bin", firmwareFile(new byte[4096], false)) });
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                     Assert.True(process.WaitForExit(30000), "still running after the update: " + output);
+                    process.WaitForExit();
                     Assert.Equal(0, process.ExitCode);
                     Assert.Contains("applied", output.ToString());
                 }

@@ -164,7 +164,8 @@ namespace Solrovia.Peripheral.Common.Configuration
 				OwnerType.Solrovia8204InputCard1,
 				OwnerType.Solrovia8204InputCard2,
 				OwnerType.Solrovia8204InputCard3,
-				OwnerType.Solrovia8204InputCard4
+				OwnerType.Solrovia8204InputCard4,
+				OwnerType.ENCPowerExtender1
 			};
 		}
 

@@ -798,8 +798,12 @@ namespace Solrovia.Peripheral.CardReader
                     {
                         // The card is registered only after a successful send, so a later
                         // controller reply with StoreCardInDegradedMemory stores exactly this
-                        // scan.
-                        saveLastCardForControllerResponse(readerNumber, cardLength, cardData);
+                        // scan. Keypad keys (the 4- and 8-bit scans of a legacy reader) are no
+                        // card and leave the card registered before them.
+                        if (readerType == CardReaderType.SigmaReaderFormat105 || (cardLength != 4 && cardLength != 8))
+                        {
+                            saveLastCardForControllerResponse(readerNumber, cardLength, cardData);
+                        }
                         return;
                     }
                     // if either routine returns failure, its because we don't have
@@ -1206,8 +1210,7 @@ namespace Solrovia.Peripheral.CardReader
                     // Stores the raw bits and length registered by the last online scan on this
                     // reader. This is the same form CardExists is given for offline scans, so a
                     // card stored here is matched later without decoding. Nothing is stored unless
-                    // the record still holds a card. Keypad input that ProcessScan counted as
-                    // handled registers as a card too.
+                    // the record still holds a card.
                     degradedMemory.AddCard(
                         config.LastRequestToController.CardData,
                         config.LastRequestToController.CardLength
@@ -1996,8 +1999,8 @@ namespace Solrovia.Peripheral.CardReader
 
             // Keys 0x0F and 0x0E are ignored, 0x0B sends the buffered digits, 0x0A removes the
             // last digit, and every other value is taken as a digit. Every path reports
-            // KeypadFound. processLegacyControllerRequest treats that as handled, so online a
-            // keypad scan is also registered as the pending card.
+            // KeypadFound. processLegacyControllerRequest treats that as handled; ProcessScan does
+            // not register a keypad scan as the pending card.
             switch (key)
             {
                 case 0x0F:
