@@ -21,13 +21,13 @@ namespace Solrovia.Peripheral.Common
         /// </summary>
         Off = 0x01,
         /// <summary>
-        /// 指示灯闪烁。
-        /// </summary>
-        Flashing = 0x02,
-        /// <summary>
         /// The card reader code's name for Flashing.
         /// </summary>
-        Flash = Flashing
+        Flash = Flashing,
+        /// <summary>
+        /// 指示灯闪烁。
+        /// </summary>
+        Flashing = 0x02
     }
     #endregion
 }

@@ -20,13 +20,13 @@ namespace Solrovia.Peripheral.Common
         /// </summary>
         Off = 0x01,
         /// <summary>
-        /// 蜂鸣器断续鸣响。
-        /// </summary>
-        Pulse = 0x02,
-        /// <summary>
         /// The card reader code's name for Pulse.
         /// </summary>
-        Flash = Pulse
+        Flash = Pulse,
+        /// <summary>
+        /// 蜂鸣器断续鸣响。
+        /// </summary>
+        Pulse = 0x02
     }
     #endregion
 }

@@ -1709,7 +1709,7 @@ namespace Solrovia.Peripheral.Communications
 
             status = SerialNumberAgent.Instance.Read(ref readData);
 
-            if (status && readData.SequenceEqual(serialNumberData))
+            if (readData.SequenceEqual(serialNumberData))
             {
                 ConfigurationManager.Instance.SerialNumber = setSerialNumberCommand.SerialNumber;
                 status = String.Compare(ConfigurationManager.Instance.SerialNumber, setSerialNumberCommand.SerialNumber, CultureInfo.InvariantCulture, CompareOptions.None) == 0;

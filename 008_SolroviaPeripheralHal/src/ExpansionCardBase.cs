@@ -90,11 +90,17 @@ namespace Solrovia.Peripheral.Hal
         protected void ProcessStatus(byte statusByte)
         {
             ExpansionCardStatusByte newStatus = (ExpansionCardStatusByte)statusByte;
-            if (newStatus != status)
+            bool changed = newStatus != status;
+            if (changed)
             {
                 Logger.LogDebugMessage(LoggerClassPrefixes.Hal, () => string.Format("Expansion card {0} status: {1}", slotNumber, newStatus));
             }
             status = newStatus;
+            if (changed)
+            {
+                // A card's new status reaches the controller as the expansion cards' report.
+                Common.Status.StatusManager.Instance.ExpansionCards.TriggerExpansionCardsReport();
+            }
             if ((newStatus & ExpansionCardStatusByte.DeviceRestarted) != 0)
             {
                 initialise();

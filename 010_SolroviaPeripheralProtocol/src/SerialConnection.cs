@@ -465,8 +465,9 @@ namespace Solrovia.Peripheral.Protocol
             // Serialize sends
             lock (receivedData)
             {
-                // Refused while received items are still undelivered, or while the echo of a send
-                // that timed out is still awaited (writing stays set until it is in).
+                // Refused while received items are still undelivered.
+                // Also refused while the echo of a send that timed out is still awaited (writing
+                // stays set until it is in).
                 if (receivedData.Count != 0 || writing)
                 {
                     return false;
@@ -538,9 +539,9 @@ namespace Solrovia.Peripheral.Protocol
             }
             else
             {
-                // On a timeout or a collision the pin is released here. writing stays as the
-                // reader left it: after a timeout the echo is still awaited, so a late echo is
-                // matched and dropped rather than passed up as received data.
+                // On a timeout or a collision the pin is released here.
+                // writing stays as the reader left it: after a timeout the echo is still awaited,
+                // so a late echo is matched and dropped rather than passed up as received data.
                 Gpio.ClearOutput(GpioPort.Port0, 28);
                 return false;
             }

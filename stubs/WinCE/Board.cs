@@ -236,17 +236,6 @@ namespace Solrovia.Peripheral.Hal
         }
 
         /// <summary>
-        /// Sets the levels a port expander's input register reads.
-        /// </summary>
-        public static void SetExpanderInputs(IOExpanderDevice device, byte value)
-        {
-            lock (Sync)
-            {
-                Expanders[(int)device][0] = value;
-            }
-        }
-
-        /// <summary>
         /// Makes the next I2C or SPI transfers fail, as a bus error would.
         /// </summary>
         public static void FailTransfers(int count)
@@ -317,13 +306,8 @@ namespace Solrovia.Peripheral.Hal
         }
 
         /// <summary>
-        /// The NAND's geometry: bytes per sector and sectors per block.
+        /// The NAND's block size in bytes.
         /// </summary>
-        public static int NandSectorSize
-        {
-            get { return NandBytesPerSector; }
-        }
-
         public static int NandBlockSize
         {
             get { return NandBytesPerSector * NandSectorsPerBlock; }

@@ -110,12 +110,6 @@ namespace Solrovia.Peripheral.Hal
             return waitHandle != null && waitHandle.Set();
         }
 
-        public static bool ResetEvent(IntPtr hEvent)
-        {
-            EventWaitHandle waitHandle = GetHandle(hEvent) as EventWaitHandle;
-            return waitHandle != null && waitHandle.Reset();
-        }
-
         public static int WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds)
         {
             return WaitForMultipleObjects(1, new IntPtr[] { hHandle }, 0, dwMilliseconds);

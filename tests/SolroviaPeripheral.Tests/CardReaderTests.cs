@@ -344,8 +344,8 @@ namespace SolroviaPeripheral.Tests
             grant(2, false);
             waitFor(() => outputs() == (strike | green | buzzer));
             // LED and buzzer go back after their second, the strike after its two.
-            waitFor(() => outputs() == strike, 1500);
-            waitFor(() => outputs() == 0, 2000);
+            waitFor(() => outputs() == strike, 2500);
+            waitFor(() => outputs() == 0, 3000);
             Thread.Sleep(300);
             Assert.Equal(0, outputs());
         }

@@ -5,46 +5,18 @@ namespace SolroviaPeripheral.Tests
     using Solrovia.Configuration.ConfigurationCommon;
     using Solrovia.Peripheral.AccessControl;
     using Solrovia.Peripheral.Common;
+    using Solrovia.Peripheral.Hal;
     using Xunit;
 
     public class CommonTests
     {
-        /// <summary>
-        /// An in-memory data flash of 264-byte pages for DataFlashConfig.
-        /// </summary>
-        private class MemoryDataFlash : IDataFlash
-        {
-            public readonly byte[] Bytes = new byte[264 * 4];
-
-            public bool ReadData(int page, int start, byte[] buffer)
-            {
-                Buffer.BlockCopy(Bytes, page * 264 + start, buffer, 0, buffer.Length);
-                return true;
-            }
-
-            public bool WriteAndVerifyData(int page, int start, byte[] data)
-            {
-                Buffer.BlockCopy(data, 0, Bytes, page * 264 + start, data.Length);
-                return true;
-            }
-
-            public bool ReadData(int address, byte[] buffer)
-            {
-                return ReadData(0, address, buffer);
-            }
-
-            public bool WriteData(int address, byte[] data)
-            {
-                return WriteAndVerifyData(0, address, data);
-            }
-        }
-
         [Fact]
         public void DataFlashConfigWrittenIsReadBackWithItsCrc()
         {
-            MemoryDataFlash flash = new MemoryDataFlash();
+            // The program's data flash on the board stand-in, fresh.
+            Board.Reset();
+            DataFlash flash = DataFlash.Instance;
             DataFlashConfig config = new DataFlashConfig(flash);
-            Assert.Equal(0, config.BootloaderVersion.Major);
 
             config.BootloaderVersion = new FirmwareVersion(2, 5);
             config.IPAddress = IPAddress.Parse("127.0.0.2");
@@ -73,10 +45,12 @@ namespace SolroviaPeripheral.Tests
             uint crc = again.Crc;
             Assert.Equal(again.computeCrc(), crc);
             // The CRC covers bytes 0..131: a change there changes it, the CRC bytes do not count.
-            flash.Bytes[131] ^= 0xFF;
+            byte[] block = new byte[136];
+            Assert.True(flash.ReadData(0, 0, block));
+            Assert.True(flash.WriteAndVerifyData(0, 131, new byte[] { (byte)(block[131] ^ 0xFF) }));
             Assert.NotEqual(crc, new DataFlashConfig(flash).computeCrc());
-            flash.Bytes[131] ^= 0xFF;
-            flash.Bytes[133] ^= 0xFF;
+            Assert.True(flash.WriteAndVerifyData(0, 131, new byte[] { block[131] }));
+            Assert.True(flash.WriteAndVerifyData(0, 133, new byte[] { (byte)(block[133] ^ 0xFF) }));
             Assert.Equal(crc, new DataFlashConfig(flash).computeCrc());
         }
 

@@ -420,6 +420,19 @@ namespace SolroviaPeripheral.Tests
             while (expect(0x03)[2] != (int)PowerSupplyStatus.Invalid)
             {
             }
+
+            // A star coupler in slot 0 reports its tamper: the cards' types, then their statuses.
+            byte[] identity = { 8, (byte)ExpansionCardType.Solrovia8207StarCoupler, 1, 0, 0, 0, 0, 0 };
+            byte[] status = new byte[36];
+            status[0] = 36;
+            status[1] = (byte)ExpansionCardStatus.TamperActive;
+            ExpansionCardBase.SetChecksum(identity);
+            ExpansionCardBase.SetChecksum(status);
+            Board.SetExpansionCard(0, identity, status);
+            ExpansionCardManager.Instance.DetectExpansionCards();
+            ExpansionCardManager.Instance.PollExpansionCards();
+            Assert.Equal(new byte[] { (byte)ExpansionCardType.Solrovia8207StarCoupler, 0, 0, 0 }, expect(0x65));
+            Assert.Equal(new byte[] { 0, 0x10, 1, 0, 1, 0, 1, 0 }, expect(0x64));
         }
 
         [Fact]
@@ -450,8 +463,9 @@ namespace SolroviaPeripheral.Tests
             int offline = 0;
             communications.Offline += (s, e) => offline++;
             link.Close();
-            Assert.True(SpinWait.SpinUntil(() => !StatusManager.Instance.Device.TcpIPConnectionValid, 5000));
-            Assert.Equal(1, offline);
+            // The link's state is in the status before Offline is raised.
+            Assert.True(SpinWait.SpinUntil(() => offline == 1, 5000));
+            Assert.False(StatusManager.Instance.Device.TcpIPConnectionValid);
             Assert.Null(StatusManager.Instance.Device.CurrentConnectionTcp);
 
             Assert.True(SpinWait.SpinUntil(controller.Pending, 5000));

@@ -5,6 +5,7 @@ namespace SolroviaPeripheral.Tests
     using System.IO;
     using System.Text;
     using System.Threading;
+    using Solrovia.Peripheral.Common.Configuration;
     using Xunit;
 
     /// <summary>
@@ -13,7 +14,7 @@ namespace SolroviaPeripheral.Tests
     public class ProgramTests
     {
         [Fact]
-        public void StartsLogsThatItRunsAndStopsCleanlyOnCtrlC()
+        public void StartsWithTheDefaultSettingsLogsThatItRunsAndStopsCleanlyOnCtrlC()
         {
             string folder = Path.Combine(Path.GetTempPath(), "solrovia-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -40,6 +41,10 @@ namespace SolroviaPeripheral.Tests
                 try
                 {
                     Assert.True(running.WaitOne(60000), "no start line in: " + output);
+                    // A first start writes the settings file with the defaults.
+                    string settings = File.ReadAllText(Path.Combine(folder, ConfigurationManager.ConfigFileName));
+                    Assert.Contains("DeviceAddress=1\n", settings);
+                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
                     Process.Start("kill", "-INT " + process.Id).WaitForExit();
                     Assert.True(process.WaitForExit(30000), "still running after Ctrl+C: " + output);
                     // The untimed wait lets the last output lines arrive.

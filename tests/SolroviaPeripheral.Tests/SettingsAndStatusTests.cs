@@ -82,45 +82,6 @@ namespace SolroviaPeripheral.Tests
         }
 
         [Fact]
-        public void TheStartCreatesTheSettingsFileWithTheDefaults()
-        {
-            string program = Path.Combine(AppContext.BaseDirectory, "SolroviaPeripheral.dll");
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + program + "\"")
-            {
-                WorkingDirectory = folder,
-                RedirectStandardOutput = true,
-                UseShellExecute = false
-            };
-            ManualResetEvent running = new ManualResetEvent(false);
-            using (Process process = Process.Start(start))
-            {
-                process.OutputDataReceived += (s, e) =>
-                {
-                    if (e.Data != null && e.Data.Contains("Solrovia peripheral running"))
-                    {
-                        running.Set();
-                    }
-                };
-                process.BeginOutputReadLine();
-                try
-                {
-                    Assert.True(running.WaitOne(60000));
-                    string settings = File.ReadAllText(Path.Combine(folder, ConfigurationManager.ConfigFileName));
-                    Assert.Contains("DeviceAddress=1\n", settings);
-                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
-                }
-                finally
-                {
-                    Process.Start("kill", "-INT " + process.Id).WaitForExit();
-                    if (!process.WaitForExit(30000))
-                    {
-                        process.Kill();
-                    }
-                }
-            }
-        }
-
-        [Fact]
         public void ChangesWrittenByUpdateConfigFileAreReadAtTheNextStart()
         {
             ConfigurationManager settings = ConfigurationManager.CreateInstance(null);

@@ -15,7 +15,7 @@ namespace Solrovia.Peripheral.WebServer
     /// file; anything else is 404. When a password is set it asks for it (HTTP Basic, any user
     /// name) before serving.
     /// </summary>
-    public class HttpServer : IDisposable
+    public class HttpServer
     {
         /// <summary>
         /// The view served for "/".
@@ -65,11 +65,6 @@ namespace Solrovia.Peripheral.WebServer
             listener.Close();
             if (thread != null && thread != Thread.CurrentThread)
                 thread.Join(5000);
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
 
         private void listen()

@@ -6,10 +6,7 @@ namespace Solrovia.Peripheral.WebServer
     /// </summary>
     public interface IWebsiteRequestHandler
     {
-        bool BaseViewExists();
-        bool BaseViewExists(string name);
         string GetBaseView();
-        string GetBaseView(string name);
         bool ViewExists(string name);
         byte[] GetView(string name);
         bool PartViewExists(string name);
@@ -18,6 +15,5 @@ namespace Solrovia.Peripheral.WebServer
         byte[] GetResource(string name);
         bool StrongViewExists(string name);
         StrongTypedViewBase GetStrongView(string name, HttpServerMethod requestMethod, string requestUrl, byte[] postBody, HttpHeader[] requestHeaders, RequestParameter[] requestGet, RequestParameter[] requestPost, ref SessionData session);
-        string GetCacheContentConfig();
     }
 }

@@ -158,12 +158,6 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages
             data.Add((byte)(value ? 1 : 0));
         }
 
-        /// <summary>Adds ASCII text.</summary>
-        protected static void AddText(List<byte> data, string text)
-        {
-            data.AddRange(Encoding.ASCII.GetBytes(text ?? string.Empty));
-        }
-
         #endregion
     }
 }

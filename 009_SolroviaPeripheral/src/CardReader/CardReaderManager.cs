@@ -727,8 +727,9 @@ namespace Solrovia.Peripheral.CardReader
             )
         {
             // An invalid format still gives invalid-scan feedback. Scans outside 4 to 256 bits,
-            // and scans on a reader other than Reader1 and Reader2 or with no configuration or no
-            // type, are dropped with no LED, buzzer or message.
+            // and scans on a reader with no configuration or no type, are dropped with no LED,
+            // buzzer or message.
+            // So are scans on a reader other than Reader1 and Reader2.
             if (readerNumber != CardReaderPortType.Reader1 && readerNumber != CardReaderPortType.Reader2)
             {
                 return;
@@ -798,8 +799,9 @@ namespace Solrovia.Peripheral.CardReader
                     {
                         // The card is registered only after a successful send, so a later
                         // controller reply with StoreCardInDegradedMemory stores exactly this
-                        // scan. Keypad keys (the 4- and 8-bit scans of a legacy reader) are no
-                        // card and leave the card registered before them.
+                        // scan.
+                        // Keypad keys (the 4- and 8-bit scans of a legacy reader) are no card and
+                        // leave the card registered before them.
                         if (readerType == CardReaderType.SigmaReaderFormat105 || (cardLength != 4 && cardLength != 8))
                         {
                             saveLastCardForControllerResponse(readerNumber, cardLength, cardData);

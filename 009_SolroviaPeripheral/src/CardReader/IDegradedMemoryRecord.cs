@@ -10,14 +10,5 @@ namespace Solrovia.Peripheral.CardReader
         /// not a valid record of this kind.
         /// </summary>
         bool Deserialize(byte[] pageData);
-
-        byte[] Serialize();
-
-        void Clear();
-
-        /// <summary>
-        /// The page of an empty record, which Deserialize accepts.
-        /// </summary>
-        byte[] InitialPageData { get; }
     }
 }

@@ -15,11 +15,9 @@ namespace Solrovia.Peripheral.Website.Views
         public Dictionary<ConfigurationItem, Object> ConfigurationItems;
 
         /// <summary>
-        /// Each Apply has its own timer, kept in the static list until it has fired so that it is
-        /// not collected first; a second Apply before the first fires runs as well.
+        /// Each Apply has its own timer, so a second Apply before the first fires runs as well.
         /// </summary>
         private System.Threading.Timer timer;
-        private static readonly List<System.Threading.Timer> pendingTimers = new List<System.Threading.Timer>();
 
         public void Apply(Int32 delay)
         {
@@ -31,10 +29,9 @@ namespace Solrovia.Peripheral.Website.Views
             if (delay < 0)
                 delay = 0;
 
-            // Period Infinite makes the timer fire only once; keeping it in pendingTimers stops it
-            // being collected before it fires.
+            // Period Infinite makes the timer fire only once; keeping it in a field stops it being
+            // collected before it fires.
             timer = new System.Threading.Timer(new System.Threading.TimerCallback(requestConfigurationUpdate), null, delay, System.Threading.Timeout.Infinite);
-            lock (pendingTimers) pendingTimers.Add(timer);
         }
 
         private void requestConfigurationUpdate(object state)
@@ -59,7 +56,6 @@ namespace Solrovia.Peripheral.Website.Views
             }
 
             ConfigurationManager.Instance.UpdateConfigFile(ConfigurationUpdateReason.Upload);
-            lock (pendingTimers) pendingTimers.Remove(timer);
             timer.Dispose();
         }
     }

@@ -16,11 +16,9 @@ namespace Solrovia.Peripheral.Website.Views
         public Dictionary<ConfigurationItem, Object> ConfigurationItems;
 
         /// <summary>
-        /// Each Apply has its own timer, kept in the static list until it has fired so that it is
-        /// not collected first; overlapping Apply calls all run.
+        /// Each Apply has its own timer, so overlapping Apply calls all run.
         /// </summary>
         private System.Threading.Timer timer;
-        private static readonly List<System.Threading.Timer> pendingTimers = new List<System.Threading.Timer>();
 
         public void Apply(Int32 delay)
         {
@@ -35,7 +33,6 @@ namespace Solrovia.Peripheral.Website.Views
             // Fires once; the delay lets the HTTP response go out before network or web-server
             // changes take effect.
             timer = new System.Threading.Timer(new System.Threading.TimerCallback(requestConfigurationUpdate), null, delay, System.Threading.Timeout.Infinite);
-            lock (pendingTimers) pendingTimers.Add(timer);
         }
 
         private void requestConfigurationUpdate(object state)
@@ -133,7 +130,6 @@ namespace Solrovia.Peripheral.Website.Views
             // Runs only after the changer is disposed, so every change is saved in one file
             // update.
             ConfigurationManager.Instance.UpdateConfigFile(ConfigurationUpdateReason.Upload);
-            lock (pendingTimers) pendingTimers.Remove(timer);
             timer.Dispose();
         }
     }

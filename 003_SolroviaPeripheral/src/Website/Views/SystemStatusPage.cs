@@ -6,6 +6,7 @@ using System.Net;
 using Solrovia.Peripheral.Website.Views.Json;
 using Solrovia.Peripheral.Common;
 using Solrovia.Peripheral.Common.Status;
+
 namespace Solrovia.Peripheral.Website.Views
 {
     // Inside the namespace, so the alias is found before the namespace Solrovia.Configuration.
