@@ -47,8 +47,6 @@ namespace Solrovia.Peripheral.Hal
                     }
                     adapters.Add(new NetworkInformation.AdapterInformation
                     {
-                        Name = adapter.AdapterName,
-                        DhcpEnabled = adapter.DhcpEnabled != 0,
                         Addresses = addresses.ToArray(),
                         DefaultGateway = string.IsNullOrEmpty(adapter.GatewayList.IpAddress) ? IPAddress.Any : IPAddress.Parse(adapter.GatewayList.IpAddress)
                     });

@@ -21,8 +21,6 @@ namespace Solrovia.Peripheral.Hal
         /// </summary>
         public class AdapterInformation
         {
-            public string Name;
-            public bool DhcpEnabled;
             public AddressInformation[] Addresses;
             public IPAddress DefaultGateway;
         }

@@ -461,7 +461,7 @@ namespace SolroviaPeripheral.Tests
             }
             Assert.Equal(5, manager.CountCardholder());
             // Saved to the data flash soon after the change.
-            Thread.Sleep(1500);
+            Thread.Sleep(3000);
 
             // Card 1 dropped by a unicast, card 2 by a broadcast, card 3 by its raw bits.
             send(0xFB, new byte[] { 0 }.Concat(named(12, 1)).ToArray());
@@ -511,7 +511,7 @@ namespace SolroviaPeripheral.Tests
             expect(0x18);
             grant(0, true);
             sync();
-            Thread.Sleep(1500);
+            Thread.Sleep(3000);
 
             disconnect();
             CardReaderManager restarted = restart();

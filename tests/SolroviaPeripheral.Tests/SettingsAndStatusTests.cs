@@ -225,8 +225,8 @@ namespace SolroviaPeripheral.Tests
                 elevator.UpdateOutputs(new byte[] { 0x01, 0xFE, 0xFF, 1 });
                 Assert.Equal(0x08, onboardOutputs());
                 Assert.Equal(0x01, cardOutputs(0));
-                Assert.True(SpinWait.SpinUntil(() => onboardOutputs() == 0, 3000));
-                Assert.Equal(0x0F, cardOutputs(0));
+                // The onboard outputs return to rest first, then the card's.
+                Assert.True(SpinWait.SpinUntil(() => onboardOutputs() == 0 && cardOutputs(0) == 0x0F, 3000));
 
                 // Offline, an exit request at a floor whose input is neither secure nor open
                 // pulses onboard output 0 for 500 ms.

@@ -5,22 +5,18 @@ using System.Text;
 namespace Solrovia.Peripheral.WebServer
 {
     /// <summary>
-    /// One part of a multipart/form-data body: its field name, its file name (as the client sent
-    /// it) and its content.
+    /// One part of a multipart/form-data body: its file name (as the client sent it) and its
+    /// content.
     /// </summary>
     public class MultipartContentElement
     {
         private readonly byte[] content;
 
-        public string Name { get; private set; }
         public string FileName { get; private set; }
-        public string ContentType { get; private set; }
 
-        public MultipartContentElement(string name, string fileName, string contentType, byte[] content)
+        public MultipartContentElement(string fileName, byte[] content)
         {
-            Name = name;
             FileName = fileName;
-            ContentType = contentType;
             this.content = content;
         }
 
@@ -85,9 +81,7 @@ namespace Solrovia.Peripheral.WebServer
             if (headersLength < 0 || headersLength > end)
                 return null;
 
-            string name = null;
             string fileName = null;
-            string contentType = null;
             string headers = Encoding.UTF8.GetString(body, start, headersLength - start);
             foreach (string line in headers.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -105,22 +99,16 @@ namespace Solrovia.Peripheral.WebServer
                             continue;
                         string key = parameter.Substring(0, equals).Trim();
                         string value = parameter.Substring(equals + 1).Trim().Trim('"');
-                        if (string.Equals(key, "name", StringComparison.OrdinalIgnoreCase))
-                            name = value;
-                        else if (string.Equals(key, "filename", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(key, "filename", StringComparison.OrdinalIgnoreCase))
                             fileName = value;
                     }
-                }
-                else if (string.Equals(headerName, "Content-Type", StringComparison.OrdinalIgnoreCase))
-                {
-                    contentType = headerValue;
                 }
             }
 
             int contentStart = headersLength + headerEnd.Length;
             byte[] content = new byte[Math.Max(0, end - contentStart)];
             Array.Copy(body, contentStart, content, 0, content.Length);
-            return new MultipartContentElement(name, fileName, contentType, content);
+            return new MultipartContentElement(fileName, content);
         }
 
         /// <summary>
