@@ -1,3 +1,7 @@
+// The expansion card status the device loop reports (ExpansionCardStatus, named in Common's callers)
+// is this card status byte: one definition under both names.
+global using ExpansionCardStatus = Solrovia.Peripheral.Hal.ExpansionCardStatusByte;
+
 namespace Solrovia.Peripheral.Hal
 {
     using System;
@@ -300,6 +304,10 @@ namespace Solrovia.Peripheral.Hal
         /// zero and HasFlag(Online) is always true.
         /// </summary>
         Online = 0x00,
+        /// <summary>
+        /// Reported for a slot that holds no card; a card's own byte never sets it.
+        /// </summary>
+        NotFitted = 0x100,
         StatusLedIsGood = 0x01,
         ConfigValid = 0x02,
         PowerOnSelfTestPass = 0x04,

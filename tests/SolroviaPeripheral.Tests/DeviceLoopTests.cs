@@ -425,7 +425,7 @@ namespace SolroviaPeripheral.Tests
             byte[] identity = { 8, (byte)ExpansionCardType.Solrovia8207StarCoupler, 1, 0, 0, 0, 0, 0 };
             byte[] status = new byte[36];
             status[0] = 36;
-            status[1] = (byte)ExpansionCardStatus.TamperActive;
+            status[1] = (byte)ExpansionCardStatusByte.TamperActive;
             ExpansionCardBase.SetChecksum(identity);
             ExpansionCardBase.SetChecksum(status);
             Board.SetExpansionCard(0, identity, status);
