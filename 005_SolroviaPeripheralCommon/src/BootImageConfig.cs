@@ -4,7 +4,7 @@ namespace Solrovia.Peripheral.Common
 
 	/// <summary>
 	/// One 28-byte boot image entry of the DataFlashConfig block, read and written in place in the
-	/// block's buffer. The bootloader's own layout is not in the code; this one is the plainest:
+	/// block's buffer, in this program's own layout:
 	/// version major, minor (bytes 0-1), offset in NAND (4), length (8), CRC (12), build number (16),
 	/// boot count (20), all little-endian; bytes 2-3 and 24-27 unused.
 	/// </summary>

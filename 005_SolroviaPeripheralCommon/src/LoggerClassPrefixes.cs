@@ -7,13 +7,11 @@ namespace Solrovia.Peripheral.Common
 	{
 		General,
 		COM,
-		UserApplicationLogger,
 		CommandProcessor,
 		DeviceResponseProcessor,
 		HttpSamBlackLists,
 		Website,
 		Cri,
-		WinCeFirewall,
 		FirmwareUpdate,
 		NandFlash,
 		InputPointsManager,

@@ -1,8 +1,8 @@
+using System;
+using System.Collections.Generic;
+
 namespace Solrovia.Peripheral.Protocol
 {
-    using System;
-    using System.Collections.Generic;
-
     /// <summary>
     /// A link that carries bytes to and from the controller (the RS-485 SerialConnection, the
     /// TcpIpConnection). Connect starts it; received bytes come through DataReceived and the

@@ -1,11 +1,11 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using System.Threading;
+using Solrovia.Peripheral.Common;
+
 namespace Solrovia.Peripheral.Protocol
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Net.Sockets;
-    using System.Threading;
-    using Solrovia.Peripheral.Common;
-
     /// <summary>
     /// The TCP/IP link to the controller: a connection to the controller's address and port. One
     /// thread connects, reads and hands the bytes to DataReceived; when the controller goes away
@@ -21,12 +21,12 @@ namespace Solrovia.Peripheral.Protocol
 
         public override event EventHandler<ConnectionStateChangedEventArgs> ConnectionStateChanged;
 
-        readonly string host;
-        readonly int port;
-        readonly ManualResetEvent closing = new ManualResetEvent(false);
-        readonly object sync = new object();
-        TcpClient client;
-        Thread linkThread;
+        private readonly string host;
+        private readonly int port;
+        private readonly ManualResetEvent closing = new ManualResetEvent(false);
+        private readonly object sync = new object();
+        private TcpClient client;
+        private Thread linkThread;
 
         public TcpIpConnection(string host, int port)
         {
@@ -82,7 +82,7 @@ namespace Solrovia.Peripheral.Protocol
             }
         }
 
-        void linkThreadMethod()
+        private void linkThreadMethod()
         {
             byte[] buffer = new byte[1024];
             do
@@ -136,7 +136,7 @@ namespace Solrovia.Peripheral.Protocol
             while (!closing.WaitOne(ReconnectInterval));
         }
 
-        void setState(ConnectionState state)
+        private void setState(ConnectionState state)
         {
             ConnectionState = state;
             EventHandler<ConnectionStateChangedEventArgs> handler = ConnectionStateChanged;

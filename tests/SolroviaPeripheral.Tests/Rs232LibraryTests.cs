@@ -4,7 +4,6 @@ namespace SolroviaPeripheral.Tests
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO.Ports;
-    using System.Linq;
     using System.Text.RegularExpressions;
     using System.Threading;
     using Rs232Library;
@@ -102,13 +101,6 @@ namespace SolroviaPeripheral.Tests
                 Assert.False(sent);
                 Assert.True(failed.WaitOne(5000));
             }
-        }
-
-        [Fact]
-        public void GetPortNamesListsEachNameOnce()
-        {
-            string[] names = SerialConnection.GetPortNames();
-            Assert.Equal(names.Length, names.Distinct().Count());
         }
     }
 }

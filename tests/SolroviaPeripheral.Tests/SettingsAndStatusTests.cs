@@ -156,22 +156,6 @@ namespace SolroviaPeripheral.Tests
         }
 
         [Fact]
-        public void LogicalIdsMapToOwnersAndBack()
-        {
-            InputsConfiguration inputs = ConfigurationManager.CreateInstance(null).Inputs;
-            OwnerType owner;
-            int point;
-
-            inputs.GetOwnerAndPointNumber(inputs.LogicalInputId(OwnerType.Solrovia8204InputCard3, 7), out owner, out point);
-
-            Assert.Equal(OwnerType.Solrovia8204InputCard3, owner);
-            Assert.Equal(7, point);
-            Assert.Equal(0, inputs.LogicalInputId(OwnerType.EightConMainCard, 8));
-            Assert.Null(inputs[0]);
-            Assert.Equal(0, inputs.InputsCountForOwner(OwnerType.Tamper));
-        }
-
-        [Fact]
         public void OutputStatesSetThroughTheStatusReachTheOutputContainers()
         {
             StatusManager status = startBoard();

@@ -5,9 +5,8 @@ namespace Solrovia.Peripheral.Messaging
 
     /// <summary>
     /// The device-loop frame: the one place that says how a message is laid out on the line.
-    /// The first commit does not carry the controller's frame layout, so this is the plainest one
-    /// that carries what DeviceLoopMessageBase exposes (device address, broadcast, function code,
-    /// data) with a checksum:
+    /// The layout is this program's own, the plainest that carries what DeviceLoopMessageBase
+    /// exposes (device address, broadcast, function code, data) with a checksum:
     /// <code>
     /// byte 0        device address: the peripheral's loop address; BroadcastAddress (0xFF) is a
     ///               broadcast to every device. Frames from the peripheral carry its own address.

@@ -19,8 +19,7 @@ namespace Solrovia.Peripheral.Common
         private byte[] data;
 
         /// <summary>
-        /// Where the block sits in the data flash is not in the code: the plainest place, the
-        /// start of page 0.
+        /// The block sits at the start of page 0 of the data flash, in this program's own layout.
         /// </summary>
         private const int configPage = 0;
         private const int configOffset = 0;
