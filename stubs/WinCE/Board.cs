@@ -1,7 +1,8 @@
 // Stand-in for the 8603 board and Windows CE: the state of the board's devices, kept in memory.
 // NativeMethods, NativeStorageManager, NativeFatUtilities and NativeIpHelper (this folder) answer the
 // HAL's calls from this state; tests set and read it through the members below. For a run by hand,
-// BoardFolder feeds board events from the folder named by SOLROVIA_BOARD.
+// BoardFolder feeds board events from the folder named by SOLROVIA_BOARD and keeps the data flash and
+// the EEPROM there in files (loaded at start, written through), as the board keeps them over a restart.
 namespace Solrovia.Peripheral.Hal
 {
     using System;
@@ -83,6 +84,8 @@ namespace Solrovia.Peripheral.Hal
         static Board()
         {
             Reset();
+            BoardFolder.Load(BoardFolder.DataFlashFile, DataFlashBytes);
+            BoardFolder.Load(BoardFolder.EepromFile, Eeprom);
             BoardFolder.Start();
         }
 

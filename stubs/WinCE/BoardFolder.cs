@@ -7,6 +7,9 @@
 //   card<D>           a card presented at door D (1 or 2): hex bytes, optionally "reader bits"
 //                     before them, e.g. "0 26 0A1B2C3D"                            (consumed)
 //   reset, onetouch   a press of the restart or one-touch button                   (consumed)
+// It also keeps the board's non-volatile memories, as raw bytes: dataflash.bin (the data flash) and
+// eeprom.bin (the EEPROM), loaded at start when there (else written from the erased state) and
+// written through on every write, so they survive a restart.
 // Other stand-ins (the COMn: port) read their settings from the same folder.
 namespace Solrovia.Peripheral.Hal
 {
@@ -17,6 +20,9 @@ namespace Solrovia.Peripheral.Hal
 
     public static class BoardFolder
     {
+        internal const string DataFlashFile = "dataflash.bin";
+        internal const string EepromFile = "eeprom.bin";
+
         private static readonly Dictionary<string, string> levels = new Dictionary<string, string>();
         private static Thread watchThread;
 
@@ -50,6 +56,43 @@ namespace Solrovia.Peripheral.Hal
             }
         }
 
+        /// <summary>
+        /// Loads a memory from its file, when a folder is set; without the file, writes the
+        /// memory as it stands to start the file.
+        /// </summary>
+        internal static void Load(string name, byte[] memory)
+        {
+            if (Folder == null)
+            {
+                return;
+            }
+            string path = Path.Combine(Folder, name);
+            if (File.Exists(path))
+            {
+                byte[] bytes = File.ReadAllBytes(path);
+                Array.Copy(bytes, memory, Math.Min(bytes.Length, memory.Length));
+                return;
+            }
+            Directory.CreateDirectory(Folder);
+            File.WriteAllBytes(path, memory);
+        }
+
+        /// <summary>
+        /// Writes bytes of a memory through to its file, when a folder is set.
+        /// </summary>
+        internal static void Store(string name, byte[] memory, int offset, int count)
+        {
+            if (Folder == null)
+            {
+                return;
+            }
+            using (FileStream file = File.OpenWrite(Path.Combine(Folder, name)))
+            {
+                file.Seek(offset, SeekOrigin.Begin);
+                file.Write(memory, offset, count);
+            }
+        }
+
         private static void watch()
         {
             while (true)
@@ -75,6 +118,10 @@ namespace Solrovia.Peripheral.Hal
             foreach (string path in Directory.GetFiles(folder))
             {
                 string name = Path.GetFileName(path).ToLowerInvariant();
+                if (name == DataFlashFile || name == EepromFile)
+                {
+                    continue;
+                }
                 string text = File.ReadAllText(path).Trim();
                 int number;
                 if (name == "reset" || name == "onetouch")

@@ -1,5 +1,6 @@
 // Stand-in for the board's AT45DB321 serial data flash on SPI1 chip select 0: the few commands the
-// HAL's DataFlash sends, over Board.DataFlashBytes (8192 pages of 528 bytes).
+// HAL's DataFlash sends, over Board.DataFlashBytes (8192 pages of 528 bytes); a programmed page also
+// reaches the board folder's file on a run by hand (BoardFolder).
 namespace Solrovia.Peripheral.Hal
 {
     using System;
@@ -60,6 +61,7 @@ namespace Solrovia.Peripheral.Hal
                         {
                             Board.DataFlashBytes[page * Board.DataFlashPageSize + (offset + i - 4) % Board.DataFlashPageSize] = transmit[i];
                         }
+                        BoardFolder.Store(BoardFolder.DataFlashFile, Board.DataFlashBytes, page * Board.DataFlashPageSize, Board.DataFlashPageSize);
                     }
                     break;
             }

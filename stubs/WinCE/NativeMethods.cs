@@ -528,6 +528,10 @@ namespace Solrovia.Peripheral.Hal
                 if (target != null && register + length <= target.Length)
                 {
                     Array.Copy(lpInBuffer, 12, target, register, length);
+                    if (target == Board.Eeprom)
+                    {
+                        BoardFolder.Store(BoardFolder.EepromFile, target, register, length);
+                    }
                     return 1;
                 }
                 if ((address & ~1) >= FirstCardAddress && (address & ~1) < FirstCardAddress + 8)
