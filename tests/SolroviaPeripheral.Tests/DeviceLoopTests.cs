@@ -366,9 +366,13 @@ namespace SolroviaPeripheral.Tests
         [Fact]
         public void SerialNumberIsSetOnlyAfterTheFactoryTestOrOverAValidOneAndGivesTheMac()
         {
+            // A serial number in the settings file counts for nothing: refused, none answered.
+            File.WriteAllText(ConfigurationManager.ConfigFileName, "SerialNumber=86-03-100\n");
+            ConfigurationManager.CreateInstance(DataFlash.Instance);
             start();
             send(0xFE, Encoding.ASCII.GetBytes("86-03-258"));
-            sync();
+            send(0xFD);
+            Assert.DoesNotContain(sync(), f => DeviceLoopFrame.FunctionCode(f) == 0xFD);
             Assert.Equal(string.Empty, ConfigurationManager.Instance.SerialNumber);
 
             // The factory test's flag: data flash page 1057, byte 66, 'Y'.
@@ -384,6 +388,16 @@ namespace SolroviaPeripheral.Tests
             sync();
             Assert.Equal("86-03-259", ConfigurationManager.Instance.SerialNumber);
             Assert.Equal(0x03, new DataFlashConfig(DataFlash.Instance).MacAddress[5]);
+        }
+
+        [Fact]
+        public void TheSerialNumberInTheDataFlashIsAnswered()
+        {
+            Assert.True(SerialNumberAgent.Instance.Update(Encoding.ASCII.GetBytes("86-03-77")));
+            ConfigurationManager.CreateInstance(DataFlash.Instance);
+            start();
+            send(0xFD);
+            Assert.Equal("86-03-77", Encoding.ASCII.GetString(expect(0xFD)));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Solrovia.Peripheral.Common.Configuration
 	/// The program's settings. They live in one file of key=value lines, read when the instance is
 	/// created and written by UpdateConfigFile; a missing file or key gives the default. The
 	/// versions, running image and MAC address are the board's, read from the data-flash boot
-	/// block.
+	/// block; the serial number is read at creation from the data flash's serial page.
 	/// </summary>
 	public class ConfigurationManager
 	{
@@ -505,7 +505,8 @@ namespace Solrovia.Peripheral.Common.Configuration
 				}
 			}
 
-			serialNumber = read(values, "SerialNumber", string.Empty);
+			byte[] storedSerial = null;
+			serialNumber = SerialNumberAgent.Instance.Read(ref storedSerial) ? Encoding.ASCII.GetString(storedSerial) : string.Empty;
 			deviceAddress = read(values, "DeviceAddress", 1);
 			ipAddress = read(values, "IPAddress", IPAddress.Loopback);
 			subnetMask = read(values, "SubnetMask", IPAddress.Parse("255.0.0.0"));
@@ -594,7 +595,6 @@ namespace Solrovia.Peripheral.Common.Configuration
 		private string save()
 		{
 			StringBuilder text = new StringBuilder();
-			write(text, "SerialNumber", serialNumber);
 			write(text, "DeviceAddress", deviceAddress);
 			write(text, "IPAddress", ipAddress);
 			write(text, "SubnetMask", subnetMask);
