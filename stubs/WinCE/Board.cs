@@ -48,9 +48,10 @@ namespace Solrovia.Peripheral.Hal
         internal static readonly List<byte[]>[] CardCommands = { new List<byte[]>(), new List<byte[]>(), new List<byte[]>(), new List<byte[]>() };
         internal static int FailingTransfers;
 
-        // Data flash (AT45DB321: 8192 pages of 528 bytes) behind SPI1 chip select 0.
-        internal const int DataFlashPageSize = 528;
-        internal static readonly byte[] DataFlashBytes = new byte[8192 * DataFlashPageSize];
+        // Data flash (AT45DB081: 4096 pages of 264 bytes, the page size DegradedMemoryAgent lays its
+        // records out in) behind SPI1 chip select 0.
+        internal const int DataFlashPageSize = 264;
+        internal static readonly byte[] DataFlashBytes = new byte[4096 * DataFlashPageSize];
 
         // NAND behind DSK1: geometry, bad blocks and the written sectors (unwritten reads 0xFF).
         internal const ushort NandBytesPerSector = 2048;

@@ -1,5 +1,5 @@
-// Stand-in for the board's AT45DB321 serial data flash on SPI1 chip select 0: the few commands the
-// HAL's DataFlash sends, over Board.DataFlashBytes (8192 pages of 528 bytes); a programmed page also
+// Stand-in for the board's AT45DB081 serial data flash on SPI1 chip select 0: the few commands the
+// HAL's DataFlash sends, over Board.DataFlashBytes (4096 pages of 264 bytes); a programmed page also
 // reaches the board folder's file on a run by hand (BoardFolder).
 namespace Solrovia.Peripheral.Hal
 {
@@ -12,9 +12,9 @@ namespace Solrovia.Peripheral.Hal
         private const byte PageProgramThroughBuffer1 = 0x82;
 
         /// <summary>
-        /// Ready, and the AT45DB321 density code.
+        /// Ready, and the AT45DB081 density code.
         /// </summary>
-        private const byte Status = 0x80 | (byte)DataFlashChip.AT45DB321;
+        private const byte Status = 0x80 | (byte)DataFlashChip.AT45DB081;
 
         /// <summary>
         /// One chip-select cycle: the command and its address go out, the reply comes back in the
@@ -42,7 +42,7 @@ namespace Solrovia.Peripheral.Hal
                 case MainMemoryPageRead:
                     if (transmit.Length > 8)
                     {
-                        // 3 address bytes (page << 10 | offset), 4 don't-care bytes, then the data,
+                        // 3 address bytes (page << 9 | offset), 4 don't-care bytes, then the data,
                         // wrapping at the end of the page.
                         int page, offset;
                         address(transmit, out page, out offset);
@@ -71,8 +71,8 @@ namespace Solrovia.Peripheral.Hal
         private static void address(byte[] transmit, out int page, out int offset)
         {
             int value = (transmit[1] << 16) | (transmit[2] << 8) | transmit[3];
-            page = (value >> 10) & 0x1FFF;
-            offset = Math.Min(value & 0x3FF, Board.DataFlashPageSize - 1);
+            page = (value >> 9) & 0xFFF;
+            offset = Math.Min(value & 0x1FF, Board.DataFlashPageSize - 1);
         }
     }
 }
