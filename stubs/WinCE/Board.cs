@@ -1,7 +1,8 @@
 // Stand-in for the 8603 board and Windows CE: the state of the board's devices, kept in memory.
 // NativeMethods, NativeStorageManager, NativeFatUtilities and NativeIpHelper (this folder) answer the
 // HAL's calls from this state; tests set and read it through the members below. For a run by hand,
-// BoardFolder feeds board events from the folder named by SOLROVIA_BOARD.
+// BoardFolder feeds board events from the folder named by SOLROVIA_BOARD and keeps the data flash and
+// the EEPROM there in files (loaded at start, written through), as the board keeps them over a restart.
 namespace Solrovia.Peripheral.Hal
 {
     using System;
@@ -47,9 +48,10 @@ namespace Solrovia.Peripheral.Hal
         internal static readonly List<byte[]>[] CardCommands = { new List<byte[]>(), new List<byte[]>(), new List<byte[]>(), new List<byte[]>() };
         internal static int FailingTransfers;
 
-        // Data flash (AT45DB321: 8192 pages of 528 bytes) behind SPI1 chip select 0.
-        internal const int DataFlashPageSize = 528;
-        internal static readonly byte[] DataFlashBytes = new byte[8192 * DataFlashPageSize];
+        // Data flash (AT45DB081: 4096 pages of 264 bytes, the page size DegradedMemoryAgent lays its
+        // records out in) behind SPI1 chip select 0.
+        internal const int DataFlashPageSize = 264;
+        internal static readonly byte[] DataFlashBytes = new byte[4096 * DataFlashPageSize];
 
         // NAND behind DSK1: geometry, bad blocks and the written sectors (unwritten reads 0xFF).
         internal const ushort NandBytesPerSector = 2048;
@@ -83,6 +85,8 @@ namespace Solrovia.Peripheral.Hal
         static Board()
         {
             Reset();
+            BoardFolder.Load(BoardFolder.DataFlashFile, DataFlashBytes);
+            BoardFolder.Load(BoardFolder.EepromFile, Eeprom);
             BoardFolder.Start();
         }
 
