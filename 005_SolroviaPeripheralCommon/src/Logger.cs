@@ -5,10 +5,12 @@ namespace Solrovia.Peripheral.Common
 	using System.Diagnostics;
 	using System.IO;
 	using Solrovia.Configuration.ConfigurationCommon;
+	using Solrovia.Peripheral.Common.Configuration;
 
 	/// <summary>
-	/// The program's log: each line goes to the console and into the log of its level, which the
-	/// web site's event-log pages read. Each log keeps its newest MaxEntries lines, oldest first.
+	/// The program's log: each line within the settings' LoggingLevel (every line before the
+	/// settings exist) goes to the console and into the log of its level, which the web site's
+	/// event-log pages read. Each log keeps its newest MaxEntries lines, oldest first.
 	/// </summary>
 	public static class Logger
 	{
@@ -84,6 +86,11 @@ namespace Solrovia.Peripheral.Common
 
 		private static void log(LoggingLevel level, string prefix, LoggerDelegate message)
 		{
+			if (ConfigurationManager.InstanceExists && level > ConfigurationManager.Instance.LoggingLevel)
+			{
+				return;
+			}
+
 			string text;
 			try
 			{

@@ -14,7 +14,7 @@ namespace SolroviaPeripheral.Tests
     public class ProgramTests
     {
         [Fact]
-        public void StartsWithTheDefaultSettingsLogsThatItRunsAndStopsCleanlyOnCtrlC()
+        public void AFirstStartWritesTheDefaultSettingsAndStopsCleanlyOnCtrlC()
         {
             string folder = Path.Combine(Path.GetTempPath(), "solrovia-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -26,31 +26,24 @@ namespace SolroviaPeripheral.Tests
                 UseShellExecute = false
             };
             StringBuilder output = new StringBuilder();
-            ManualResetEvent running = new ManualResetEvent(false);
+            string settingsFile = Path.Combine(folder, ConfigurationManager.ConfigFileName);
             using (Process process = Process.Start(start))
             {
-                process.OutputDataReceived += (s, e) =>
-                {
-                    lock (output) output.AppendLine(e.Data);
-                    if (e.Data != null && e.Data.Contains("Solrovia peripheral running"))
-                    {
-                        running.Set();
-                    }
-                };
+                process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
                 try
                 {
-                    Assert.True(running.WaitOne(60000), "no start line in: " + output);
-                    // A first start writes the settings file with the defaults.
-                    string settings = File.ReadAllText(Path.Combine(folder, ConfigurationManager.ConfigFileName));
-                    Assert.Contains("DeviceAddress=1\n", settings);
-                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
+                    // At the default level (Error) the start logs no line of its own: the settings
+                    // file that a first start writes shows that it is under way.
+                    Assert.True(SpinWait.SpinUntil(() => File.Exists(settingsFile), 60000), "no settings file: " + output);
                     Process.Start("kill", "-INT " + process.Id).WaitForExit();
                     Assert.True(process.WaitForExit(30000), "still running after Ctrl+C: " + output);
-                    // The untimed wait lets the last output lines arrive.
-                    process.WaitForExit();
                     Assert.Equal(0, process.ExitCode);
-                    Assert.Contains("Solrovia peripheral stopped", output.ToString());
+                    // A first start writes the settings file with the defaults.
+                    string settings = File.ReadAllText(settingsFile);
+                    Assert.Contains("DeviceAddress=1\n", settings);
+                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
+                    Assert.Contains("LoggingLevel=Error\n", settings);
                 }
                 finally
                 {

@@ -7,6 +7,7 @@ namespace SolroviaPeripheral.Tests
     using System.Net;
     using System.Reflection;
     using System.Threading;
+    using Solrovia.Configuration.ConfigurationCommon;
     using Solrovia.Peripheral.Common;
     using Solrovia.Peripheral.Common.Configuration;
     using Solrovia.Peripheral.Common.Status;
@@ -153,6 +154,23 @@ namespace SolroviaPeripheral.Tests
             Assert.Equal(1, settings.DeviceAddress);
             Assert.Equal(81, settings.WebServerPort);
             Assert.Equal(PowerSupplyType.None, settings.PowerSupplyType);
+        }
+
+        [Fact]
+        public void ALineIsRecordedOnlyWhenItsLevelIsWithinTheSettingsLevel()
+        {
+            ConfigurationManager settings = ConfigurationManager.CreateInstance(null);
+            settings.LoggingLevel = LoggingLevel.Error;
+            Logger.LogDebugMessage(LoggerClassPrefixes.General, () => "debug at Error");
+            Logger.LogErrorMessage(LoggerClassPrefixes.General, () => "error at Error");
+            settings.LoggingLevel = LoggingLevel.Debug;
+            Logger.LogDebugMessage(LoggerClassPrefixes.General, () => "debug at Debug");
+            Logger.LogErrorMessage(LoggerClassPrefixes.General, () => "error at Debug");
+
+            Assert.DoesNotContain(Logger.DebugLog, line => line.EndsWith("debug at Error"));
+            Assert.Contains(Logger.ErrorLog, line => line.EndsWith("error at Error"));
+            Assert.Contains(Logger.DebugLog, line => line.EndsWith("debug at Debug"));
+            Assert.Contains(Logger.ErrorLog, line => line.EndsWith("error at Debug"));
         }
 
         [Fact]

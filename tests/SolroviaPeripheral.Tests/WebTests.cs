@@ -37,7 +37,7 @@ namespace SolroviaPeripheral.Tests
             Directory.CreateDirectory("\\RestrictedRegion\\Download");
 
             int port = freePort();
-            File.WriteAllText(ConfigurationManager.ConfigFileName, "WebServerPort=" + port + "\nDeviceAddress=7\n");
+            File.WriteAllText(ConfigurationManager.ConfigFileName, "WebServerPort=" + port + "\nDeviceAddress=7\nLoggingLevel=Warn\n");
             ConfigurationManager.CreateInstance(null);
             server = Program.StartWebServer();
             client = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port + "/") };
@@ -342,7 +342,7 @@ namespace SolroviaPeripheral.Tests
         {
             // The program in its own process (an applied image closes it), on another port.
             int port = freePort();
-            File.WriteAllText(ConfigurationManager.ConfigFileName, "WebServerPort=" + port + "\n");
+            File.WriteAllText(ConfigurationManager.ConfigFileName, "WebServerPort=" + port + "\nLoggingLevel=Debug\n");
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "SolroviaPeripheral.dll") + "\"")
             {
                 WorkingDirectory = folder,

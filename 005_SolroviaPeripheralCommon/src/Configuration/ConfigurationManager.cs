@@ -93,6 +93,14 @@ namespace Solrovia.Peripheral.Common.Configuration
 			}
 		}
 
+		/// <summary>
+		/// Whether CreateInstance has made the instance yet; asking makes none.
+		/// </summary>
+		public static bool InstanceExists
+		{
+			get { return instance != null; }
+		}
+
 		private ConfigurationManager(IDataFlash dataFlash)
 		{
 			this.dataFlash = dataFlash;

@@ -4,29 +4,23 @@ global using LoggingLevel = Solrovia.Configuration.ConfigurationCommon.LoggingLe
 
 namespace Solrovia.Configuration.ConfigurationCommon
 {
-    /// <summary>
-    /// The five log levels (kept as byte 129 of DataFlashConfig). The other names are the
-    /// spellings older parts use for the same levels.
-    /// </summary>
-    public enum LoggingLevel
-    {
-        Critical = 0,
-        Error = 1,
-        Warn = 2,
-        Debug = 3,
-        TracedComms = 4,
+	/// <summary>
+	/// The five log levels (kept as byte 129 of DataFlashConfig), each taking the ones before it.
+	/// The other names are the spellings older parts use for the same levels.
+	/// </summary>
+	public enum LoggingLevel
+	{
+		Critical = 0,
+		Error = 1,
+		Warn = 2,
+		Debug = 3,
+		TracedComms = 4,
 
-        Fatal = Critical,
-        Exceptions = Error,
-        ERROR_ALARM = Error,
-        Warning = Warn,
-        Info = Debug,
-        INFORMATION = Debug,
-        Normal = Debug,
-        DEBUG = Debug,
-        CARD_READER = Debug,
-        Trace = TracedComms,
-        TraceCommands = TracedComms,
-        RUNTIME_TRACE = TracedComms
-    }
+		Fatal = Critical,
+		Exceptions = Error,
+		Warning = Warn,
+		Info = Debug,
+		Normal = Debug,
+		Trace = TracedComms
+	}
 }
