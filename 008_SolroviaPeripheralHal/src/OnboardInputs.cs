@@ -2,14 +2,15 @@ using System;
 using System.Threading;
 
 using Solrovia.Peripheral.Common;
+using Solrovia.Peripheral.Common.Configuration;
 
 namespace Solrovia.Peripheral.Hal
 {
     /// <summary>
     /// The input-point scanner: reads the board's 16 supervised input points on the primary ADC
     /// every 50 ms, turns each reading into a state by its band and raises InputChangedStatus for
-    /// each point whose state changed. The tamper switch and the power supply are board inputs
-    /// too, so each pass also runs the Pcb scan for them.
+    /// each point whose new state has held for the point's hit count. The tamper switch and the
+    /// power supply are board inputs too, so each pass also runs the Pcb scan for them.
     /// </summary>
     public class OnboardInputs
     {
@@ -34,6 +35,8 @@ namespace Solrovia.Peripheral.Hal
 
         private readonly int[] adcReadings = new int[OnboardInputsCount];
         private readonly InputStatus[] statuses = new InputStatus[OnboardInputsCount];
+        // Consecutive scans that have read a state other than the reported one.
+        private readonly int[] hits = new int[OnboardInputsCount];
         private bool scanned;
         private Thread scanThread;
 
@@ -79,7 +82,7 @@ namespace Solrovia.Peripheral.Hal
         }
 
         /// <summary>
-        /// The state of an input point at the last scan.
+        /// The state of an input point last reported (at the first scan, the state read).
         /// </summary>
         public InputStatus GetInputPointStatus(int inputNumber)
         {
@@ -127,8 +130,9 @@ namespace Solrovia.Peripheral.Hal
         }
 
         /// <summary>
-        /// One scan: reads every input point and reports the changes (the first scan only takes
-        /// the states), then scans the tamper switch and the power supply.
+        /// One scan: reads every input point and reports each change that has held for the
+        /// point's configured HitCount scans, at once for a point with no configuration (the
+        /// first scan only takes the states), then scans the tamper switch and the power supply.
         /// </summary>
         public void Scan()
         {
@@ -148,10 +152,18 @@ namespace Solrovia.Peripheral.Hal
                                        : reading < OpenBelow ? InputStatus.Open
                                        : InputStatus.OpenCircuit;
                     adcReadings[input] = reading;
+                    // Each scan that reads another state than the reported one counts, as the
+                    // tamper's; one that agrees restarts the count.
                     if (scanned && status != statuses[input])
                     {
+                        InputConfiguration configuration = ConfigurationManager.Instance.Inputs[ConfigurationManager.Instance.Inputs.LogicalInputId(OwnerType.EightConMainCard, input)];
+                        if (++hits[input] < (configuration == null ? 1 : configuration.HitCount))
+                        {
+                            continue;
+                        }
                         changes[input] = new InputChangedStatusEventArgs(input, status);
                     }
+                    hits[input] = 0;
                     statuses[input] = status;
                 }
                 scanned = true;

@@ -45,6 +45,11 @@ namespace SolroviaPeripheral.Tests
             Board.Reset();
             controller.Start();
             ConfigurationManager settings = ConfigurationManager.CreateInstance(DataFlash.Instance);
+            // Each onboard input change is reported at the first scan that reads it.
+            foreach (InputConfiguration input in settings.Inputs.Items)
+            {
+                input.HitCount = 1;
+            }
             StatusManager.CreateInstance().OnboardOutputs = OnboardOutputs.CreateInstance();
             Pcb.SubscribeToConfigurationChanged();
             ExpansionCardManager.Instance.DetectExpansionCards();
