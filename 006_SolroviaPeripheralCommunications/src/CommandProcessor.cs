@@ -1167,6 +1167,14 @@ namespace Solrovia.Peripheral.Communications
                         if (config != null)
                         {
                             this.cardReaderManager.InitializeReader(readerPort, config, configFieldWasPresent);
+                            // The reader is registered once, as the card alarms number it.
+                            lock (StatusManager.Instance.Readers.Items)
+                            {
+                                if (!StatusManager.Instance.Readers.Items.Exists(reader => reader.LogicalId == (int)readerPort))
+                                {
+                                    StatusManager.Instance.Readers.Items.Add(new ReaderStatus { LogicalId = (int)readerPort, OnlineTamperStatus = ReaderOnlineTamperStatus.Online });
+                                }
+                            }
                         }
                         else
                         {

@@ -537,6 +537,19 @@ namespace SolroviaPeripheral.Tests
         }
 
         [Fact]
+        public void AnInitializedReaderIsAnsweredForOnceByOsdpReaderInfoAndHasItsByteInTheTamperAndPowerReply()
+        {
+            start();
+            initialize(configurable, 1);
+            initialize(configurable, 1);
+            send(0x4A);
+            Assert.Equal(new byte[] { 1 }, expect(0x4A));
+            Assert.DoesNotContain(0x4A, sync());
+            send(0x03);
+            Assert.Equal(new byte[] { (byte)ReaderOnlineTamperStatus.Online }, expect(0x03).Skip(3));
+        }
+
+        [Fact]
         public void TheNotifyReaderCommandShowsTheSecurityLevelAtTheReadersItNames()
         {
             start();
