@@ -3,8 +3,9 @@ namespace SolroviaPeripheral.Tests
     using System;
     using System.Diagnostics;
     using System.IO;
+    using System.Net;
+    using System.Net.Sockets;
     using System.Text;
-    using System.Threading;
     using Solrovia.Peripheral.Common.Configuration;
     using Xunit;
 
@@ -14,7 +15,7 @@ namespace SolroviaPeripheral.Tests
     public class ProgramTests
     {
         [Fact]
-        public void StartsWithTheDefaultSettingsLogsThatItRunsAndStopsCleanlyOnCtrlC()
+        public void AFirstStartWritesTheDefaultSettingsConnectsToTheControllerAndStopsCleanlyOnCtrlC()
         {
             string folder = Path.Combine(Path.GetTempPath(), "solrovia-start-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -26,31 +27,27 @@ namespace SolroviaPeripheral.Tests
                 UseShellExecute = false
             };
             StringBuilder output = new StringBuilder();
-            ManualResetEvent running = new ManualResetEvent(false);
+            string settingsFile = Path.Combine(folder, ConfigurationManager.ConfigFileName);
+            // The controller where the default settings put it.
+            TcpListener controller = new TcpListener(IPAddress.Loopback, 10001);
+            controller.Start();
             using (Process process = Process.Start(start))
             {
-                process.OutputDataReceived += (s, e) =>
-                {
-                    lock (output) output.AppendLine(e.Data);
-                    if (e.Data != null && e.Data.Contains("Solrovia peripheral running"))
-                    {
-                        running.Set();
-                    }
-                };
+                process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
                 try
                 {
-                    Assert.True(running.WaitOne(60000), "no start line in: " + output);
-                    // A first start writes the settings file with the defaults.
-                    string settings = File.ReadAllText(Path.Combine(folder, ConfigurationManager.ConfigFileName));
-                    Assert.Contains("DeviceAddress=1\n", settings);
-                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
+                    // At the default level (Error) the start logs no line of its own: its link to
+                    // the controller, set going after the hardware layer, shows that it runs.
+                    Assert.True(controller.AcceptTcpClientAsync().Wait(60000), "no connection: " + output);
                     Process.Start("kill", "-INT " + process.Id).WaitForExit();
                     Assert.True(process.WaitForExit(30000), "still running after Ctrl+C: " + output);
-                    // The untimed wait lets the last output lines arrive.
-                    process.WaitForExit();
                     Assert.Equal(0, process.ExitCode);
-                    Assert.Contains("Solrovia peripheral stopped", output.ToString());
+                    // A first start writes the settings file with the defaults.
+                    string settings = File.ReadAllText(settingsFile);
+                    Assert.Contains("DeviceAddress=1\n", settings);
+                    Assert.Contains("ConnectionTcp.ControllerAddress=127.0.0.1\n", settings);
+                    Assert.Contains("LoggingLevel=Error\n", settings);
                 }
                 finally
                 {
@@ -58,6 +55,7 @@ namespace SolroviaPeripheral.Tests
                     {
                         process.Kill();
                     }
+                    controller.Stop();
                 }
             }
         }
