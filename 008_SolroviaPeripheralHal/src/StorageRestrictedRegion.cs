@@ -80,11 +80,16 @@ namespace Solrovia.Peripheral.Hal
                     if (createPart == true)
                     {
                         // Marks that this pass has created and formatted a fresh partition. If the
-                        // mounted volume still fails the transaction-safe or second FAT check
-                        // after that, the method stops with a fatal error instead of reformatting
-                        // again, so a faulty device cannot loop forever.
+                        // mounted volume still fails the first FAT, transaction-safe or second FAT
+                        // check after that, the method stops with a fatal error instead of
+                        // reformatting again, so a faulty device cannot loop forever.
                         tries = 1;
                         LogMessageLine("Recreating restricted storage...");
+
+                        // Reload stores: a deletion since they were read has freed space.
+                        if (GetStores(out stores) == false || stores == null)
+                            return false; // Unable to check the store that contains the restricted storage
+                        mainStore = stores.FirstOrDefault(item => item.szDeviceName == "DSK1:");
 
                         // Create partition
                         if (CreatePartition(mainStore.szDeviceName, mainStore.snBiggestPartCreatable) == false)
@@ -137,6 +142,15 @@ namespace Solrovia.Peripheral.Hal
                             // Start over
                             LogMessageLine("First FAT table appears to be corrupted. Dropping all partitions and starting again...");
 
+                            // Same rule as the checks below: once this pass has formatted, a
+                            // second failure is final.
+                            if (tries == 1)
+                            {
+                                LogMessageLine("Fatal error: Restricted region was detected to be faulty, and one format did not allow to mount it. Contact support.");
+
+                                return false;
+                            }
+
                             if (DeletePartitionsFromStore(mainStore.szDeviceName) == false)
                             {
                                 LogMessageLine("Unable to delete multiple partitions from restricted store for restoring the region. Contact support.");
@@ -148,8 +162,7 @@ namespace Solrovia.Peripheral.Hal
                             reiterate = true;
 
                             // Since reiterate is set, continue goes back to the outer loop
-                            // condition and rebuilds the partition from scratch. This path does
-                            // not look at tries.
+                            // condition and rebuilds the partition from scratch.
                             continue; // this will return the beginning of the block
                         }
                     }
@@ -173,8 +186,9 @@ namespace Solrovia.Peripheral.Hal
                 bool first = false;
                 LogMessage("Restricted storage volume info");
                 // Polls until the volume is reported at \RestrictedRegion, because mounting can
-                // finish after the partition is created. Every exit from this loop is a return or
-                // a break.
+                // finish after the partition is created; as for the SD card, up to 250 polls with
+                // at least 1 ms of sleep each. Every exit from this loop is a return or a break.
+                int nTimeout = 250;
                 while (true)
                 {
                     if (GetRootInfo(@"\RestrictedRegion", out restrictedRoot))
@@ -284,6 +298,12 @@ namespace Solrovia.Peripheral.Hal
                         {
                             LogMessageLine("...");
                             LogMessageLine("Waiting for restricted region volume...");
+                        }
+                        if (--nTimeout == 0)
+                        {
+                            LogMessageLine("Fatal error: Restricted region volume not found. Contact support.");
+
+                            return false;
                         }
                     }
 

@@ -136,6 +136,11 @@ namespace Solrovia.Peripheral.Hal
                 if (!bShallCreateStore && Directory.Exists("\\RestrictedRegion\\SDCardScanInProgress"))
                 {
                     LogMessageLine("SD Card Scan was attempted but took too long.");
+                    if (!DeletePartitionsFromStore(storeInfo.szDeviceName))
+                    {
+                        LogMessageLine("Unable to delete the partition from SD card store.");
+                        break;
+                    }
                     bShallCreateStore = true;
                 }
 
@@ -144,8 +149,15 @@ namespace Solrovia.Peripheral.Hal
                     RetryCount = 1;
                     LogMessageLine("Recreating SD card storage...");
 
+                    // The store is read again, as a deletion above has freed space;
                     // snBiggestPartCreatable makes the single partition use all the space the
                     // store can give.
+                    if (!GetStores(out lstStores) || null == lstStores)
+                    {
+                        break;
+                    }
+                    storeInfo = lstStores.FirstOrDefault(item => item.szDeviceName == "SHC5:");
+
                     if (!CreatePartition(storeInfo.szDeviceName, storeInfo.snBiggestPartCreatable))
                     {
                         LogMessageLine("Fatal error: Unable to create SD card partition.");

@@ -48,6 +48,9 @@ namespace Solrovia.Peripheral.Hal
         internal static readonly List<byte[]>[] CardCommands = { new List<byte[]>(), new List<byte[]>(), new List<byte[]>(), new List<byte[]>() };
         internal static int FailingTransfers;
 
+        // FAT scans still to fail, whatever the partition holds.
+        internal static int FailingFatScans;
+
         // Data flash (AT45DB081: 4096 pages of 264 bytes, the page size DegradedMemoryAgent lays its
         // records out in) behind SPI1 chip select 0.
         internal const int DataFlashPageSize = 264;
@@ -155,6 +158,7 @@ namespace Solrovia.Peripheral.Hal
                 SubnetMask = "255.0.0.0";
                 Gateway = "127.0.0.1";
                 DnsServers = new string[] { "127.0.0.1" };
+                FailingFatScans = 0;
                 NativeStorageManager.ResetStores();
             }
         }
@@ -426,6 +430,18 @@ namespace Solrovia.Peripheral.Hal
             lock (Sync)
             {
                 NativeStorageManager.FindStore(store).Partitions[0].FatConsistent[fat - 1] = false;
+            }
+        }
+
+        /// <summary>
+        /// Makes the next FAT scans fail, on any partition and however often it is formatted, as
+        /// on a worn-out flash.
+        /// </summary>
+        public static void FailFatScans(int count)
+        {
+            lock (Sync)
+            {
+                FailingFatScans = count;
             }
         }
 

@@ -193,8 +193,7 @@ namespace Solrovia.Peripheral.Hal
 
         /// <summary>
         /// A new partition, neither formatted nor mounted. A size of 0, or more than is free, takes
-        /// all the free space: the HAL formats the store and then passes the biggest size it read
-        /// before, which is 0 when the old partition filled the store.
+        /// all the free space.
         /// </summary>
         public static bool CreatePartition(IntPtr hStore, string szPartitionName, ulong snNumSectors)
         {
@@ -381,6 +380,11 @@ namespace Solrovia.Peripheral.Hal
                 uint fat = parameters.so.dwFatToUse;
                 if (partition == null || partition.Mounted || !partition.Formatted || fat < 1 || fat > 2)
                 {
+                    return 1;
+                }
+                if (Board.FailingFatScans > 0)
+                {
+                    Board.FailingFatScans--;
                     return 1;
                 }
                 parameters.sr.dwFatVersion = partition.FatVersion;
