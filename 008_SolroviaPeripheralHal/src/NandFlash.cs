@@ -104,7 +104,11 @@ namespace Solrovia.Peripheral.Hal
                 imageConfig.BuildNumber = buildNumber;
                 imageConfig.BootCount = 0;
 
-                dataFlashConfig.Update();
+                if (!dataFlashConfig.Update())
+                {
+                    // The image is written, but the boot configuration could not be stored.
+                    return false;
+                }
             }
             finally
             {
@@ -126,11 +130,13 @@ namespace Solrovia.Peripheral.Hal
 
             NandFlashReadWriteStructure nandFlashReadWriteStructure = new NandFlashReadWriteStructure();
 
+            // The file is opened before the buffer is pinned, so a file that cannot be opened
+            // leaves nothing pinned.
+            FileStream fileStream = new FileStream(fileName, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
             byte[] buffer = new byte[(int)flashInfo.bytesPerSector];
             GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             nandFlashReadWriteStructure.bufferAddress = pinnedBuffer.AddrOfPinnedObject();
 
-            FileStream fileStream = new FileStream(fileName, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
             int length = (int)fileStream.Length;
 
             int blockId = -1;
@@ -208,11 +214,12 @@ namespace Solrovia.Peripheral.Hal
         {
             NandFlashReadWriteStructure nandFlashReadWriteStructure = new NandFlashReadWriteStructure();
 
+            // The file is opened before the buffer is pinned, so a file that cannot be opened
+            // leaves nothing pinned.
+            FileStream fileStream = new FileStream(fileName, FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
             byte[] buffer = new byte[(int)flashInfo.bytesPerSector];
             GCHandle pinnedBuffer = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             nandFlashReadWriteStructure.bufferAddress = pinnedBuffer.AddrOfPinnedObject();
-
-            FileStream fileStream = new FileStream(fileName, FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
 
             int blockId = -1;
             nandFlashReadWriteStructure.sectorNumber = (uint)(offset / flashInfo.bytesPerSector);

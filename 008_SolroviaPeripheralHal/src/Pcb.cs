@@ -650,10 +650,12 @@ namespace Solrovia.Peripheral.Hal
         /// </summary>
         private static void buttonEventThreadMethod()
         {
+            IntPtr resetButtonEvent = IntPtr.Zero;
+            IntPtr oneTouchButtonEvent = IntPtr.Zero;
             try
             {
-                IntPtr resetButtonEvent = NativeMethods.OpenEvent(0x1F0003, false, "IO8603_RESET_BUTTON");
-                IntPtr oneTouchButtonEvent = NativeMethods.OpenEvent(0x1F0003, false, "IO8603_ONE_TOUCH_BUTTON");
+                resetButtonEvent = NativeMethods.OpenEvent(0x1F0003, false, "IO8603_RESET_BUTTON");
+                oneTouchButtonEvent = NativeMethods.OpenEvent(0x1F0003, false, "IO8603_ONE_TOUCH_BUTTON");
 
                 // The array order defines the wait result: 0 is reset, 1 is one-touch, and 2 is
                 // application closing.
@@ -701,6 +703,14 @@ namespace Solrovia.Peripheral.Hal
             catch (Exception ex)
             {
                 Logger.LogErrorMessage(LoggerClassPrefixes.Hal, delegate() { return string.Format("Button Scan Thread Method Error. {0}", ex.Message); });
+            }
+            finally
+            {
+                // The two button events are released on every exit path.
+                if (resetButtonEvent != IntPtr.Zero)
+                    NativeMethods.CloseHandle(resetButtonEvent);
+                if (oneTouchButtonEvent != IntPtr.Zero)
+                    NativeMethods.CloseHandle(oneTouchButtonEvent);
             }
 
             // This is logged on every exit path, including a normal close.

@@ -147,10 +147,9 @@ namespace Solrovia.Peripheral.Hal
         /// <param name="biggestPartCreatable">Biggest part creatable.</param>
         protected bool CreatePartition(string storeName, ulong biggestPartCreatable)
         {
+            IntPtr hStore = new IntPtr(-1);
             try
             {
-                IntPtr hStore = new IntPtr(-1);
-
                 // The store is formatted first, then one partition is created, always named
                 // "Part00". A failure in either step returns false, and callers that open the
                 // partition later must use that name.
@@ -181,6 +180,11 @@ namespace Solrovia.Peripheral.Hal
                 LogMessageLine("CreateTFatPartition error: " + e.ToString());
                 return false;
             }
+            finally
+            {
+                if (hStore.ToInt32() != -1)
+                    NativeStorageManager.CloseHandle(hStore);
+            }
         }
 
         /// <summary>
@@ -190,10 +194,9 @@ namespace Solrovia.Peripheral.Hal
         /// <param name="storeName">Store name.</param>
         protected bool DismountStore(string storeName)
         {
+            IntPtr hStore = new IntPtr(-1);
             try
             {
-                IntPtr hStore = new IntPtr(-1);
-
                 // Open Store Handle
                 hStore = NativeStorageManager.OpenStore(storeName);
                 if (hStore.ToInt32() != -1)
@@ -216,6 +219,11 @@ namespace Solrovia.Peripheral.Hal
                 LogMessageLine("FormatStore error: " + e.ToString());
                 return false;
             }
+            finally
+            {
+                if (hStore.ToInt32() != -1)
+                    NativeStorageManager.CloseHandle(hStore);
+            }
         }
 
         /// <summary>
@@ -225,10 +233,9 @@ namespace Solrovia.Peripheral.Hal
         /// <param name="storeName">Store name.</param>
         protected bool FormatStore(string storeName)
         {
+            IntPtr hStore = new IntPtr(-1);
             try
             {
-                IntPtr hStore = new IntPtr(-1);
-
                 // Open Store Handle
                 hStore = NativeStorageManager.OpenStore(storeName);
                 if (hStore.ToInt32() != -1)
@@ -250,6 +257,11 @@ namespace Solrovia.Peripheral.Hal
             {
                 LogMessageLine("FormatStore error: " + e.ToString());
                 return false;
+            }
+            finally
+            {
+                if (hStore.ToInt32() != -1)
+                    NativeStorageManager.CloseHandle(hStore);
             }
         }
 
@@ -277,6 +289,7 @@ namespace Solrovia.Peripheral.Hal
                     // Dismount The Store
                     if (!NativeStorageManager.DismountStore(hStore))
                     {
+                        NativeStorageManager.CloseHandle(hStore);
                         return false;
                     }
 

@@ -55,11 +55,11 @@ namespace Solrovia.Peripheral.Hal
 							Directory.CreateDirectory(@"\PublicRegion\Logs");
 						}
 						// Opening by path overwrites boot.log, so it only holds the latest boot.
-						StreamWriter logWriter = new StreamWriter(@"\PublicRegion\Logs\boot.log");
-						logWriter.WriteLine(logBuilder);
-						logWriter.Flush();
-						logWriter.Close();
-						logWriter = null;
+						using (StreamWriter logWriter = new StreamWriter(@"\PublicRegion\Logs\boot.log"))
+						{
+							logWriter.WriteLine(logBuilder);
+							logWriter.Flush();
+						}
 						return true;
 					}
 					// Only the first caller to find Closing unset raises the fatal status.
@@ -80,6 +80,11 @@ namespace Solrovia.Peripheral.Hal
 				System.Threading.Thread.Sleep(100);
 				StatusLed.SetStatus(SystemStatus.FatalError);
 				return false;
+			}
+			finally
+			{
+				// The boot log's writer is disposed by now; later messages go to the console only.
+				Instance.LogWriter = null;
 			}
 		}
 
@@ -151,6 +156,7 @@ namespace Solrovia.Peripheral.Hal
 				string deviceName = "HCD1";
 				IntPtr lpstr = Marshal.StringToBSTR(deviceName);
 				IntPtr deviceFound = NativeMethods.FindFirstDevice(deviceSearchByName, lpstr, ref deviceInformation);
+				Marshal.FreeBSTR(lpstr);
 				// -1 is INVALID_HANDLE_VALUE, meaning no device named HCD1 was found.
 				if (deviceFound.ToInt32() == -1)
 				{
