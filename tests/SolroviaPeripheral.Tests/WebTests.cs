@@ -395,8 +395,11 @@ namespace SolroviaPeripheral.Tests
             waitFor(() => ConfigurationManager.CreateInstance(null).SamBlackList.Count == 2);
             Assert.Equal(1234, (int)getJson("SamBlackListPage")["Items"][0]["SerialNumber"]);
 
+            // A second post within the first one's delay is applied as well.
+            postJson("SamBlackListPage", list);
             postJson("SamBlackListPage", JToken.Parse("{\"Items\":[{\"SerialNumber\":0,\"CounterValue\":0}]}"));
             waitFor(() => ConfigurationManager.Instance.SamBlackList.Count == 0);
+            Assert.Equal(HttpStatusCode.BadRequest, postJson("SamBlackListPage", JToken.Parse("{}")).StatusCode);
         }
 
         [Fact]

@@ -19,6 +19,13 @@ namespace Solrovia.Peripheral.Website.Views
         /// </summary>
         private System.Threading.Timer timer;
 
+        /// <summary>
+        /// The numbers of the latest Apply and of this one. A list replaces the whole blacklist, so
+        /// an Apply made before this one's timer fires supersedes it, whichever timer runs first.
+        /// </summary>
+        private static Int32 latestApply;
+        private Int32 thisApply;
+
         public void Apply(Int32 delay)
         {
             if (ConfigurationItems == null)
@@ -31,11 +38,18 @@ namespace Solrovia.Peripheral.Website.Views
 
             // Period Infinite makes the timer fire only once; keeping it in a field stops it being
             // collected before it fires.
+            thisApply = System.Threading.Interlocked.Increment(ref latestApply);
             timer = new System.Threading.Timer(new System.Threading.TimerCallback(requestConfigurationUpdate), null, delay, System.Threading.Timeout.Infinite);
         }
 
         private void requestConfigurationUpdate(object state)
         {
+            if (thisApply != latestApply)
+            {
+                timer.Dispose();
+                return;
+            }
+
             // The changes are made inside the changer's scope, which closes before the file update
             // below.
             using (ConfigurationManager.ConfigurationChanger changer = ConfigurationManager.Instance.CreateConfigurationChanger())

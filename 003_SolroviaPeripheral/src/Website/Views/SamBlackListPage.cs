@@ -49,7 +49,9 @@ namespace Solrovia.Peripheral.Website.Views
             else if (requestMethod == HttpServerMethod.Post)
             {
                 retVal = Encoding.UTF8.GetBytes(SetDeviceSettings());
-                statusCode = 200;
+                // An empty answer is a list that could not be read; the status stays an error.
+                if (retVal.Length > 0)
+                    statusCode = 200;
             }
             return retVal;
         }
