@@ -370,15 +370,17 @@ namespace Solrovia.Peripheral.WebServer.Views
                     // first write creates the file and every later chunk extends it.
                     if (!File.Exists(writeFilename))
                     {
-                        FileStream file = File.Open(writeFilename, FileMode.Create);
-                        file.Write(fileAsBytes, 0, fileAsBytes.Length);
-                        file.Close();
+                        using (FileStream file = File.Open(writeFilename, FileMode.Create))
+                        {
+                            file.Write(fileAsBytes, 0, fileAsBytes.Length);
+                        }
                     }
                     else
                     {
-                        FileStream file = File.Open(writeFilename, FileMode.Append);
-                        file.Write(fileAsBytes, 0, fileAsBytes.Length);
-                        file.Close();
+                        using (FileStream file = File.Open(writeFilename, FileMode.Append))
+                        {
+                            file.Write(fileAsBytes, 0, fileAsBytes.Length);
+                        }
                     }
 
                     // Reports the size of the file on disk after this write, which is the running
@@ -413,9 +415,10 @@ namespace Solrovia.Peripheral.WebServer.Views
                 }
                 
             }
-            catch(Exception)
+            catch(Exception ex)
             {
-                statusCode = 400;
+                Logger.LogErrorMessage(LoggerClassPrefixes.Website, () => string.Format("WEB: Firmware upload failed. {0}", ex.Message));
+                statusCode = 500;
                 return new byte[0];
             }
         }
