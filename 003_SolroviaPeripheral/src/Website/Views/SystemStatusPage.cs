@@ -137,10 +137,10 @@ namespace Solrovia.Peripheral.Website.Views
             }
             catch (Exception ex)
             {
-                Logger.LogDebugMessage(LoggerClassPrefixes.Website, () => string.Format("WEB: Unable to create device status response. {0}", ex.Message));
+                Logger.LogErrorMessage(LoggerClassPrefixes.Website, () => string.Format("WEB: Unable to create device status response. {0}", ex.Message));
             }
 
-            statusCode = (int)HttpStatusCode.BadRequest;
+            statusCode = (int)HttpStatusCode.InternalServerError;
             return new byte[0];
         }
 
