@@ -451,7 +451,12 @@ namespace Solrovia.Peripheral.Protocol
             {
                 return false;
             }
-            return send(data);
+            // A send holds the lock until its echo wait ends, so a second send cannot replace its
+            // echo buffer or reset its event meanwhile.
+            lock (this)
+            {
+                return send(data);
+            }
         }
 
         /// <summary>

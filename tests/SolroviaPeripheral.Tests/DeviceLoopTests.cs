@@ -529,6 +529,26 @@ namespace SolroviaPeripheral.Tests
         }
 
         [Fact]
+        public void TwoSendsAtOnceOnTheRs485LineEachWaitForTheirOwnEcho()
+        {
+            SerialPortStandIn.SetLine(Program.DeviceLoopPort, "127.0.0.1:" + ((IPEndPoint)controller.LocalEndpoint).Port);
+            using (Solrovia.Peripheral.Protocol.SerialConnection line = new Solrovia.Peripheral.Protocol.SerialConnection(Program.DeviceLoopPort, 9600, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One))
+            {
+                line.Connect();
+                Assert.True(SpinWait.SpinUntil(() => line.ConnectionState == Solrovia.Peripheral.Protocol.ConnectionState.Connected, 5000));
+                bool[] sent = new bool[2];
+                for (int round = 0; round < 10; round++)
+                {
+                    Thread other = new Thread(() => sent[1] = line.Send(new byte[] { 2, 2 }, null));
+                    other.Start();
+                    sent[0] = line.Send(new byte[] { 1, 1 }, null);
+                    other.Join();
+                    Assert.Equal(new[] { true, true }, sent);
+                }
+            }
+        }
+
+        [Fact]
         public void TheRestartCommandClosesTheProgram()
         {
             int port = ((IPEndPoint)controller.LocalEndpoint).Port;
