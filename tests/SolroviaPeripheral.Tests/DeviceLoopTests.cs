@@ -393,6 +393,13 @@ namespace SolroviaPeripheral.Tests
             sync();
             Assert.Equal("86-03-259", ConfigurationManager.Instance.SerialNumber);
             Assert.Equal(0x03, new DataFlashConfig(DataFlash.Instance).MacAddress[5]);
+
+            // One that does not read back as sent (the stored field drops a trailing zero) is
+            // not set and gives no MAC.
+            send(0xFE, Encoding.ASCII.GetBytes("86-03-260\0"));
+            sync();
+            Assert.Equal("86-03-259", ConfigurationManager.Instance.SerialNumber);
+            Assert.Equal(0x03, new DataFlashConfig(DataFlash.Instance).MacAddress[5]);
         }
 
         [Fact]
