@@ -393,6 +393,13 @@ namespace SolroviaPeripheral.Tests
             sync();
             Assert.Equal("86-03-259", ConfigurationManager.Instance.SerialNumber);
             Assert.Equal(0x03, new DataFlashConfig(DataFlash.Instance).MacAddress[5]);
+
+            // One that does not read back as sent (the stored field drops a trailing zero) is
+            // not set and gives no MAC.
+            send(0xFE, Encoding.ASCII.GetBytes("86-03-260\0"));
+            sync();
+            Assert.Equal("86-03-259", ConfigurationManager.Instance.SerialNumber);
+            Assert.Equal(0x03, new DataFlashConfig(DataFlash.Instance).MacAddress[5]);
         }
 
         [Fact]
@@ -526,6 +533,26 @@ namespace SolroviaPeripheral.Tests
             communications = null;
             Assert.InRange(closing.ElapsedMilliseconds, 0, 1500);
             Assert.DoesNotContain(Logger.ErrorLog, l => l.Contains("Thread Aborted"));
+        }
+
+        [Fact]
+        public void TwoSendsAtOnceOnTheRs485LineEachWaitForTheirOwnEcho()
+        {
+            SerialPortStandIn.SetLine(Program.DeviceLoopPort, "127.0.0.1:" + ((IPEndPoint)controller.LocalEndpoint).Port);
+            using (Solrovia.Peripheral.Protocol.SerialConnection line = new Solrovia.Peripheral.Protocol.SerialConnection(Program.DeviceLoopPort, 9600, System.IO.Ports.Parity.None, 8, System.IO.Ports.StopBits.One))
+            {
+                line.Connect();
+                Assert.True(SpinWait.SpinUntil(() => line.ConnectionState == Solrovia.Peripheral.Protocol.ConnectionState.Connected, 5000));
+                bool[] sent = new bool[2];
+                for (int round = 0; round < 10; round++)
+                {
+                    Thread other = new Thread(() => sent[1] = line.Send(new byte[] { 2, 2 }, null));
+                    other.Start();
+                    sent[0] = line.Send(new byte[] { 1, 1 }, null);
+                    other.Join();
+                    Assert.Equal(new[] { true, true }, sent);
+                }
+            }
         }
 
         [Fact]
