@@ -500,6 +500,29 @@ namespace SolroviaPeripheral.Tests
         }
 
         [Fact]
+        public void ADropEndsWhenACardIsStoredWhileItWalksTheStoredCards()
+        {
+            start();
+            initialize(configurable);
+            DegradedMemoryAgent memory = (DegradedMemoryAgent)typeof(CardReaderManager).GetField("degradedMemory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            FieldInfo dropThread = typeof(CardReaderManager).GetField("degradedDropCardThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            memory.AddCard(wiegand26(12, 1), 26);
+            memory.AddCard(wiegand26(12, 2), 26);
+            lock (memory.CardsLock)
+            {
+                // The drop of a card not held counts the two cards and waits here to read one.
+                manager.ProcessDegradedModeLegacyCodeActionBroadcast(new ReaderDegradedMemoryConfig
+                {
+                    FirstCard = new ReaderDegradedCardRecord { Code = new byte[5], Facility = new byte[2], Issue = new byte[1] }
+                }, null);
+                Thread.Sleep(300);
+                waitFor(() => (((Thread)dropThread.GetValue(manager)).ThreadState & ThreadState.WaitSleepJoin) != 0);
+                memory.AddCard(wiegand26(12, 3), 26);
+            }
+            waitFor(() => dropThread.GetValue(manager) == null);
+        }
+
+        [Fact]
         public void TheCodeMasksAreKeptWithTheCardsForAnOfflineRestart()
         {
             start();

@@ -2873,8 +2873,9 @@ namespace Solrovia.Peripheral.CardReader
                         {
                             if (index != degradedMemory.Cards.Count)
                             {
-                                // index changed!
-                                index2 = 0;
+                                // index changed! The walk starts again over the new count.
+                                index = degradedMemory.Cards.Count;
+                                index2 = -1;
                             }
                             else
                             {
