@@ -476,6 +476,12 @@ namespace SolroviaPeripheral.Tests
             grant(0, true);
             sync();
             Thread.Sleep(2500);
+            // Cards 4 and 5 hold one slot each on the first card page of the data flash.
+            DegradedMemoryCardsRecord page = new DegradedMemoryCardsRecord();
+            byte[] pageData = new byte[264];
+            DataFlash.Instance.ReadData(330264 + 20 * 264, pageData);
+            Assert.True(page.Deserialize(pageData));
+            Assert.Equal(2, page.Cards.Count(slot => slot.IsValidCard));
 
             // After a restart with no controller, cards 4 and 5 open the door, card 1 does not.
             disconnect();

@@ -765,6 +765,8 @@ namespace Solrovia.Peripheral.CardReader
                     // Once no NewCard entry is left, this stays false for the rest of the pass, so
                     // later pages are not searched again.
                     bool finishedAllReaders = true;
+                    // The cards that hold a slot after this pass, so that each holds one.
+                    HashSet<byte[]> cardsOnFlash = new HashSet<byte[]>(new ByteArrayComparer());
                     for (int pageIndex = PageNumberCardStart; pageIndex < (PageNumberCardEnd + 1); pageIndex++)
                     {
                         if (corruptedPages.IndexOf(pageIndex) < 0)
@@ -774,13 +776,24 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 // First pass: a valid slot whose card is no longer listed
                                 // (deleted, cleared or evicted) is invalidated. This is how
-                                // removals made in memory reach flash.
+                                // removals made in memory reach flash. A listed card keeps the
+                                // first slot that holds it and is not written again (it may have
+                                // been deleted and added again since the last pass); a second
+                                // slot of it is invalidated.
                                 for (int cardIndex = 0; cardIndex < CardsPerDataPage; cardIndex++)
                                 {
-                                    int pageIndex2 = -1;
-                                    if (cardsRecord.Cards[cardIndex] != null && cardsRecord.Cards[cardIndex].IsValidCard &&
-                                        CardExists(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits, out pageIndex2) != DegradedMemoryAgentResultCode.CardFound)
+                                    CardMetadataRecord metadata = null;
+                                    if (cardsRecord.Cards[cardIndex] != null && cardsRecord.Cards[cardIndex].IsValidCard)
                                     {
+                                        byte[] cardKey = CardReaderUtilityFunctions.ConstructCardkey(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits);
+                                        lock (cardsLock)
+                                        {
+                                            if (cardKey != null && cards.TryGetValue(cardKey, out metadata) && cardsOnFlash.Add(cardKey))
+                                            {
+                                                metadata.NewCard = false;
+                                                continue;
+                                            }
+                                        }
                                         cardsRecord.Cards[cardIndex].Invalidate();
                                         numberOfCardsDeleted++;
                                     }
@@ -809,6 +822,7 @@ namespace Solrovia.Peripheral.CardReader
                                                         cardsRecord.Cards[cardIndex].CardBits = cardLength;
                                                         cardsRecord.Cards[cardIndex].LastUsed = record.Value.LastUsed;
                                                         record.Value.NewCard = false;
+                                                        cardsOnFlash.Add(record.Key);
                                                         numberOfCardsAdded++;
                                                     }
                                                     else
