@@ -796,34 +796,31 @@ namespace Solrovia.Peripheral.Communications
 				{
 					for (int point = 0; point < 32; point++)
 					{
-						if (configuredInputs[point])
+						string configurationKey;
+
+						if (point < 16)
 						{
-							string configurationKey;
-
-							if (point < 16)
-							{
-								configurationKey = "Input." + point + ".Configuration";
-							}
-							else if (point < 24)
-							{
-								configurationKey = "InputCard.0.Input." + (point - 16).ToString() + ".Configuration";
-								cardsNeedUpdate[0] = true;
-							}
-							else
-							{
-								configurationKey = "InputCard.1.Input." + (point - 24).ToString() + ".Configuration";
-								cardsNeedUpdate[1] = true;
-							}
-
-							InputPointConfiguration inputConfig;
-
-							if (ConfigurationManager.GetConfiguration<InputPointConfiguration>(configurationKey, out inputConfig))
-							{
-								inputConfig.ReportPoint = configuredInputs[point];
-							}
-
-							cardDidNotNeedUpdate = true;
+							configurationKey = "Input." + point + ".Configuration";
 						}
+						else if (point < 24)
+						{
+							configurationKey = "InputCard.0.Input." + (point - 16).ToString() + ".Configuration";
+							cardsNeedUpdate[0] |= configuredInputs[point];
+						}
+						else
+						{
+							configurationKey = "InputCard.1.Input." + (point - 24).ToString() + ".Configuration";
+							cardsNeedUpdate[1] |= configuredInputs[point];
+						}
+
+						InputPointConfiguration inputConfig;
+
+						if (ConfigurationManager.GetConfiguration<InputPointConfiguration>(configurationKey, out inputConfig))
+						{
+							inputConfig.ReportPoint = configuredInputs[point];
+						}
+
+						cardDidNotNeedUpdate = true;
 					}
 
 					for (int card = 0; card < cardsNeedUpdate.Length; card++)
