@@ -1328,10 +1328,14 @@ namespace Solrovia.Peripheral.Communications
 						}
 
 						config.MacAddress = newMac;
-						config.Update();
+						if (!config.Update())
+						{
+							return false;
+						}
 					}
 					catch
 					{
+						return false;
 					}
 				}
 				else
