@@ -3052,6 +3052,13 @@ namespace Solrovia.Peripheral.CardReader
                     // discarded, not sent.
                     accessPointConfiguration[0].DeviceLoopConfig.ReaderInitializationRecord.ReaderType = CardReaderType.ReaderIsNotSet;
                     accessPointConfiguration[1].DeviceLoopConfig.ReaderInitializationRecord.ReaderType = CardReaderType.ReaderIsNotSet;
+                    // The input and offline handlers that Initialize subscribed stop with it.
+                    OnboardInputs.InputChangedStatus -=
+                        new EventHandler<InputChangedStatusEventArgs>(inputs_InputChangedStatus);
+                    if (CommunicationsManager.Instance != null)
+                    {
+                        CommunicationsManager.Instance.Offline -= new EventHandler<EventArgs>(CommunicationsManager_Offline);
+                    }
                     // clear on close
                     degradedEvents.Clear();
                     degradedMemory.Dispose();
