@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Solrovia.Peripheral.AccessControl;
 using Solrovia.Peripheral.Common;
@@ -369,10 +370,13 @@ namespace Solrovia.Peripheral.CardReader
             return DegradedMemoryAgentResultCode.CardNotFound;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public DegradedMemoryAgentResultCode ProcessCommand(DegradedMemoryAgentCommand method)
         {
             // Only one command is queued. A later call made while busy replaces the earlier queued
             // one, and the queued command is replayed when the running load or save pass finishes.
+            // The method holds the agent's lock, which the passes take to set and clear
+            // commandInProgress, so no command is lost to a pass that is finishing.
             if (commandInProgress)
             {
                 nextCommand = method;
@@ -645,16 +649,19 @@ namespace Solrovia.Peripheral.CardReader
 
             // Skips this tick while loading or another save pass runs. A skipped tick is not made
             // up.
-            if (commandInProgress == true)
+            lock (this)
             {
-                return;
+                if (commandInProgress == true)
+                {
+                    return;
+                }
+                commandInProgress = true;
             }
 
             int numberOfCardsAdded = 0;
             int numberOfCardsDeleted = 0;
             int numberOfpagesSaved = 0;
             int numberOfConfigPagesSaved = 0;
-            commandInProgress = true;
 
             byte[] pageBefore;
             byte[] pageAfter;
@@ -895,12 +902,15 @@ namespace Solrovia.Peripheral.CardReader
             }
             finally
             {
-                commandInProgress = false;
-                // Runs on every exit, including the early offline returns, so a queued command is
-                // not lost to a failed pass.
-                if (nextCommand != DegradedMemoryAgentCommand.None)
+                lock (this)
                 {
-                    ProcessCommand(getAndResetNextCommand());
+                    commandInProgress = false;
+                    // Runs on every exit, including the early offline returns, so a queued command
+                    // is not lost to a failed pass.
+                    if (nextCommand != DegradedMemoryAgentCommand.None)
+                    {
+                        ProcessCommand(getAndResetNextCommand());
+                    }
                 }
             }
         }
@@ -1119,10 +1129,13 @@ namespace Solrovia.Peripheral.CardReader
             }
             finally
             {
-                commandInProgress = false;
-                if (nextCommand != DegradedMemoryAgentCommand.None)
+                lock (this)
                 {
-                    ProcessCommand(getAndResetNextCommand());
+                    commandInProgress = false;
+                    if (nextCommand != DegradedMemoryAgentCommand.None)
+                    {
+                        ProcessCommand(getAndResetNextCommand());
+                    }
                 }
             }
 
