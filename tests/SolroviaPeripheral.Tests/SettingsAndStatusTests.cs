@@ -237,6 +237,13 @@ namespace SolroviaPeripheral.Tests
                 Assert.Equal(0x08, onboardOutputs());
                 Assert.True(SpinWait.SpinUntil(() => onboardOutputs() == 0, 3000));
                 Assert.False(elevator.TriggerOutput(16));
+
+                // Online, at a secured floor with no floor access time, the output is triggered as
+                // a runtime exit request triggers it (its pin clears), not released.
+                status.Inputs[1].UnmaskedStatus = Solrovia.Peripheral.Common.InputStatus.Closed;
+                status.Device.TcpIPConnectionValid = true;
+                Assert.True(elevator.TriggerOutput(0));
+                Assert.Equal(0x0E, cardOutputs(0));
             }
             finally
             {

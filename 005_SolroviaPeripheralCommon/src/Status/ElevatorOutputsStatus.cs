@@ -138,7 +138,7 @@ namespace Solrovia.Peripheral.Common.Status
 						{
 							// No pulse time was configured.  Output turns on immediately
 							// and latched until reset by reader.
-							setExpansionOutput(outputNumber, false);
+							setExpansionOutput(outputNumber, true);
 						}
 						else
 						{
