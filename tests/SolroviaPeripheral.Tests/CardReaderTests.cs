@@ -476,6 +476,12 @@ namespace SolroviaPeripheral.Tests
             grant(0, true);
             sync();
             Thread.Sleep(2500);
+            // Cards 4 and 5 hold one slot each on the first card page of the data flash.
+            DegradedMemoryCardsRecord page = new DegradedMemoryCardsRecord();
+            byte[] pageData = new byte[264];
+            DataFlash.Instance.ReadData(330264 + 20 * 264, pageData);
+            Assert.True(page.Deserialize(pageData));
+            Assert.Equal(2, page.Cards.Count(slot => slot.IsValidCard));
 
             // After a restart with no controller, cards 4 and 5 open the door, card 1 does not.
             disconnect();
@@ -497,6 +503,29 @@ namespace SolroviaPeripheral.Tests
                 SecondCard = new ReaderDegradedCardRecord { Code = Enumerable.Repeat((byte)0xFF, 5).ToArray(), Facility = new byte[] { 0xFF, 0xFF }, Issue = new byte[] { 0xFF } }
             }, null);
             Assert.Equal(0, restarted.CountCardholder());
+        }
+
+        [Fact]
+        public void ADropEndsWhenACardIsStoredWhileItWalksTheStoredCards()
+        {
+            start();
+            initialize(configurable);
+            DegradedMemoryAgent memory = (DegradedMemoryAgent)typeof(CardReaderManager).GetField("degradedMemory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            FieldInfo dropThread = typeof(CardReaderManager).GetField("degradedDropCardThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            memory.AddCard(wiegand26(12, 1), 26);
+            memory.AddCard(wiegand26(12, 2), 26);
+            lock (memory.CardsLock)
+            {
+                // The drop of a card not held counts the two cards and waits here to read one.
+                manager.ProcessDegradedModeLegacyCodeActionBroadcast(new ReaderDegradedMemoryConfig
+                {
+                    FirstCard = new ReaderDegradedCardRecord { Code = new byte[5], Facility = new byte[2], Issue = new byte[1] }
+                }, null);
+                Thread.Sleep(300);
+                waitFor(() => (((Thread)dropThread.GetValue(manager)).ThreadState & ThreadState.WaitSleepJoin) != 0);
+                memory.AddCard(wiegand26(12, 3), 26);
+            }
+            waitFor(() => dropThread.GetValue(manager) == null);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Solrovia.Peripheral.AccessControl;
 using Solrovia.Peripheral.Common;
@@ -369,10 +370,13 @@ namespace Solrovia.Peripheral.CardReader
             return DegradedMemoryAgentResultCode.CardNotFound;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public DegradedMemoryAgentResultCode ProcessCommand(DegradedMemoryAgentCommand method)
         {
             // Only one command is queued. A later call made while busy replaces the earlier queued
             // one, and the queued command is replayed when the running load or save pass finishes.
+            // The method holds the agent's lock, which the passes take to set and clear
+            // commandInProgress, so no command is lost to a pass that is finishing.
             if (commandInProgress)
             {
                 nextCommand = method;
@@ -645,16 +649,19 @@ namespace Solrovia.Peripheral.CardReader
 
             // Skips this tick while loading or another save pass runs. A skipped tick is not made
             // up.
-            if (commandInProgress == true)
+            lock (this)
             {
-                return;
+                if (commandInProgress == true)
+                {
+                    return;
+                }
+                commandInProgress = true;
             }
 
             int numberOfCardsAdded = 0;
             int numberOfCardsDeleted = 0;
             int numberOfpagesSaved = 0;
             int numberOfConfigPagesSaved = 0;
-            commandInProgress = true;
 
             byte[] pageBefore;
             byte[] pageAfter;
@@ -765,6 +772,8 @@ namespace Solrovia.Peripheral.CardReader
                     // Once no NewCard entry is left, this stays false for the rest of the pass, so
                     // later pages are not searched again.
                     bool finishedAllReaders = true;
+                    // The cards that hold a slot after this pass, so that each holds one.
+                    HashSet<byte[]> cardsOnFlash = new HashSet<byte[]>(new ByteArrayComparer());
                     for (int pageIndex = PageNumberCardStart; pageIndex < (PageNumberCardEnd + 1); pageIndex++)
                     {
                         if (corruptedPages.IndexOf(pageIndex) < 0)
@@ -774,13 +783,24 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 // First pass: a valid slot whose card is no longer listed
                                 // (deleted, cleared or evicted) is invalidated. This is how
-                                // removals made in memory reach flash.
+                                // removals made in memory reach flash. A listed card keeps the
+                                // first slot that holds it and is not written again (it may have
+                                // been deleted and added again since the last pass); a second
+                                // slot of it is invalidated.
                                 for (int cardIndex = 0; cardIndex < CardsPerDataPage; cardIndex++)
                                 {
-                                    int pageIndex2 = -1;
-                                    if (cardsRecord.Cards[cardIndex] != null && cardsRecord.Cards[cardIndex].IsValidCard &&
-                                        CardExists(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits, out pageIndex2) != DegradedMemoryAgentResultCode.CardFound)
+                                    CardMetadataRecord metadata = null;
+                                    if (cardsRecord.Cards[cardIndex] != null && cardsRecord.Cards[cardIndex].IsValidCard)
                                     {
+                                        byte[] cardKey = CardReaderUtilityFunctions.ConstructCardkey(cardsRecord.Cards[cardIndex].CardData, cardsRecord.Cards[cardIndex].CardBits);
+                                        lock (cardsLock)
+                                        {
+                                            if (cardKey != null && cards.TryGetValue(cardKey, out metadata) && cardsOnFlash.Add(cardKey))
+                                            {
+                                                metadata.NewCard = false;
+                                                continue;
+                                            }
+                                        }
                                         cardsRecord.Cards[cardIndex].Invalidate();
                                         numberOfCardsDeleted++;
                                     }
@@ -809,6 +829,7 @@ namespace Solrovia.Peripheral.CardReader
                                                         cardsRecord.Cards[cardIndex].CardBits = cardLength;
                                                         cardsRecord.Cards[cardIndex].LastUsed = record.Value.LastUsed;
                                                         record.Value.NewCard = false;
+                                                        cardsOnFlash.Add(record.Key);
                                                         numberOfCardsAdded++;
                                                     }
                                                     else
@@ -881,12 +902,15 @@ namespace Solrovia.Peripheral.CardReader
             }
             finally
             {
-                commandInProgress = false;
-                // Runs on every exit, including the early offline returns, so a queued command is
-                // not lost to a failed pass.
-                if (nextCommand != DegradedMemoryAgentCommand.None)
+                lock (this)
                 {
-                    ProcessCommand(getAndResetNextCommand());
+                    commandInProgress = false;
+                    // Runs on every exit, including the early offline returns, so a queued command
+                    // is not lost to a failed pass.
+                    if (nextCommand != DegradedMemoryAgentCommand.None)
+                    {
+                        ProcessCommand(getAndResetNextCommand());
+                    }
                 }
             }
         }
@@ -1105,10 +1129,13 @@ namespace Solrovia.Peripheral.CardReader
             }
             finally
             {
-                commandInProgress = false;
-                if (nextCommand != DegradedMemoryAgentCommand.None)
+                lock (this)
                 {
-                    ProcessCommand(getAndResetNextCommand());
+                    commandInProgress = false;
+                    if (nextCommand != DegradedMemoryAgentCommand.None)
+                    {
+                        ProcessCommand(getAndResetNextCommand());
+                    }
                 }
             }
 
