@@ -176,25 +176,25 @@ namespace Solrovia.Peripheral.Common
         /// </summary>
         public uint computeCrc()
         {
-            uint crcinit;
-            uint tmp;
+            uint crc;
+            uint byteCrc;
 
-            int p_len = data.Length - 4;
+            int remaining = data.Length - 4;
             int i = 0;
-            crcinit = 0xFFFFFFFF;
-            while (p_len-- > 0)
+            crc = 0xFFFFFFFF;
+            while (remaining-- > 0)
             {
-                tmp = (crcinit & 0xFF) ^ data[i++];
+                byteCrc = (crc & 0xFF) ^ data[i++];
                 for (int j = 0; j < 8; j++)
                 {
-                    if ((tmp & 0x00000001) != 0)
-                        tmp = (tmp >> 1) ^ 0xEDB88320;
+                    if ((byteCrc & 0x00000001) != 0)
+                        byteCrc = (byteCrc >> 1) ^ 0xEDB88320;
                     else
-                        tmp >>= 1;
+                        byteCrc >>= 1;
                 }
-                crcinit = (crcinit >> 8) ^ tmp;
+                crc = (crc >> 8) ^ byteCrc;
             }
-            return (crcinit ^ 0xFFFFFFFF);
+            return (crc ^ 0xFFFFFFFF);
         }
 
         /// <summary>
