@@ -122,23 +122,23 @@ namespace Rs232Library
             // reads and sends. The 500 ms timeout also lands in the default branch, so buffer
             // state is polled even when nothing is sent.
             WaitHandle[] waitHandles = new WaitHandle[] { this.closePortEvent, this.receiveDataEvent, this.sendDataEvent };
-            bool flag = false;
-            int num = 0;
-            int num2 = 0;
+            bool failed = false;
+            int bytesToWrite = 0;
+            int lastBytesToWrite = 0;
             try
             {
                 if (this.initializePort())
                 {
-                    int num4;
+                    int signal;
                     do
                     {
-                        int num3;
+                        int freeBytes;
                         // Any value other than 0 or 1 falls to the default branch: the send signal
                         // (2) or the timeout.
-                        num4 = WaitHandle.WaitAny(waitHandles, 500, false);
+                        signal = WaitHandle.WaitAny(waitHandles, 500, false);
                         try
                         {
-                            switch (num4)
+                            switch (signal)
                             {
                                 case 0:
                                     this.shutdownPort();
@@ -149,13 +149,13 @@ namespace Rs232Library
                                     break;
                                 default:
                                     {
-                                        num3 = 0;
+                                        freeBytes = 0;
                                         lock (this.serialPort)
                                         {
                                             try
                                             {
-                                                num3 = this.serialPort.WriteBufferSize - this.serialPort.BytesToWrite;
-                                                num = this.serialPort.BytesToWrite;
+                                                freeBytes = this.serialPort.WriteBufferSize - this.serialPort.BytesToWrite;
+                                                bytesToWrite = this.serialPort.BytesToWrite;
                                             }
                                             catch (Exception exception)
                                             {
@@ -171,17 +171,17 @@ namespace Rs232Library
                                         // timeout poll sees 500 bytes, so the count is stored as
                                         // 500; the next poll sees 0, so the event is raised and
                                         // the count resets to 0. Later idle polls raise nothing.
-                                        if (((num2 != 0) || (num4 == 2)) && (num == 0))
+                                        if (((lastBytesToWrite != 0) || (signal == 2)) && (bytesToWrite == 0))
                                         {
                                             if (this.writeBufferEmpty != null)
                                             {
                                                 this.writeBufferEmpty(this, new EventArgs());
                                             }
-                                            num2 = 0;
+                                            lastBytesToWrite = 0;
                                         }
                                         else
                                         {
-                                            num2 = num;
+                                            lastBytesToWrite = bytesToWrite;
                                         }
                                         // Hysteresis on free write-buffer space. Sending stops
                                         // below 300 free bytes and resumes only above 1000. With
@@ -191,12 +191,12 @@ namespace Rs232Library
                                         // switched off.
                                         if (this.IsClearToSend)
                                         {
-                                            if (num3 < 300)
+                                            if (freeBytes < 300)
                                             {
                                                 this.IsClearToSend = false;
                                             }
                                         }
-                                        else if (num3 > 0x3e8)
+                                        else if (freeBytes > 0x3e8)
                                         {
                                             this.IsClearToSend = true;
                                         }
@@ -204,19 +204,19 @@ namespace Rs232Library
                                     }
                             }
                         }
-                        catch (Exception exception2)
+                        catch (Exception exception)
                         {
                             if (this.logMessage != null)
                             {
-                                this.logMessage(this, new LogEventArgs("SerialConnection Critical Error " + exception2.ToString()));
+                                this.logMessage(this, new LogEventArgs("SerialConnection Critical Error " + exception.ToString()));
                             }
                         }
                     }
-                    while (num4 != 0);
+                    while (signal != 0);
                     this.shutdownPort();
                 }
             }
-            catch (ThreadAbortException exception3)
+            catch (ThreadAbortException exception)
             {
                 try
                 {
@@ -225,7 +225,7 @@ namespace Rs232Library
                     Thread.ResetAbort();
                     if (this.logMessage != null)
                     {
-                        this.logMessage(this, new LogEventArgs("SerialConnection Fatal Thread Abort Error : " + exception3.ToString()));
+                        this.logMessage(this, new LogEventArgs("SerialConnection Fatal Thread Abort Error : " + exception.ToString()));
                     }
                 }
                 catch
@@ -240,9 +240,9 @@ namespace Rs232Library
                 }
                 // Only failures escaping the loop, such as an unexpected exception from opening,
                 // end up raising link failure here.
-                flag = true;
+                failed = true;
             }
-            if (flag && (this.linkFailed != null))
+            if (failed && (this.linkFailed != null))
             {
                 this.linkFailed(this, new EventArgs());
             }
@@ -269,11 +269,11 @@ namespace Rs232Library
                     }
                     return false;
                 }
-                catch (IOException exception2)
+                catch (IOException exception)
                 {
                     if (this.logMessage != null)
                     {
-                        this.logMessage(this, new LogEventArgs(exception2.ToString()));
+                        this.logMessage(this, new LogEventArgs(exception.ToString()));
                     }
                     if (this.linkFailed != null)
                     {
@@ -321,9 +321,9 @@ namespace Rs232Library
             // skipped.
             if (!this.closing)
             {
-                bool flag = false;
-                bool flag2 = false;
-                byte[] array = null;
+                bool received = false;
+                bool failed = false;
+                byte[] buffer = null;
                 lock (this.serialPort)
                 {
                     try
@@ -331,11 +331,11 @@ namespace Rs232Library
                         // One pass drains everything buffered. Several DataReceived signals may
                         // collapse into one wake-up of the auto-reset event.
                         int bytesToRead = this.serialPort.BytesToRead;
-                        array = new byte[bytesToRead];
+                        buffer = new byte[bytesToRead];
                         // On a short read nothing is raised and the bytes read are dropped.
-                        if (this.serialPort.Read(array, 0, bytesToRead) == bytesToRead)
+                        if (this.serialPort.Read(buffer, 0, bytesToRead) == bytesToRead)
                         {
-                            flag = true;
+                            received = true;
                         }
                     }
                     catch (Exception exception)
@@ -344,20 +344,20 @@ namespace Rs232Library
                         {
                             this.logMessage(this, new LogEventArgs(exception.ToString()));
                         }
-                        flag = false;
-                        flag2 = true;
+                        received = false;
+                        failed = true;
                     }
                 }
                 // Handlers run outside the port lock, so they do not hold up Send or BytesToWrite
                 // on other threads.
-                if (flag)
+                if (received)
                 {
                     if (this.readComplete != null)
                     {
-                        this.readComplete(this, new ReadCompleteEventArgs(array));
+                        this.readComplete(this, new ReadCompleteEventArgs(buffer));
                     }
                 }
-                if (flag2 && (this.linkFailed != null))
+                if (failed && (this.linkFailed != null))
                 {
                     this.linkFailed(this, new EventArgs());
                 }
@@ -405,8 +405,8 @@ namespace Rs232Library
             {
                 return false;
             }
-            bool flag = false;
-            bool flag2 = false;
+            bool failed = false;
+            bool rejected = false;
             lock (this.serialPort)
             {
                 try
@@ -419,7 +419,7 @@ namespace Rs232Library
                     }
                     else
                     {
-                        flag2 = true;
+                        rejected = true;
                     }
                 }
                 catch (IOException exception)
@@ -428,24 +428,24 @@ namespace Rs232Library
                     {
                         this.logMessage(this, new LogEventArgs(exception.ToString()));
                     }
-                    flag = true;
-                    flag2 = true;
+                    failed = true;
+                    rejected = true;
                 }
-                catch (Exception exception2)
+                catch (Exception exception)
                 {
                     if (this.logMessage != null)
                     {
-                        this.logMessage(this, new LogEventArgs(exception2.ToString()));
+                        this.logMessage(this, new LogEventArgs(exception.ToString()));
                     }
-                    flag = true;
-                    flag2 = true;
+                    failed = true;
+                    rejected = true;
                 }
             }
-            if (flag && (this.linkFailed != null))
+            if (failed && (this.linkFailed != null))
             {
                 this.linkFailed(this, new EventArgs());
             }
-            if (flag2)
+            if (rejected)
             {
                 return false;
             }
@@ -509,10 +509,9 @@ namespace Rs232Library
                 {
                     if (key != null)
                     {
-                        foreach (string str2 in key.GetValueNames())
+                        foreach (string valueName in key.GetValueNames())
                         {
-                            object obj2 = key.GetValue(str2);
-                            string item = obj2 as string;
+                            string item = key.GetValue(valueName) as string;
                             // Exact, case-sensitive match, so names that differ only in case can
                             // both appear.
                             if (!string.IsNullOrEmpty(item) && !list.Contains(item))
@@ -529,14 +528,13 @@ namespace Rs232Library
             try
             {
                 // A second lookup of the same key adds any names not already listed.
-                using (Solrovia.Peripheral.Common.RegistryKey key2 = Solrovia.Peripheral.Common.Registry.LocalMachine.OpenSubKey(name))
+                using (Solrovia.Peripheral.Common.RegistryKey key = Solrovia.Peripheral.Common.Registry.LocalMachine.OpenSubKey(name))
                 {
-                    if (key2 != null)
+                    if (key != null)
                     {
-                        foreach (string str2 in key2.GetValueNames())
+                        foreach (string valueName in key.GetValueNames())
                         {
-                            object obj2 = key2.GetValue(str2);
-                            string item = obj2 as string;
+                            string item = key.GetValue(valueName) as string;
                             if (!string.IsNullOrEmpty(item) && !list.Contains(item))
                             {
                                 list.Add(item);
