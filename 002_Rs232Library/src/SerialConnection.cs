@@ -101,9 +101,9 @@ namespace Rs232Library
         {
             this.portName = portName;
             this.serialPort = new SerialPort(portName, portBaudRate, portParity, portDataBits, portStopBits);
-            this.serialPort.WriteBufferSize = 0x30000;
-            this.serialPort.ReadBufferSize = 0x30000;
-            this.serialPort.ReceivedBytesThreshold = 1;
+            this.serialPort.WriteBufferSize = writeBufferSize;
+            this.serialPort.ReadBufferSize = readBufferSize;
+            this.serialPort.ReceivedBytesThreshold = receiveBytesThreshold;
             if (this.serialPortThread == null)
             {
                 // The port is opened on the worker thread, not here. An open failure therefore
@@ -191,12 +191,12 @@ namespace Rs232Library
                                         // switched off.
                                         if (this.IsClearToSend)
                                         {
-                                            if (freeBytes < 300)
+                                            if (freeBytes < clearToSendBufferStopThreshold)
                                             {
                                                 this.IsClearToSend = false;
                                             }
                                         }
-                                        else if (freeBytes > 0x3e8)
+                                        else if (freeBytes > clearToSendBufferTriggerThreshold)
                                         {
                                             this.IsClearToSend = true;
                                         }
@@ -467,7 +467,7 @@ namespace Rs232Library
                 this.closePortEvent.Set();
                 // The worker gets 4000 ms to close the port itself. After that, it is aborted and
                 // the port is closed from the calling thread.
-                if (!this.serialPortThread.Join(0xfa0))
+                if (!this.serialPortThread.Join(4000))
                 {
                     try
                     {
