@@ -3,7 +3,7 @@ namespace Solrovia.Peripheral.Common
     using Solrovia.Peripheral.Communications;
 
     /// <summary>
-    /// Sends the device's replies and alarms to the controller (006's DeviceResponseProcessor).
+    /// Sends the device's replies and alarms to the controller (Communications.DeviceResponseProcessor).
     /// The forms with a connection answer a request on the connection it came on; the others
     /// go out on the default connection.
     /// </summary>

@@ -52,7 +52,7 @@ namespace Solrovia.Peripheral.Common
 		}
 
 		/// <summary>
-		/// The older form of parts 009 and 010.
+		/// Logs a message that is already text, under the General prefix.
 		/// </summary>
 		public static void LogMessage(LoggingLevel level, string message)
 		{
@@ -60,7 +60,7 @@ namespace Solrovia.Peripheral.Common
 		}
 
 		/// <summary>
-		/// The older form with the bytes of a frame, written in hex after the text.
+		/// Logs a message with the bytes of a frame, written in hex after the text.
 		/// </summary>
 		public static void LogMessage(LoggingLevel level, string message, byte[] data)
 		{

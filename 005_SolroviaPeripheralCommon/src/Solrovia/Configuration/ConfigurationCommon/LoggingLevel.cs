@@ -6,7 +6,7 @@ namespace Solrovia.Configuration.ConfigurationCommon
 {
 	/// <summary>
 	/// The five log levels (kept as byte 129 of DataFlashConfig), each taking the ones before it.
-	/// The other names are the spellings older parts use for the same levels.
+	/// The other names are other spellings, used in the code, of the same levels.
 	/// </summary>
 	public enum LoggingLevel
 	{
