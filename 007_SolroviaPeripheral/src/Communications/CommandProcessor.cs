@@ -39,17 +39,17 @@ namespace Solrovia.Peripheral.Communications
 
         public static void ProcessCommand(DeviceLoopMessageBase message)
         {
-            // Despite its name, this becomes true only when a handler returns false. That means
-            // the message object was not of the type its function code implies, and it alone
-            // triggers the critical log below.
-            bool processedCommand = false;
+            // Becomes true only when a handler returns false. That means the message object was
+            // not of the type its function code implies, and it alone triggers the critical log
+            // below.
+            bool parseFailed = false;
 
             try
             {
                 // Broadcast messages are never dispatched and never logged.
                 if (message.Broadcast)
                 {
-                    processedCommand = false;
+                    parseFailed = false;
                 }
                 else
                 {
@@ -67,7 +67,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -81,7 +81,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -97,7 +97,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -109,7 +109,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -121,7 +121,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -133,7 +133,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -145,7 +145,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -159,7 +159,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -172,7 +172,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -186,7 +186,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -198,7 +198,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -210,7 +210,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
                         
@@ -226,7 +226,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -238,7 +238,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -250,7 +250,7 @@ namespace Solrovia.Peripheral.Communications
                             }
                             else
                             {
-                                processedCommand = true;
+                                parseFailed = true;
                             }
                             break;
 
@@ -265,7 +265,7 @@ namespace Solrovia.Peripheral.Communications
                     }
                 }
 
-                if (processedCommand)
+                if (parseFailed)
                 {
                     // The hex dump is built inside a delegate, so it is formatted only if the
                     // logger invokes it. For example, bytes 0x0A 0xFF print as "0A-FF".
@@ -289,9 +289,9 @@ namespace Solrovia.Peripheral.Communications
                 // reply is the changed-state alarm even though this answers a poll.
                 InputStatus[] states = new InputStatus[16];
                 
-                for (int onboardInputCount = 0; onboardInputCount < 16; ++onboardInputCount)
+                for (int onboardInput = 0; onboardInput < 16; ++onboardInput)
                 {
-                    states[onboardInputCount] = OnboardInputs.Instance.GetInputPointStatus(onboardInputCount);
+                    states[onboardInput] = OnboardInputs.Instance.GetInputPointStatus(onboardInput);
                 }
 
                 CommunicationsManager.SendMessage(new OnboardInputChangedStateAlarm(states));
