@@ -221,23 +221,23 @@ namespace Solrovia.Peripheral.WebServer.Views
         {
             try
             {
-                string contentDispostion = HttpHeader.Get(ref requestHeaders, "Content-Disposition");
+                string contentDisposition = HttpHeader.Get(ref requestHeaders, "Content-Disposition");
 
                 bool isFirstChunk = false;
-                ContentDispositionParser contentDispostionParser = null;
+                ContentDispositionParser contentDispositionParser = null;
                 ContentRangeParser rangeParser = null;
 
                 // A request without Content-Disposition is handled as a single-part upload. A
                 // request with it must also carry a Content-Range header that parses, or it gets
                 // 400.
-                if (string.IsNullOrEmpty(contentDispostion))
+                if (string.IsNullOrEmpty(contentDisposition))
                 {
                     isFirstChunk = true;
                 }
                 else
                 {
-                    contentDispostionParser = new ContentDispositionParser();
-                    if (!contentDispostionParser.Parse(contentDispostion))
+                    contentDispositionParser = new ContentDispositionParser();
+                    if (!contentDispositionParser.Parse(contentDisposition))
                     {
                         statusCode = 400;
                         return new byte[0];
@@ -302,10 +302,10 @@ namespace Solrovia.Peripheral.WebServer.Views
                         }
                     }
                     else if (!isFirstChunk && rangeParser != null && 
-                        contentDispostionParser != null && 
-                        !string.IsNullOrEmpty(contentDispostionParser.Filename) &&
-                        contentDispostionParser.Attachment &&
-                        contentDispostionParser.Filename.Length > 0)
+                        contentDispositionParser != null && 
+                        !string.IsNullOrEmpty(contentDispositionParser.Filename) &&
+                        contentDispositionParser.Attachment &&
+                        contentDispositionParser.Filename.Length > 0)
                     {
                         MultipartContentElement[] elements = HttpMultipartContentParser.Parse(postBody, contentTypeParser.Boundary);
 
@@ -398,15 +398,15 @@ namespace Solrovia.Peripheral.WebServer.Views
 
                     statusCode = 200;
                     
-                    FileInfo[] sfi = new FileInfo[1];
-                    sfi[0] = new FileInfo
+                    FileInfo[] fileInfos = new FileInfo[1];
+                    fileInfos[0] = new FileInfo
                                  {
                                      name=filename,
                                      size= fileSize
                                  };
                     // The reply is a one-element JSON array holding the file name and its size so
                     // far.
-                    return Encoding.ASCII.GetBytes(CodeBetter.Json.Converter.Serialize(sfi));
+                    return Encoding.ASCII.GetBytes(CodeBetter.Json.Converter.Serialize(fileInfos));
                 }
                 else
                 {
