@@ -40,7 +40,7 @@ namespace Solrovia.Peripheral.Website.Views
         {
             StringWriter tw;
             byte[] response;
-            byte[] headerContent;
+            byte[] logContent;
 
             // Get the current console contenets
             try
@@ -58,7 +58,7 @@ namespace Solrovia.Peripheral.Website.Views
                 DumpLog(tw, LoggingLevel.Warning);
 
                 /* Get the string as a array of bytes */
-                headerContent = Encoding.UTF8.GetBytes(tw.ToString());
+                logContent = Encoding.UTF8.GetBytes(tw.ToString());
             
                 /* Set the headers */
                 HttpHeader.Set(ref responseAdditionalHeaders, "Content-Type",
@@ -66,11 +66,11 @@ namespace Solrovia.Peripheral.Website.Views
                 HttpHeader.Set(ref responseAdditionalHeaders, "Content-Disposition",
                                "attachment; filename=\"Device.log\"");
                 HttpHeader.Set(ref responseAdditionalHeaders, "Content-Length",
-                                headerContent.Length.ToString());
+                                logContent.Length.ToString());
                 /* Set the return status code */
                 statusCode = 200;
 
-                response = headerContent;
+                response = logContent;
             }
             catch
             {
