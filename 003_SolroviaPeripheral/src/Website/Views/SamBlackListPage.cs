@@ -42,13 +42,13 @@ namespace Solrovia.Peripheral.Website.Views
             /* Handle get */
             if (this.requestMethod == HttpServerMethod.Get)
             {
-                retVal = Encoding.UTF8.GetBytes(GetDeviceSettings());
+                retVal = Encoding.UTF8.GetBytes(GetSamBlackList());
                 statusCode = 200;
             }
             /* Handle post */
             else if (requestMethod == HttpServerMethod.Post)
             {
-                retVal = Encoding.UTF8.GetBytes(SetDeviceSettings());
+                retVal = Encoding.UTF8.GetBytes(SetSamBlackList());
                 // An empty answer is a list that could not be read; the status stays an error.
                 if (retVal.Length > 0)
                     statusCode = 200;
@@ -56,7 +56,7 @@ namespace Solrovia.Peripheral.Website.Views
             return retVal;
         }
 
-        private string GetDeviceSettings()
+        private string GetSamBlackList()
         {
             
             List<JasonSamBlackListItem> respItems = new List<JasonSamBlackListItem>();
@@ -71,7 +71,7 @@ namespace Solrovia.Peripheral.Website.Views
             return Converter.Serialize(response); 
         }
 
-        private string SetDeviceSettings()
+        private string SetSamBlackList()
         {
 
             
