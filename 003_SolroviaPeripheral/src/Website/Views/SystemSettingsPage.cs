@@ -19,7 +19,7 @@ namespace Solrovia.Peripheral.Website.Views
         /// Shown instead of the web-server password and the OSDP key; posted back, it means
         /// "unchanged".
         /// </summary>
-        private const string constpassword = "********";
+        private const string passwordPlaceholder = "********";
 
         public SystemSettingsPage(string viewName, HttpServerMethod requestMethod, string requestUrl, byte[] postBody, HttpHeader[] requestHeaders, RequestParameter[] requestGet, RequestParameter[] requestPost, ref SessionData session) :
             base(viewName, requestMethod, requestUrl, postBody, requestHeaders, requestGet, requestPost, ref session)
@@ -74,7 +74,7 @@ namespace Solrovia.Peripheral.Website.Views
             // Web server configuration items
             settings.WebServerEnabled = ConfigurationManager.Instance.WebServerEnabled;
             settings.WebServerPort = ConfigurationManager.Instance.WebServerPort;
-            settings.WebServerPassword = constpassword;
+            settings.WebServerPassword = passwordPlaceholder;
 
             // Device connections
             if (ConfigurationManager.Instance.ConnectionSerial != null)
@@ -139,7 +139,7 @@ namespace Solrovia.Peripheral.Website.Views
             }
             else
             {
-                settings.OsdpSecureChannelBaseKey = constpassword;
+                settings.OsdpSecureChannelBaseKey = passwordPlaceholder;
             }
 
 
@@ -266,7 +266,7 @@ namespace Solrovia.Peripheral.Website.Views
                 restartServer = true;
             }
 
-            if (webPassword != ConfigurationManager.Instance.WebServerPassword && webPassword != constpassword)
+            if (webPassword != ConfigurationManager.Instance.WebServerPassword && webPassword != passwordPlaceholder)
             {
                 newConfigItems.Add(ConfigurationItem.WebServerPassword, webPassword);
             }
@@ -311,7 +311,7 @@ namespace Solrovia.Peripheral.Website.Views
                 newConfigItems.Add(ConfigurationItem.OsdpBaudRate, baudRate);
             }
 
-            if ((ConfigurationManager.Instance.OsdpSecureChannelBaseKey != secureChannelBaseKey) && (secureChannelBaseKey != constpassword))
+            if ((ConfigurationManager.Instance.OsdpSecureChannelBaseKey != secureChannelBaseKey) && (secureChannelBaseKey != passwordPlaceholder))
             {
                 newConfigItems.Add(ConfigurationItem.OsdpSecureChannelBaseKey, secureChannelBaseKey);
             }
