@@ -45,7 +45,7 @@ namespace Solrovia.Peripheral.Website.Views
 
             // Slots are 0 to 3 here, but the configured expansions are read at i + 1, so the
             // configuration list is 1-based.
-            for(Int32 i=0;i<4;i++)
+            for(Int32 i=0;i<ExpansionCardManager.SlotCount;i++)
             {
                 // A slot with no card present keeps the "None"/"N/A" defaults for its current
                 // fields.
