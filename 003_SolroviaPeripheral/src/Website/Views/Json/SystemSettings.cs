@@ -53,13 +53,13 @@ namespace Solrovia.Peripheral.Website.Views.Json
     }
 
     /// <summary>
-    /// Result codes written as hex: 0x37 is 55 and 0x3E7 is 999.
+    /// How a settings change ended: saved, saved with the web server stopping, or failed.
     /// </summary>
     public enum SystemSettingsStatus : int
     {
-        Success = 0x00,
-        ServerTerminated = 0x37, //55,
-        Error = 0x3E7 //999,
+        Success = 0,
+        ServerTerminated = 55,
+        Error = 999
     }
 
     public class SystemSettingsResult
