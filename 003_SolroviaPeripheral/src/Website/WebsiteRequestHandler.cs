@@ -122,8 +122,7 @@ namespace Solrovia.Peripheral.Website
                 {
                     // The session is passed by value in the array, so a constructor that reassigns
                     // its ref parameter does not update the caller's session.
-                    object result = ctor.Invoke(new object[] { name, requestMethod, requestUrl, postBody, requestHeaders, requestGet, requestPost, session });
-                    return (StrongTypedViewBase)result;
+                    return (StrongTypedViewBase)ctor.Invoke(new object[] { name, requestMethod, requestUrl, postBody, requestHeaders, requestGet, requestPost, session });
                 }
                 
             }

@@ -148,8 +148,7 @@ namespace Solrovia.Peripheral.Website.Views
             settings.SyslogServerIPAddress = ConfigurationManager.Instance.SyslogServerIPAddress.ToString();
 
             // Write out the JSON
-            string response = Converter.Serialize(settings);
-            return response;
+            return Converter.Serialize(settings);
         }
 
         private string SetDeviceSettings()
