@@ -86,8 +86,8 @@ namespace Solrovia.Peripheral.Website.Views
             if (ip != null)
             {
                 settings.UseTCPIP = ip.ConnectionRequired;
-                settings.AutoDiscoveryControllerNumber = ip.ControllerNumber == 0xFFFF ? //65535
-                    0xFFFF : ip.ControllerNumber + 1; //65535
+                settings.AutoDiscoveryControllerNumber = ip.ControllerNumber == 0xFFFF ?
+                    0xFFFF : ip.ControllerNumber + 1;
                 settings.ControllerIPAddress = ip.ControllerAddress.Address.ToString();
                 settings.ControllerPortNumber = ip.Port;
             }
