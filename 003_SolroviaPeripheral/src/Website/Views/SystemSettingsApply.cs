@@ -85,8 +85,8 @@ namespace Solrovia.Peripheral.Website.Views
                             ConfigurationManager.Instance.PowerSupplyType = (PowerSupplyType)ConfigurationItems[item];
                             break;
                         case ConfigurationItem.Logging:
-                            // The value must be the configuration LoggingLevel enum, not the int
-                            // sent in the JSON.
+                            // The settings page stores the level as an int, which unboxes as the
+                            // configuration LoggingLevel enum, its underlying type being int.
                             ConfigurationManager.Instance.LoggingLevel = (Configuration.ConfigurationCommon.LoggingLevel)ConfigurationItems[item];
                             break;
                         // This item carries both the degraded-mode and the supervised-egress flags
