@@ -59,11 +59,11 @@ namespace Solrovia.Peripheral.Website.Views
         private string GetSamBlackList()
         {
             
-            List<JasonSamBlackListItem> respItems = new List<JasonSamBlackListItem>();
+            List<JsonSamBlackListItem> respItems = new List<JsonSamBlackListItem>();
 
             foreach (SamBlackListItem item in ConfigurationManager.Instance.SamBlackList)
 			{
-                respItems.Add(new JasonSamBlackListItem(item.SerialNumber, item.CounterValue));
+                respItems.Add(new JsonSamBlackListItem(item.SerialNumber, item.CounterValue));
 			}
             
             JsonSamBlackList response = new JsonSamBlackList() { Items = respItems.ToArray() };           
@@ -81,7 +81,7 @@ namespace Solrovia.Peripheral.Website.Views
                 MemoryStream(postBody));
                 List<SamBlackListItem> cfgSamBlackList = new List<SamBlackListItem>();
 
-                foreach (JasonSamBlackListItem item in list.Items.ToList())
+                foreach (JsonSamBlackListItem item in list.Items.ToList())
                 {
                     cfgSamBlackList.Add(new SamBlackListItem((uint)item.SerialNumber, (uint)item.CounterValue));
                 }

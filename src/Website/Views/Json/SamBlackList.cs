@@ -5,15 +5,15 @@ namespace Solrovia.Peripheral.Website.Views.Json
     /// </summary>
     public class JsonSamBlackList
     {
-        public JasonSamBlackListItem[] Items;
+        public JsonSamBlackListItem[] Items;
     }
 
-    public class JasonSamBlackListItem
+    public class JsonSamBlackListItem
     {
         public long SerialNumber;
         public long CounterValue;
 
-        public JasonSamBlackListItem(long serialNumber, long counterValue)
+        public JsonSamBlackListItem(long serialNumber, long counterValue)
         {
             SerialNumber = serialNumber;
             CounterValue = counterValue;
@@ -22,7 +22,7 @@ namespace Solrovia.Peripheral.Website.Views.Json
         /// <summary>
         /// A parameterless constructor so JSON deserialization can create items.
         /// </summary>
-        public JasonSamBlackListItem() : this(0, 0)
+        public JsonSamBlackListItem() : this(0, 0)
         {
 
         }
