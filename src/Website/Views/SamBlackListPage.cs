@@ -42,13 +42,13 @@ namespace Solrovia.Peripheral.Website.Views
             /* Handle get */
             if (this.requestMethod == HttpServerMethod.Get)
             {
-                retVal = Encoding.UTF8.GetBytes(GetDeviceSettings());
+                retVal = Encoding.UTF8.GetBytes(GetSamBlackList());
                 statusCode = 200;
             }
             /* Handle post */
             else if (requestMethod == HttpServerMethod.Post)
             {
-                retVal = Encoding.UTF8.GetBytes(SetDeviceSettings());
+                retVal = Encoding.UTF8.GetBytes(SetSamBlackList());
                 // An empty answer is a list that could not be read; the status stays an error.
                 if (retVal.Length > 0)
                     statusCode = 200;
@@ -56,14 +56,14 @@ namespace Solrovia.Peripheral.Website.Views
             return retVal;
         }
 
-        private string GetDeviceSettings()
+        private string GetSamBlackList()
         {
             
-            List<JasonSamBlackListItem> respItems = new List<JasonSamBlackListItem>();
+            List<JsonSamBlackListItem> respItems = new List<JsonSamBlackListItem>();
 
             foreach (SamBlackListItem item in ConfigurationManager.Instance.SamBlackList)
 			{
-                respItems.Add(new JasonSamBlackListItem(item.SerialNumber, item.CounterValue));
+                respItems.Add(new JsonSamBlackListItem(item.SerialNumber, item.CounterValue));
 			}
             
             JsonSamBlackList response = new JsonSamBlackList() { Items = respItems.ToArray() };           
@@ -71,7 +71,7 @@ namespace Solrovia.Peripheral.Website.Views
             return Converter.Serialize(response); 
         }
 
-        private string SetDeviceSettings()
+        private string SetSamBlackList()
         {
 
             
@@ -81,7 +81,7 @@ namespace Solrovia.Peripheral.Website.Views
                 MemoryStream(postBody));
                 List<SamBlackListItem> cfgSamBlackList = new List<SamBlackListItem>();
 
-                foreach (JasonSamBlackListItem item in list.Items.ToList())
+                foreach (JsonSamBlackListItem item in list.Items.ToList())
                 {
                     cfgSamBlackList.Add(new SamBlackListItem((uint)item.SerialNumber, (uint)item.CounterValue));
                 }

@@ -19,7 +19,7 @@ namespace Solrovia.Peripheral.Website.Views
         /// Shown instead of the web-server password and the OSDP key; posted back, it means
         /// "unchanged".
         /// </summary>
-        private const string constpassword = "********";
+        private const string passwordPlaceholder = "********";
 
         public SystemSettingsPage(string viewName, HttpServerMethod requestMethod, string requestUrl, byte[] postBody, HttpHeader[] requestHeaders, RequestParameter[] requestGet, RequestParameter[] requestPost, ref SessionData session) :
             base(viewName, requestMethod, requestUrl, postBody, requestHeaders, requestGet, requestPost, ref session)
@@ -74,7 +74,7 @@ namespace Solrovia.Peripheral.Website.Views
             // Web server configuration items
             settings.WebServerEnabled = ConfigurationManager.Instance.WebServerEnabled;
             settings.WebServerPort = ConfigurationManager.Instance.WebServerPort;
-            settings.WebServerPassword = constpassword;
+            settings.WebServerPassword = passwordPlaceholder;
 
             // Device connections
             if (ConfigurationManager.Instance.ConnectionSerial != null)
@@ -86,8 +86,8 @@ namespace Solrovia.Peripheral.Website.Views
             if (ip != null)
             {
                 settings.UseTCPIP = ip.ConnectionRequired;
-                settings.AutoDiscoveryControllerNumber = ip.ControllerNumber == 0xFFFF ? //65535
-                    0xFFFF : ip.ControllerNumber + 1; //65535
+                settings.AutoDiscoveryControllerNumber = ip.ControllerNumber == 0xFFFF ?
+                    0xFFFF : ip.ControllerNumber + 1;
                 settings.ControllerIPAddress = ip.ControllerAddress.Address.ToString();
                 settings.ControllerPortNumber = ip.Port;
             }
@@ -139,7 +139,7 @@ namespace Solrovia.Peripheral.Website.Views
             }
             else
             {
-                settings.OsdpSecureChannelBaseKey = constpassword;
+                settings.OsdpSecureChannelBaseKey = passwordPlaceholder;
             }
 
 
@@ -148,8 +148,7 @@ namespace Solrovia.Peripheral.Website.Views
             settings.SyslogServerIPAddress = ConfigurationManager.Instance.SyslogServerIPAddress.ToString();
 
             // Write out the JSON
-            string response = Converter.Serialize(settings);
-            return response;
+            return Converter.Serialize(settings);
         }
 
         private string SetDeviceSettings()
@@ -266,7 +265,7 @@ namespace Solrovia.Peripheral.Website.Views
                 restartServer = true;
             }
 
-            if (webPassword != ConfigurationManager.Instance.WebServerPassword && webPassword != constpassword)
+            if (webPassword != ConfigurationManager.Instance.WebServerPassword && webPassword != passwordPlaceholder)
             {
                 newConfigItems.Add(ConfigurationItem.WebServerPassword, webPassword);
             }
@@ -311,7 +310,7 @@ namespace Solrovia.Peripheral.Website.Views
                 newConfigItems.Add(ConfigurationItem.OsdpBaudRate, baudRate);
             }
 
-            if ((ConfigurationManager.Instance.OsdpSecureChannelBaseKey != secureChannelBaseKey) && (secureChannelBaseKey != constpassword))
+            if ((ConfigurationManager.Instance.OsdpSecureChannelBaseKey != secureChannelBaseKey) && (secureChannelBaseKey != passwordPlaceholder))
             {
                 newConfigItems.Add(ConfigurationItem.OsdpSecureChannelBaseKey, secureChannelBaseKey);
             }
