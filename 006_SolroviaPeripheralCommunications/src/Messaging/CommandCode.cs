@@ -3,8 +3,7 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages
     using System;
 
     /// <summary>
-    /// The function codes of the commands a controller sends to one device. The legacy codes are
-    /// those of the older command processor of part 009; the others follow them. Every value is
+    /// The function codes of the commands a controller sends to one device. Every value is
     /// distinct, as CommandProcessor switches on them.
     /// </summary>
     public enum CommandCode
