@@ -5,8 +5,8 @@ namespace Solrovia.Peripheral.Messaging
 
     /// <summary>
     /// The device-loop frame: the one place that says how a message is laid out on the line.
-    /// The layout is this program's own, the plainest that carries what DeviceLoopMessageBase
-    /// exposes (device address, broadcast, function code, data) with a checksum:
+    /// It carries what DeviceLoopMessageBase exposes (device address, broadcast, function code,
+    /// data) with a checksum:
     /// <code>
     /// byte 0        device address: the peripheral's loop address; BroadcastAddress (0xFF) is a
     ///               broadcast to every device. Frames from the peripheral carry its own address.
