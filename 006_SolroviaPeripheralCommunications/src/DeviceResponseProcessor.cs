@@ -442,7 +442,7 @@ namespace Solrovia.Peripheral.Communications
                 return;
             }
 
-            int ownerNumber;
+            int pointNumber;
             OwnerType owner;
             // get all the input points on a owner type and condense into consecutive values to reduce pattern checks in port daemon (sort on pointNumber in list)
             foreach (var ownerType in ConfigurationManager.GetOwnerTypes())
@@ -456,18 +456,18 @@ namespace Solrovia.Peripheral.Communications
                     }
                     // Maps the logical id to its owner and zero-based point number on that owner.
                     ConfigurationManager.Instance.Inputs.GetOwnerAndPointNumber(inputStatus.LogicalId, out owner,
-                        out ownerNumber);
+                        out pointNumber);
                     if (owner != ownerType)
                     {
                         continue;
                     }
 
                     // For a duplicate point number the later status in the array wins.
-                    if (analogInputPoints.ContainsKey(ownerNumber))
+                    if (analogInputPoints.ContainsKey(pointNumber))
                     {
-                        analogInputPoints.Remove(ownerNumber);
+                        analogInputPoints.Remove(pointNumber);
                     }
-                    analogInputPoints.Add(ownerNumber, inputStatus);
+                    analogInputPoints.Add(pointNumber, inputStatus);
                 }
 
                 // Owners with no changed points send nothing.
