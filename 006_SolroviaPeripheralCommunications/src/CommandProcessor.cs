@@ -1641,14 +1641,11 @@ namespace Solrovia.Peripheral.Communications
 
         bool processExpansionCardStatusCommand(DeviceLoopMessageBase message, ConnectionType connection)
         {
-            Logger.LoggerDelegate trace = null;
-
             RequestExpansionCardStatusCommand commandMessage = message as RequestExpansionCardStatusCommand;
 
             if (commandMessage != null)
             {
-                trace = trace ?? (() => String.Format("Expansion card status command. {0}.", commandMessage));
-                Logger.LogDebugMessage(Solrovia.Peripheral.Common.LoggerClassPrefixes.CommandProcessor, trace);
+                Logger.LogDebugMessage(Solrovia.Peripheral.Common.LoggerClassPrefixes.CommandProcessor, () => String.Format("Expansion card status command. {0}.", commandMessage));
 
                 StatusManager.Instance.ExpansionCards.TriggerExpansionCardsReport();
 
