@@ -1769,12 +1769,12 @@ namespace Solrovia.Peripheral.Communications
                 Logger.LogDebugMessage(LoggerClassPrefixes.CommandProcessor, () => configurationCommand.ToString());
 
                 ExpansionCardConfiguration[] configurations;
-                ExpansionCardType[] cardTypes = new ExpansionCardType[4];
-                ExpansionCardConfigurationPortType[] cardPorts = new ExpansionCardConfigurationPortType[4];
+                ExpansionCardType[] cardTypes = new ExpansionCardType[ExpansionCardManager.SlotCount];
+                ExpansionCardConfigurationPortType[] cardPorts = new ExpansionCardConfigurationPortType[ExpansionCardManager.SlotCount];
 
                 configurationCommand.GetConfiguration(out configurations);
 
-                for (int i = 0; i < Math.Min(configurations.Length, 4); i++)
+                for (int i = 0; i < Math.Min(configurations.Length, ExpansionCardManager.SlotCount); i++)
                 {
                     int slotNumber = getSlotNumberFromPhysicalPort(configurations[i].PhysicalPort);
 
@@ -1785,7 +1785,7 @@ namespace Solrovia.Peripheral.Communications
                     }
                 }
 
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < ExpansionCardManager.SlotCount; i++)
                 {
                     ConfigurationManager.Instance.Expansions[i + 1].Type = cardTypes[i];
                     ConfigurationManager.Instance.Expansions[i + 1].PortType = cardPorts[i];
