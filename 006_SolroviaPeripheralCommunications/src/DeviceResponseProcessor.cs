@@ -266,7 +266,7 @@ namespace Solrovia.Peripheral.Communications
                 // counted above; any other card type yields an empty array.
                 if (owner != OwnerType.ENCPowerExtender1)
                 {
-                    inputCount = ecBase is Solrovia8204InputCard ? 8 : 0;
+                    inputCount = ecBase is Solrovia8204InputCard ? Solrovia8204InputCard.InputCount : 0;
                 }
 
                 var inputStatus = new InputStatus[inputCount];
