@@ -19,6 +19,7 @@ namespace Solrovia.Peripheral.Communications
     using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Fx7500.Legacy;
     using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Solrovia8603;
 
+    using Solrovia.Peripheral.CardReader;
     using Solrovia.Peripheral.Hal;
     // Hal has its own FileAccess/FileShare (the CE flags); the file stream here wants System.IO's.
     using FileAccess = System.IO.FileAccess;
@@ -1337,13 +1338,13 @@ namespace Solrovia.Peripheral.Communications
                     byte[] commandCardNumber = deleteCommand.CardNumber;
 
                     byte[] cardNumber;
-                    if (commandCardNumber.Length == 32)
+                    if (commandCardNumber.Length == CardReaderUtilityFunctions.CardDataLength)
                     {
                         cardNumber = commandCardNumber;
                     }
                     else
                     {
-                        cardNumber = new byte[32];
+                        cardNumber = new byte[CardReaderUtilityFunctions.CardDataLength];
                         Buffer.BlockCopy(commandCardNumber, 0, cardNumber, 0, commandCardNumber.Length);
                     }
 

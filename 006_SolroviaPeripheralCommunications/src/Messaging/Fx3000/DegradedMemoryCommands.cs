@@ -3,6 +3,7 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages.Fx3000
     // The degraded-memory commands name cards as the controller keys them: code (5 bytes),
     // facility (2 bytes), issue (1 byte), 8 bytes in all.
     using System;
+    using Solrovia.Peripheral.CardReader;
     using Solrovia.Peripheral.Common;
 
     /// <summary>
@@ -136,9 +137,9 @@ namespace Solrovia.Peripheral.Messaging.DeviceLoopMessages.Fx3000
             get
             {
                 byte[] card = BytesFrom(1);
-                if (card.Length > 32)
+                if (card.Length > CardReaderUtilityFunctions.CardDataLength)
                 {
-                    Array.Resize(ref card, 32);
+                    Array.Resize(ref card, CardReaderUtilityFunctions.CardDataLength);
                 }
 
                 return card;
