@@ -19,6 +19,7 @@ namespace Solrovia.Peripheral.Communications
     using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Fx7500.Legacy;
     using Solrovia.Peripheral.Messaging.DeviceLoopMessages.Solrovia8603;
 
+    using Solrovia.Peripheral.CardReader;
     using Solrovia.Peripheral.Hal;
     // Hal has its own FileAccess/FileShare (the CE flags); the file stream here wants System.IO's.
     using FileAccess = System.IO.FileAccess;
@@ -1337,13 +1338,13 @@ namespace Solrovia.Peripheral.Communications
                     byte[] commandCardNumber = deleteCommand.CardNumber;
 
                     byte[] cardNumber;
-                    if (commandCardNumber.Length == 32)
+                    if (commandCardNumber.Length == CardReaderUtilityFunctions.CardDataLength)
                     {
                         cardNumber = commandCardNumber;
                     }
                     else
                     {
-                        cardNumber = new byte[32];
+                        cardNumber = new byte[CardReaderUtilityFunctions.CardDataLength];
                         Buffer.BlockCopy(commandCardNumber, 0, cardNumber, 0, commandCardNumber.Length);
                     }
 
@@ -1641,14 +1642,11 @@ namespace Solrovia.Peripheral.Communications
 
         bool processExpansionCardStatusCommand(DeviceLoopMessageBase message, ConnectionType connection)
         {
-            Logger.LoggerDelegate trace = null;
-
             RequestExpansionCardStatusCommand commandMessage = message as RequestExpansionCardStatusCommand;
 
             if (commandMessage != null)
             {
-                trace = trace ?? (() => String.Format("Expansion card status command. {0}.", commandMessage));
-                Logger.LogDebugMessage(Solrovia.Peripheral.Common.LoggerClassPrefixes.CommandProcessor, trace);
+                Logger.LogDebugMessage(Solrovia.Peripheral.Common.LoggerClassPrefixes.CommandProcessor, () => String.Format("Expansion card status command. {0}.", commandMessage));
 
                 StatusManager.Instance.ExpansionCards.TriggerExpansionCardsReport();
 
@@ -1772,12 +1770,12 @@ namespace Solrovia.Peripheral.Communications
                 Logger.LogDebugMessage(LoggerClassPrefixes.CommandProcessor, () => configurationCommand.ToString());
 
                 ExpansionCardConfiguration[] configurations;
-                ExpansionCardType[] cardTypes = new ExpansionCardType[4];
-                ExpansionCardConfigurationPortType[] cardPorts = new ExpansionCardConfigurationPortType[4];
+                ExpansionCardType[] cardTypes = new ExpansionCardType[ExpansionCardManager.SlotCount];
+                ExpansionCardConfigurationPortType[] cardPorts = new ExpansionCardConfigurationPortType[ExpansionCardManager.SlotCount];
 
                 configurationCommand.GetConfiguration(out configurations);
 
-                for (int i = 0; i < Math.Min(configurations.Length, 4); i++)
+                for (int i = 0; i < Math.Min(configurations.Length, ExpansionCardManager.SlotCount); i++)
                 {
                     int slotNumber = getSlotNumberFromPhysicalPort(configurations[i].PhysicalPort);
 
@@ -1788,7 +1786,7 @@ namespace Solrovia.Peripheral.Communications
                     }
                 }
 
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < ExpansionCardManager.SlotCount; i++)
                 {
                     ConfigurationManager.Instance.Expansions[i + 1].Type = cardTypes[i];
                     ConfigurationManager.Instance.Expansions[i + 1].PortType = cardPorts[i];
