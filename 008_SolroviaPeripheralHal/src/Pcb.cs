@@ -482,19 +482,19 @@ namespace Solrovia.Peripheral.Hal
         /// </summary>
         public static void ScanForTamperAndPowerAlarms()
         {
-            bool port1Word15Value;
-            Gpio.GetInput(GpioPort.LocalIo, 30, out port1Word15Value);
+            bool tamperPinValue;
+            Gpio.GetInput(GpioPort.LocalIo, 30, out tamperPinValue);
             
             // Counting continues while the reading disagrees with the reported state, or while no
             // state has been reported yet. This guarantees an initial report even when the switch
             // is closed.
-            if ((port1Word15Value != Tamper) || (currentTamperStatus == (TamperStatus)0xFF))
+            if ((tamperPinValue != Tamper) || (currentTamperStatus == (TamperStatus)0xFF))
             {
                 tamperHitCount++;
                 if (tamperHitCount >= hitCount)
                 {
                     // True from the pin is taken as Closed.
-                    currentTamperStatus = port1Word15Value ? TamperStatus.Closed : TamperStatus.Open;
+                    currentTamperStatus = tamperPinValue ? TamperStatus.Closed : TamperStatus.Open;
                     StatusManager.Instance.Device.LocalTamperActive = currentTamperStatus == TamperStatus.Closed;
                     Logger.LogDebugMessage(LoggerClassPrefixes.Hal, () => "Tamper switch " + currentTamperStatus + ".");
                 }
@@ -660,11 +660,11 @@ namespace Solrovia.Peripheral.Hal
                 // The array order defines the wait result: 0 is reset, 1 is one-touch, and 2 is
                 // application closing.
                 IntPtr[] handles = new IntPtr[] { resetButtonEvent, oneTouchButtonEvent, Application.ClosingEvent };
-                int resSetButtonRet;
+                int waitResult;
                 while (true)
                 {
-                    resSetButtonRet = NativeMethods.WaitForMultipleObjects(3, handles, 0, NativeMethods.INFINITE);
-                    if (resSetButtonRet == 0)
+                    waitResult = NativeMethods.WaitForMultipleObjects(3, handles, 0, NativeMethods.INFINITE);
+                    if (waitResult == 0)
                     {
                         Logger.LogDebugMessage(LoggerClassPrefixes.Hal, delegate() { return string.Format("Reset button pressed"); });
 
@@ -672,7 +672,7 @@ namespace Solrovia.Peripheral.Hal
                             ResetButtonPressed(null, new EventArgs());
 
                     }
-                    else if (resSetButtonRet == 1)
+                    else if (waitResult == 1)
                     {
                         Logger.LogDebugMessage(LoggerClassPrefixes.UserInterface, delegate() { return string.Format("One-touch button pressed"); });
 
