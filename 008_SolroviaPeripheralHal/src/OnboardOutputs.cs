@@ -196,12 +196,12 @@ namespace Solrovia.Peripheral.Hal
             }
 
 
-            bool status1 = IOExpander.DeactivateOutputs(IOExpanderDevice.IOExpander39, pin39);
-            bool status2 = IOExpander.DeactivateOutputs(IOExpanderDevice.IOExpander37, IOExpanderPin.P0 | IOExpanderPin.P1 | IOExpanderPin.P2);
+            bool expander39Cleared = IOExpander.DeactivateOutputs(IOExpanderDevice.IOExpander39, pin39);
+            bool expander37Cleared = IOExpander.DeactivateOutputs(IOExpanderDevice.IOExpander37, IOExpanderPin.P0 | IOExpanderPin.P1 | IOExpanderPin.P2);
 
             // True only when both expanders report success; both calls always run before this
             // check.
-            return status1 ? status2 : false;
+            return expander39Cleared ? expander37Cleared : false;
         }
 
         /// <summary>
