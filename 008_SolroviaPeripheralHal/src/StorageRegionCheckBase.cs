@@ -491,19 +491,19 @@ namespace Solrovia.Peripheral.Hal
                                 }
 
                                 // Format Partition
-                                FormatParams formarParams = new FormatParams();
-                                formarParams.cbSize = (uint)Marshal.SizeOf(typeof(FormatParams));
-                                formarParams.fo.dwFatVersion = (uint)fatVersion;
-                                formarParams.fo.dwClusSize = (uint)clusterSize;
+                                FormatParams formatParams = new FormatParams();
+                                formatParams.cbSize = (uint)Marshal.SizeOf(typeof(FormatParams));
+                                formatParams.fo.dwFatVersion = (uint)fatVersion;
+                                formatParams.fo.dwClusSize = (uint)clusterSize;
                                 // Root entries are fixed at 512, clusterSize is passed through as
                                 // given, and no progress or message callbacks are supplied.
-                                formarParams.fo.dwRootEntries = 512; // Maximum Number of Root Entries
-                                formarParams.fo.dwFlags = 0;
+                                formatParams.fo.dwRootEntries = 512; // Maximum Number of Root Entries
+                                formatParams.fo.dwFlags = 0;
                                 // This 0x00000010 goes into the format flags and is a separate
                                 // field from the attribute bit tested above.
                                 if (fatVersion == FatVersion.exFAT)
                                 {
-                                    formarParams.fo.dwFlags |= 0x00000010;
+                                    formatParams.fo.dwFlags |= 0x00000010;
                                 }
                                 // Transaction-safe formats add flag 0x00000002 and write two FAT
                                 // tables; otherwise only one is written. A later ScanPartition
@@ -511,29 +511,29 @@ namespace Solrovia.Peripheral.Hal
                                 // one-table format does not write.
                                 if (transactionSafe == true)
                                 {
-                                    formarParams.fo.dwFlags |= 0x00000002;
-                                    formarParams.fo.dwNumFats = 2;
+                                    formatParams.fo.dwFlags |= 0x00000002;
+                                    formatParams.fo.dwNumFats = 2;
                                 }
                                 else
                                 {
-                                    formarParams.fo.dwNumFats = 1; // Number of FAT Tables is 1
+                                    formatParams.fo.dwNumFats = 1; // Number of FAT Tables is 1
                                 }
-                                formarParams.pfnProgress = IntPtr.Zero;
-                                formarParams.pfnMessage = IntPtr.Zero;
+                                formatParams.pfnProgress = IntPtr.Zero;
+                                formatParams.pfnMessage = IntPtr.Zero;
 
-                                IntPtr progressPtr = Marshal.AllocHGlobal(Marshal.SizeOf(formarParams));
+                                IntPtr formatParamsPointer = Marshal.AllocHGlobal(Marshal.SizeOf(formatParams));
                                 try
                                 {
-                                    Marshal.StructureToPtr(formarParams, progressPtr, false);
+                                    Marshal.StructureToPtr(formatParams, formatParamsPointer, false);
                                     // FormatVolumeEx reports success with 0. Any other value
                                     // returns false without remounting the partition.
-                                    uint ret = NativeFatUtilities.FormatVolumeEx(hPart, progressPtr);
+                                    uint ret = NativeFatUtilities.FormatVolumeEx(hPart, formatParamsPointer);
                                     if (ret != 0)
                                     {
                                         return false;
                                     }
 
-                                    formarParams = (FormatParams)Marshal.PtrToStructure(progressPtr, typeof(FormatParams));
+                                    formatParams = (FormatParams)Marshal.PtrToStructure(formatParamsPointer, typeof(FormatParams));
 
                                     // Mount Partition
                                     if (!NativeStorageManager.MountPartition(hPart))
@@ -545,7 +545,7 @@ namespace Solrovia.Peripheral.Hal
                                 }
                                 finally
                                 {
-                                    Marshal.FreeHGlobal(progressPtr);
+                                    Marshal.FreeHGlobal(formatParamsPointer);
                                 }
                             }
                             finally
