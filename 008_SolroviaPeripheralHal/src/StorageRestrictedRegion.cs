@@ -183,7 +183,7 @@ namespace Solrovia.Peripheral.Hal
                 // If we reach here, we know that there is an installed store (there's no more partitions)
                 // but we need to check whether it's properly mounted.
                 CEVolumeInfo restrictedRoot;
-                bool first = false;
+                bool polledBefore = false;
                 LogMessage("Restricted storage volume info");
                 // Polls until the volume is reported at \RestrictedRegion, because mounting can
                 // finish after the partition is created; as for the SD card, up to 250 polls with
@@ -292,9 +292,9 @@ namespace Solrovia.Peripheral.Hal
                     }
                     else
                     {
-                        // first is false only on the first poll, so the waiting message is logged
+                        // polledBefore is false only on the first poll, so the waiting message is logged
                         // once no matter how long the wait lasts.
-                        if (first == false)
+                        if (polledBefore == false)
                         {
                             LogMessageLine("...");
                             LogMessageLine("Waiting for restricted region volume...");
@@ -311,7 +311,7 @@ namespace Solrovia.Peripheral.Hal
                     // thread waits.
                     Thread.Sleep(1);
 
-                    first = true;
+                    polledBefore = true;
                 }
             } // While reiterate
 

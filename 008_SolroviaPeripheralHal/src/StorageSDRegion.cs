@@ -56,14 +56,14 @@ namespace Solrovia.Peripheral.Hal
 
             StoreInfo storeInfo;
 
-            bool Ret = false;
-            bool SDMountDone = true;
+            bool mounted = false;
+            bool checkAgain = true;
             int RetryCount = 0;
 
-            // The loop runs again only when SDMountDone is set back to true after the partitions
+            // The loop runs again only when checkAgain is set back to true after the partitions
             // were deleted. Each new pass waits on the event again and starts from an empty store,
             // so the store is created from scratch.
-            while (SDMountDone)
+            while (checkAgain)
             {
                 if (sdhcInitDoneEvent != IntPtr.Zero)
                     {
@@ -81,7 +81,7 @@ namespace Solrovia.Peripheral.Hal
                 
                 LogMessageLine("SD card store initialization complete - wait on SDHCInitDoneEvent successful.");
 
-                SDMountDone = false;
+                checkAgain = false;
 
                 if (!GetStores(out lstStores) || null == lstStores)
                 {
@@ -220,13 +220,13 @@ namespace Solrovia.Peripheral.Hal
                         LogMessageLine("Unable to delete multiple partitions from SD Card store for restoring the region.");
                         break;
                     }
-                    SDMountDone = true;
+                    checkAgain = true;
                     continue;
                 }
                 else
                 {
                     LogMessageLine("Error. SD card was detected to be faulty, and one format did not allow to mount it.");
-                    SDMountDone = false;
+                    checkAgain = false;
                     break;
                 }
 
@@ -266,8 +266,8 @@ namespace Solrovia.Peripheral.Hal
                                     LogMessageLine("Unable to delete multiple partitions from SD Card store for restoring the region.");
                                     break;
                                 }
-                                SDMountDone = true;
-                                // This only leaves the polling loop. SDMountDone being true makes
+                                checkAgain = true;
+                                // This only leaves the polling loop. checkAgain being true makes
                                 // the outer while start another pass.
                                 break;
                             }
@@ -282,7 +282,7 @@ namespace Solrovia.Peripheral.Hal
                         // Scan leftovers are removed only after the volume has passed the block
                         // size check.
                         CleanScanDiskFiles("\\SDRegion");
-                        Ret = true;
+                        mounted = true;
                         break;
                     }
                     else if ((nTimeout % 100) == 0)
@@ -301,7 +301,7 @@ namespace Solrovia.Peripheral.Hal
 
             // Dismount errors are ignored because the store may not be mounted at all. The method
             // still returns true, and the failure is only logged.
-            if (!Ret)
+            if (!mounted)
             {
                 try { DismountStore("SHC5:"); }
                 catch { }
