@@ -257,7 +257,7 @@ namespace Solrovia.Peripheral.Communications
             if (owner == OwnerType.ENCPowerExtender1)
             {
                 inputCount = 124;
-                ecBase = ExpansionCardManager.Instance.FirstSartExpansionCard;
+                ecBase = ExpansionCardManager.Instance.FirstStarExpansionCard;
             }
 
             if (ecBase != null)

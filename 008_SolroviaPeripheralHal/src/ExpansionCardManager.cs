@@ -166,7 +166,7 @@ namespace Solrovia.Peripheral.Hal
         /// <summary>
         /// The first star coupler card, behind which the power extender sits; null when none.
         /// </summary>
-        public ExpansionCardBase FirstSartExpansionCard
+        public ExpansionCardBase FirstStarExpansionCard
         {
             get
             {
