@@ -58,9 +58,9 @@ namespace Solrovia.Peripheral.Hal.SmartCard
             if (ret == SmartCardError.OK)
             {
                 string buf = new string('\0', readerNameCharLength);
-                uint p = SmartCardApi.ListReaders(hContext, null, buf, ref readerNameCharLength);
-                ret = (SmartCardError)p;
-                if (p == (uint)SmartCardError.OK)
+                uint listResult = SmartCardApi.ListReaders(hContext, null, buf, ref readerNameCharLength);
+                ret = (SmartCardError)listResult;
+                if (listResult == (uint)SmartCardError.OK)
                 {
                     // Trim removes the terminating nulls. readerName is left unchanged unless both
                     // calls succeed.
@@ -80,13 +80,13 @@ namespace Solrovia.Peripheral.Hal.SmartCard
             // success it becomes the received byte count, otherwise 0.
             pcbRecvLength = 0;
             if (pbRecvBuffer != null) pcbRecvLength = pbRecvBuffer.Length;
-            int size1 = 0;
-            if (pbSendBuffer != null) size1 = pbSendBuffer.Length;
+            int sendBufferLength = 0;
+            if (pbSendBuffer != null) sendBufferLength = pbSendBuffer.Length;
 
             int recvLength = 0;
             if (pbRecvBuffer != null) recvLength = pcbRecvLength;
             int sendLength = 0;
-            if (pbSendBuffer != null) sendLength = size1;
+            if (pbSendBuffer != null) sendLength = sendBufferLength;
 
             SmartCardError ret = (SmartCardError)SmartCardApi.Transmit(hCard, pioSendPci, pbSendBuffer, sendLength, pioRecvPci, pbRecvBuffer, ref recvLength);
             if (ret == SmartCardError.OK)

@@ -150,34 +150,34 @@ namespace Solrovia.Peripheral.Hal.Firewall.WinCe
 		/// </summary>
 		private static void setAddress(ref pInvoke.FW_IP_ADDRESS addressField, IPAddress ipAddress)
 		{
-			byte[] header = ipAddress.GetAddressBytes();
+			byte[] addressBytes = ipAddress.GetAddressBytes();
 			switch (ipAddress.AddressFamily)
 			{
 				case AddressFamily.InterNetwork:
 					addressField.Family = (short)AddressFamily.InterNetwork;
-					addressField.Address.AddressIPv4.S_un.S_un_b.s_b1 = header[0];
-					addressField.Address.AddressIPv4.S_un.S_un_b.s_b2 = header[1];
-					addressField.Address.AddressIPv4.S_un.S_un_b.s_b3 = header[2];
-					addressField.Address.AddressIPv4.S_un.S_un_b.s_b4 = header[3];
+					addressField.Address.AddressIPv4.S_un.S_un_b.s_b1 = addressBytes[0];
+					addressField.Address.AddressIPv4.S_un.S_un_b.s_b2 = addressBytes[1];
+					addressField.Address.AddressIPv4.S_un.S_un_b.s_b3 = addressBytes[2];
+					addressField.Address.AddressIPv4.S_un.S_un_b.s_b4 = addressBytes[3];
 					break;
 				case AddressFamily.InterNetworkV6:
 					addressField.Family = (short)AddressFamily.InterNetworkV6;
-					addressField.Address.AddressIPv6.u.Byte_0 = header[0];
-					addressField.Address.AddressIPv6.u.Byte_1 = header[1];
-					addressField.Address.AddressIPv6.u.Byte_2 = header[2];
-					addressField.Address.AddressIPv6.u.Byte_3 = header[3];
-					addressField.Address.AddressIPv6.u.Byte_4 = header[4];
-					addressField.Address.AddressIPv6.u.Byte_5 = header[5];
-					addressField.Address.AddressIPv6.u.Byte_6 = header[6];
-					addressField.Address.AddressIPv6.u.Byte_7 = header[7];
-					addressField.Address.AddressIPv6.u.Byte_8 = header[8];
-					addressField.Address.AddressIPv6.u.Byte_9 = header[9];
-					addressField.Address.AddressIPv6.u.Byte_10 = header[10];
-					addressField.Address.AddressIPv6.u.Byte_11 = header[11];
-					addressField.Address.AddressIPv6.u.Byte_12 = header[12];
-					addressField.Address.AddressIPv6.u.Byte_13 = header[13];
-					addressField.Address.AddressIPv6.u.Byte_14 = header[14];
-					addressField.Address.AddressIPv6.u.Byte_15 = header[15];
+					addressField.Address.AddressIPv6.u.Byte_0 = addressBytes[0];
+					addressField.Address.AddressIPv6.u.Byte_1 = addressBytes[1];
+					addressField.Address.AddressIPv6.u.Byte_2 = addressBytes[2];
+					addressField.Address.AddressIPv6.u.Byte_3 = addressBytes[3];
+					addressField.Address.AddressIPv6.u.Byte_4 = addressBytes[4];
+					addressField.Address.AddressIPv6.u.Byte_5 = addressBytes[5];
+					addressField.Address.AddressIPv6.u.Byte_6 = addressBytes[6];
+					addressField.Address.AddressIPv6.u.Byte_7 = addressBytes[7];
+					addressField.Address.AddressIPv6.u.Byte_8 = addressBytes[8];
+					addressField.Address.AddressIPv6.u.Byte_9 = addressBytes[9];
+					addressField.Address.AddressIPv6.u.Byte_10 = addressBytes[10];
+					addressField.Address.AddressIPv6.u.Byte_11 = addressBytes[11];
+					addressField.Address.AddressIPv6.u.Byte_12 = addressBytes[12];
+					addressField.Address.AddressIPv6.u.Byte_13 = addressBytes[13];
+					addressField.Address.AddressIPv6.u.Byte_14 = addressBytes[14];
+					addressField.Address.AddressIPv6.u.Byte_15 = addressBytes[15];
 					break;
 			}
 		}
