@@ -1,8 +1,8 @@
 namespace Solrovia.Peripheral.Hal
 {
     /// <summary>
-    /// The processor's GPIO ports. Port0 is the name part 010 uses for LocalIo (the RS485 transmit
-    /// enable is pin 28 of both): one port, two names.
+    /// The processor's GPIO ports. Port0 is the name the RS485 serial connection uses for LocalIo
+    /// (its transmit enable is pin 28): one port, two names.
     /// </summary>
     public enum GpioPort : uint
     {
