@@ -2,7 +2,7 @@ namespace Solrovia.Peripheral.Hal
 {
     /// <summary>
     /// The board's 8-bit I2C port expanders; the value is the chip's I2C address, as the names
-    /// give it.
+    /// IOExpander37 and IOExpander39 give it.
     /// </summary>
     public enum IOExpanderDevice
     {
