@@ -481,7 +481,7 @@ namespace Solrovia.Peripheral.Hal
                                 // Bit 0x00000010 of dwAttributes decides whether the partition is
                                 // dismounted before formatting. If that dismount fails, no format
                                 // is attempted.
-                                if ((partInfo.dwAttributes & 0x00000010) != 0)
+                                if ((partInfo.dwAttributes & (uint)PartitionAttributes.Mounted) != 0)
                                 {
                                     // Dismount Partition
                                     if (!NativeStorageManager.DismountPartition(hPart))
@@ -503,7 +503,7 @@ namespace Solrovia.Peripheral.Hal
                                 // field from the attribute bit tested above.
                                 if (fatVersion == FatVersion.exFAT)
                                 {
-                                    formatParams.fo.dwFlags |= 0x00000010;
+                                    formatParams.fo.dwFlags |= (uint)FatUtilitiesFlags.FATUTIL_FORMAT_EXFAT;
                                 }
                                 // Transaction-safe formats add flag 0x00000002 and write two FAT
                                 // tables; otherwise only one is written. A later ScanPartition
@@ -511,7 +511,7 @@ namespace Solrovia.Peripheral.Hal
                                 // one-table format does not write.
                                 if (transactionSafe == true)
                                 {
-                                    formatParams.fo.dwFlags |= 0x00000002;
+                                    formatParams.fo.dwFlags |= (uint)FatUtilitiesFlags.FATUTIL_FORMAT_TFAT;
                                     formatParams.fo.dwNumFats = 2;
                                 }
                                 else
@@ -626,7 +626,7 @@ namespace Solrovia.Peripheral.Hal
                             // The same attribute bit as in FormatPartition decides whether to
                             // dismount. The scan runs only after a successful dismount; when the
                             // bit is clear the partition is scanned as it stands.
-                            if ((partInfo.dwAttributes & 0x00000010) != 0)
+                            if ((partInfo.dwAttributes & (uint)PartitionAttributes.Mounted) != 0)
                             {
                                 // Dismount Partition
                                 result = NativeStorageManager.DismountPartition(hPart);
