@@ -122,7 +122,7 @@ namespace Solrovia.Peripheral.Hal
 
         public static bool WriteFromFile(int offset, string fileName)
         {
-            if (((int)offset % (int)flashInfo.bytesPerBlock) != 0)
+            if ((offset % (int)flashInfo.bytesPerBlock) != 0)
             {
                 Logger.LogErrorMessage(LoggerClassPrefixes.NandFlash, () => string.Format("NandFlash.WriteFromFile must be block aligned!"));
                 return false;
