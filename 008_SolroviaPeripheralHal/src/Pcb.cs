@@ -640,7 +640,7 @@ namespace Solrovia.Peripheral.Hal
         /// </summary>
         public static void RestartController()
         {
-            // Fire the ResButtonPressed Event
+            // Fire the ResetButtonPressed Event
             if (ResetButtonPressed != null)
                 ResetButtonPressed(null, new EventArgs());
         }
