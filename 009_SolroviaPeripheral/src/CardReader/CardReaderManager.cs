@@ -2403,25 +2403,25 @@ namespace Solrovia.Peripheral.CardReader
                 // this data to call our methods, which will raise events,
                 // and we can call the mask and parity formats, which will load
                 // the appropriate mask and parity data...
-                CardFormatMasksConfig cfg = new CardFormatMasksConfig();
+                CardFormatMasksConfig reader1Masks = new CardFormatMasksConfig();
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
                     // Four slots are copied per reader, matching AccessPointCardFormats.
                     for (int index = 0; index < 4; index++)
                     {
-                        cfg.Masks[index] = degradedMemory.Reader1AccessPointFormatConfig[index].Mask;
+                        reader1Masks.Masks[index] = degradedMemory.Reader1AccessPointFormatConfig[index].Mask;
                     }
                 }
-                ProcessFormatMask(CardReaderPortType.Reader1, cfg);
-                CardFormatMasksConfig cfg2 = new CardFormatMasksConfig();
+                ProcessFormatMask(CardReaderPortType.Reader1, reader1Masks);
+                CardFormatMasksConfig reader2Masks = new CardFormatMasksConfig();
                 if (degradedMemory.Reader2AccessPointFormatConfig != null)
                 {
                     for (int index = 0; index < 4; index++)
                     {
-                        cfg2.Masks[index] = degradedMemory.Reader2AccessPointFormatConfig[index].Mask;
+                        reader2Masks.Masks[index] = degradedMemory.Reader2AccessPointFormatConfig[index].Mask;
                     }
                 }
-                ProcessFormatMask(CardReaderPortType.Reader2, cfg2);
+                ProcessFormatMask(CardReaderPortType.Reader2, reader2Masks);
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
                     for (int index = 0; index < 4; index++)
@@ -2869,13 +2869,13 @@ namespace Solrovia.Peripheral.CardReader
                             continue;
                         }
                         
-                        for (int index = degradedMemory.Cards.Count, index2 = 0; index2 < index; index2++)
+                        for (int cardCount = degradedMemory.Cards.Count, cardIndex = 0; cardIndex < cardCount; cardIndex++)
                         {
-                            if (index != degradedMemory.Cards.Count)
+                            if (cardCount != degradedMemory.Cards.Count)
                             {
-                                // index changed! The walk starts again over the new count.
-                                index = degradedMemory.Cards.Count;
-                                index2 = -1;
+                                // cardCount changed! The walk starts again over the new count.
+                                cardCount = degradedMemory.Cards.Count;
+                                cardIndex = -1;
                             }
                             else
                             {
@@ -2889,7 +2889,7 @@ namespace Solrovia.Peripheral.CardReader
                                     lock (degradedMemory.CardsLock)
                                     {
                                         KeyValuePair<byte[], CardMetadataRecord> 
-                                            tempPair = degradedMemory.Cards.ElementAt(index2);
+                                            tempPair = degradedMemory.Cards.ElementAt(cardIndex);
                                         CardReaderUtilityFunctions.ParseCardkey(tempPair.Key, ref currentKey, ref currentKeyLength);
                                     }
                                     CardReaderDataSendDataConfig tempResult;
