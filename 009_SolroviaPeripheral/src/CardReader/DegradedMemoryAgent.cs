@@ -371,7 +371,7 @@ namespace Solrovia.Peripheral.CardReader
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public DegradedMemoryAgentResultCode ProcessCommand(DegradedMemoryAgentCommand method)
+        public DegradedMemoryAgentResultCode ProcessCommand(DegradedMemoryAgentCommand command)
         {
             // Only one command is queued. A later call made while busy replaces the earlier queued
             // one, and the queued command is replayed when the running load or save pass finishes.
@@ -379,7 +379,7 @@ namespace Solrovia.Peripheral.CardReader
             // commandInProgress, so no command is lost to a pass that is finishing.
             if (commandInProgress)
             {
-                nextCommand = method;
+                nextCommand = command;
                 return DegradedMemoryAgentResultCode.Successful;
             }
             else
@@ -389,7 +389,7 @@ namespace Solrovia.Peripheral.CardReader
                 persistCardsTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
 
-            switch(method)
+            switch(command)
             {
                 case DegradedMemoryAgentCommand.Stop:
                     {
@@ -514,20 +514,20 @@ namespace Solrovia.Peripheral.CardReader
 
                     if (cards != null && cards.Count > 0 && cards.Count >= CardsCapacityThreshold)
                     {
-                        // With 5004 cards, count is 1. One card goes, and the new one brings the
+                        // With 5004 cards, cardsToRemove is 1. One card goes, and the new one brings the
                         // list back to 5004, so AddCard never grows it past the threshold. Each
                         // eviction scans the whole list twice. Among equal LastUsed values, the
                         // first one enumerated is removed.
-                        int count = cards.Count + 1 - CardsCapacityThreshold;
-                        for (int i = 0; i < count; i++)
+                        int cardsToRemove = cards.Count + 1 - CardsCapacityThreshold;
+                        for (int i = 0; i < cardsToRemove; i++)
                         {
-                            DateTime firstLastUsed = cards.Min(obj => { return obj.Value.LastUsed; });
-                            KeyValuePair<byte[], CardMetadataRecord> firstCard =
-                                cards.Where(obj => { return obj.Value.LastUsed == firstLastUsed; }).FirstOrDefault();
+                            DateTime oldestLastUsed = cards.Min(card => { return card.Value.LastUsed; });
+                            KeyValuePair<byte[], CardMetadataRecord> oldestCard =
+                                cards.Where(card => { return card.Value.LastUsed == oldestLastUsed; }).FirstOrDefault();
 
-                            if (firstCard.Key != null)
+                            if (oldestCard.Key != null)
                             {
-                                cards.Remove(firstCard.Key);
+                                cards.Remove(oldestCard.Key);
                             }
                         }
                     }
@@ -660,7 +660,7 @@ namespace Solrovia.Peripheral.CardReader
 
             int numberOfCardsAdded = 0;
             int numberOfCardsDeleted = 0;
-            int numberOfpagesSaved = 0;
+            int numberOfPagesSaved = 0;
             int numberOfConfigPagesSaved = 0;
 
             byte[] pageBefore;
@@ -818,7 +818,7 @@ namespace Solrovia.Peripheral.CardReader
                                             lock (cardsLock)
                                             {
                                                 KeyValuePair<byte[], CardMetadataRecord> record =
-                                                    cards.Where(obj => { return obj.Value.NewCard == true; }).FirstOrDefault();
+                                                    cards.Where(card => { return card.Value.NewCard == true; }).FirstOrDefault();
 
                                                 if (record.Key != null)
                                                 {
@@ -861,7 +861,7 @@ namespace Solrovia.Peripheral.CardReader
                                     }
                                     else
                                     {
-                                        numberOfpagesSaved++;
+                                        numberOfPagesSaved++;
                                     }
                                 }
                             }
@@ -894,10 +894,10 @@ namespace Solrovia.Peripheral.CardReader
                     cardsRecord = null;
                 }
 
-                if (numberOfConfigPagesSaved > 0 || numberOfpagesSaved > 0)
+                if (numberOfConfigPagesSaved > 0 || numberOfPagesSaved > 0)
                 {
                     Logger.LogMessage(LoggingLevel.Normal, "CRI DEG: Added " + numberOfCardsAdded + " card(s), Deleted " + numberOfCardsDeleted +
-                        " card(s), Total cards on list: " + cards.Count + ", saved " + numberOfpagesSaved + " page(s). Saved config pages: " + numberOfConfigPagesSaved + ".");
+                        " card(s), Total cards on list: " + cards.Count + ", saved " + numberOfPagesSaved + " page(s). Saved config pages: " + numberOfConfigPagesSaved + ".");
                 }
             }
             finally
