@@ -771,7 +771,7 @@ namespace Solrovia.Peripheral.CardReader
                 {
                     // Once no NewCard entry is left, this stays false for the rest of the pass, so
                     // later pages are not searched again.
-                    bool finishedAllReaders = true;
+                    bool newCardsLeft = true;
                     // The cards that hold a slot after this pass, so that each holds one.
                     HashSet<byte[]> cardsOnFlash = new HashSet<byte[]>(new ByteArrayComparer());
                     for (int pageIndex = PageNumberCardStart; pageIndex < (PageNumberCardEnd + 1); pageIndex++)
@@ -811,7 +811,7 @@ namespace Solrovia.Peripheral.CardReader
                                     // Second pass: free slots on this page take listed cards still
                                     // marked NewCard. Clearing NewCard stops the same card from
                                     // being written to another slot.
-                                    for (int cardIndex = 0; finishedAllReaders == true && cardIndex < CardsPerDataPage; cardIndex++)
+                                    for (int cardIndex = 0; newCardsLeft == true && cardIndex < CardsPerDataPage; cardIndex++)
                                     {
                                         if (cardsRecord.Cards[cardIndex] != null && cardsRecord.Cards[cardIndex].IsValidCard == false)
                                         {
@@ -841,7 +841,7 @@ namespace Solrovia.Peripheral.CardReader
                                                 }
                                                 else
                                                 {
-                                                    finishedAllReaders = false;
+                                                    newCardsLeft = false;
                                                     break;
                                                 }
                                             }
