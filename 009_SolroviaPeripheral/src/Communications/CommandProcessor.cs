@@ -454,14 +454,14 @@ namespace Solrovia.Peripheral.Communications
 			SetOutputsCommand myMessage = message as SetOutputsCommand;
 			if (myMessage != null)
 			{
-				bool[] outputs1;
-				bool[] outputs2;
-				myMessage.GetOutputStates(out outputs1, out outputs2);
+				bool[] onboardOutputs;
+				bool[] expansionOutputs;
+				myMessage.GetOutputStates(out onboardOutputs, out expansionOutputs);
 
 				//  Set Onboard Outputs
 				for (int i = 0; i < 5; i++)
 				{
-					if (outputs1[i])
+					if (onboardOutputs[i])
 					{
 						OnboardOutputs.SetOutput(i);
 					}
@@ -476,7 +476,7 @@ namespace Solrovia.Peripheral.Communications
 				{
 					for (int i = 0; i < 4; i++)
 					{
-						if (outputs2[i])
+						if (expansionOutputs[i])
 						{
 							outputExpansionCards[1].SetOutput(i);
 						}
@@ -492,7 +492,7 @@ namespace Solrovia.Peripheral.Communications
 				{
 					for (int i = 0; i < 4; i++)
 					{
-						if (outputs2[i + 4])
+						if (expansionOutputs[i + 4])
 						{
 							outputExpansionCards[0].SetOutput(i);
 						}
