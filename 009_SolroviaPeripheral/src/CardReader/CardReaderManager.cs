@@ -941,11 +941,11 @@ namespace Solrovia.Peripheral.CardReader
                                 {
                                     // StrikeTime is in minutes or seconds, as StrikeTimeInMinutes
                                     // says. 3 minutes gives 180000 ms and 3 seconds gives 3000 ms.
-                                    accessPointPeripherals.SetStrike((int)command.StrikeTime * 1000 * 60);
+                                    accessPointPeripherals.SetStrike(command.StrikeTime * 1000 * 60);
                                 }
                                 else
                                 {
-                                    accessPointPeripherals.SetStrike((int)command.StrikeTime * 1000);
+                                    accessPointPeripherals.SetStrike(command.StrikeTime * 1000);
                                 }
                             }
                             break;
@@ -1189,11 +1189,11 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 if (command.OutputTimeInMinutes)
                                 {
-                                    accessPointPeripherals.SetSpareOutput((int)command.OutputTime * 1000 * 60);
+                                    accessPointPeripherals.SetSpareOutput(command.OutputTime * 1000 * 60);
                                 }
                                 else
                                 {
-                                    accessPointPeripherals.SetSpareOutput((int)command.OutputTime * 1000);
+                                    accessPointPeripherals.SetSpareOutput(command.OutputTime * 1000);
                                 }
                             }
                             break;
