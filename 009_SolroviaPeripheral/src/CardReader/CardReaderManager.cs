@@ -1607,7 +1607,7 @@ namespace Solrovia.Peripheral.CardReader
             // Only the first three parity masks are checked. A mask marked even passes only when
             // CalcParity returns true, and a mask marked odd only when it returns false. Either
             // mismatch rejects the card before any field is extracted.
-            for (int index = 0; index < 3; index++)
+            for (int index = 0; index < CardFormatParityConfig.NumberOfMasks; index++)
             {
                 if (parity.Mask[index].Enabled)
                 {
@@ -2407,7 +2407,7 @@ namespace Solrovia.Peripheral.CardReader
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
                     // Four slots are copied per reader, matching AccessPointCardFormats.
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         reader1Masks.Masks[index] = degradedMemory.Reader1AccessPointFormatConfig[index].Mask;
                     }
@@ -2416,7 +2416,7 @@ namespace Solrovia.Peripheral.CardReader
                 CardFormatMasksConfig reader2Masks = new CardFormatMasksConfig();
                 if (degradedMemory.Reader2AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         reader2Masks.Masks[index] = degradedMemory.Reader2AccessPointFormatConfig[index].Mask;
                     }
@@ -2424,14 +2424,14 @@ namespace Solrovia.Peripheral.CardReader
                 ProcessFormatMask(CardReaderPortType.Reader2, reader2Masks);
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         ProcessFormatParity(CardReaderPortType.Reader1, degradedMemory.Reader1AccessPointFormatConfig[index].Parity, index);
                     }
                 }
                 if (degradedMemory.Reader2AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         ProcessFormatParity(CardReaderPortType.Reader2, degradedMemory.Reader2AccessPointFormatConfig[index].Parity, index);
                     }
@@ -2533,7 +2533,7 @@ namespace Solrovia.Peripheral.CardReader
             textWriter.WriteLine("Details for interface 2:");
             cardReaderIndividualInfo(accessPointConfiguration[(int)CardReaderPortType.Reader2], textWriter);
             textWriter.WriteLine("Degraded memory:");
-            textWriter.WriteLine("   Maximum number of cards: " + 5004);
+            textWriter.WriteLine("   Maximum number of cards: " + DegradedMemoryAgent.CardsCapacityThreshold);
             textWriter.WriteLine("   Number of cards in degraded memory buffer: " + degradedMemory.ActiveCards);
             textWriter.WriteLine("   Number of corrupted pages (6 cards/page): " + degradedMemory.CorruptedPages);
             textWriter.WriteLine();
@@ -2650,7 +2650,7 @@ namespace Solrovia.Peripheral.CardReader
             {
                 return;
             }
-            for (int index = 0; index < 4; index++)
+            for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
             {
                 if (accessPointConfiguration[(int)readerNumber].DeviceLoopConfig.AccessPointCardFormats[index].Mask.NumberOfWiegandBits == numberOfDataBits)
                 {

@@ -37,7 +37,7 @@ namespace Solrovia.Peripheral.CardReader
         /// still fitting. Beyond that, some new cards stay in memory with NewCard set and are not
         /// saved.
         /// </summary>
-        private const int CardsCapacityThreshold = 5004;
+        public const int CardsCapacityThreshold = 5004;
 
         private DegradedMemorySettingsRecord pageInitializationReader1 = new DegradedMemorySettingsRecord();
         private DegradedMemorySettingsRecord pageInitializationReader2 = new DegradedMemorySettingsRecord();
@@ -488,7 +488,7 @@ namespace Solrovia.Peripheral.CardReader
                 }
 
                 // Card data must be exactly 32 bytes, and cardLength is capped at 256.
-                if (cardData.Length != 32 || cardLength > 256)
+                if (cardData.Length != CardReaderUtilityFunctions.CardDataLength || cardLength > 256)
                 {
                     return DegradedMemoryAgentResultCode.InvalidCardData;
                 }
@@ -561,7 +561,7 @@ namespace Solrovia.Peripheral.CardReader
                 return DegradedMemoryAgentResultCode.NullCardData;
             }
 
-            if (cardData.Length != 32 || cardLength > 256)
+            if (cardData.Length != CardReaderUtilityFunctions.CardDataLength || cardLength > 256)
             {
                 return DegradedMemoryAgentResultCode.InvalidCardData;
             }
