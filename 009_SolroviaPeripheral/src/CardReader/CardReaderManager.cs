@@ -2901,7 +2901,7 @@ namespace Solrovia.Peripheral.CardReader
                                         System.Linq.Enumerable.SequenceEqual(tempResult.Issue, currentCard.Issue) &&
                                         System.Linq.Enumerable.SequenceEqual(tempResult.Facility, currentCard.Facility))
                                     {
-                                        if (degradedMemory.DeleteCard(currentKey, currentKeyLength) == DegradedMemoryAgentResultCode.Success)
+                                        if (degradedMemory.DeleteCard(currentKey, currentKeyLength) == DegradedMemoryAgentResultCode.Successful)
                                         {
                                             cardsWereDropped = true;
                                         }

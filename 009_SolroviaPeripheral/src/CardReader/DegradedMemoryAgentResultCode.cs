@@ -1,8 +1,7 @@
 namespace Solrovia.Peripheral.CardReader
 {
     /// <summary>
-    /// Results of the degraded memory agent. Success is the card reader manager's name for
-    /// Successful.
+    /// Results of the degraded memory agent.
     /// </summary>
     public enum DegradedMemoryAgentResultCode
     {
@@ -15,8 +14,6 @@ namespace Solrovia.Peripheral.CardReader
         LoadingFromDatabaseIsInProgresss,
         CantDeleteCardFromDatabase,
         CantAddCardToLists,
-        CantDeleteCardFromLists,
-
-        Success = Successful
+        CantDeleteCardFromLists
     }
 }
