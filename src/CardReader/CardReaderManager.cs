@@ -941,11 +941,11 @@ namespace Solrovia.Peripheral.CardReader
                                 {
                                     // StrikeTime is in minutes or seconds, as StrikeTimeInMinutes
                                     // says. 3 minutes gives 180000 ms and 3 seconds gives 3000 ms.
-                                    accessPointPeripherals.SetStrike((int)command.StrikeTime * 1000 * 60);
+                                    accessPointPeripherals.SetStrike(command.StrikeTime * 1000 * 60);
                                 }
                                 else
                                 {
-                                    accessPointPeripherals.SetStrike((int)command.StrikeTime * 1000);
+                                    accessPointPeripherals.SetStrike(command.StrikeTime * 1000);
                                 }
                             }
                             break;
@@ -1189,11 +1189,11 @@ namespace Solrovia.Peripheral.CardReader
                             {
                                 if (command.OutputTimeInMinutes)
                                 {
-                                    accessPointPeripherals.SetSpareOutput((int)command.OutputTime * 1000 * 60);
+                                    accessPointPeripherals.SetSpareOutput(command.OutputTime * 1000 * 60);
                                 }
                                 else
                                 {
-                                    accessPointPeripherals.SetSpareOutput((int)command.OutputTime * 1000);
+                                    accessPointPeripherals.SetSpareOutput(command.OutputTime * 1000);
                                 }
                             }
                             break;
@@ -1607,7 +1607,7 @@ namespace Solrovia.Peripheral.CardReader
             // Only the first three parity masks are checked. A mask marked even passes only when
             // CalcParity returns true, and a mask marked odd only when it returns false. Either
             // mismatch rejects the card before any field is extracted.
-            for (int index = 0; index < 3; index++)
+            for (int index = 0; index < CardFormatParityConfig.NumberOfMasks; index++)
             {
                 if (parity.Mask[index].Enabled)
                 {
@@ -2403,35 +2403,35 @@ namespace Solrovia.Peripheral.CardReader
                 // this data to call our methods, which will raise events,
                 // and we can call the mask and parity formats, which will load
                 // the appropriate mask and parity data...
-                CardFormatMasksConfig cfg = new CardFormatMasksConfig();
+                CardFormatMasksConfig reader1Masks = new CardFormatMasksConfig();
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
                     // Four slots are copied per reader, matching AccessPointCardFormats.
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
-                        cfg.Masks[index] = degradedMemory.Reader1AccessPointFormatConfig[index].Mask;
+                        reader1Masks.Masks[index] = degradedMemory.Reader1AccessPointFormatConfig[index].Mask;
                     }
                 }
-                ProcessFormatMask(CardReaderPortType.Reader1, cfg);
-                CardFormatMasksConfig cfg2 = new CardFormatMasksConfig();
+                ProcessFormatMask(CardReaderPortType.Reader1, reader1Masks);
+                CardFormatMasksConfig reader2Masks = new CardFormatMasksConfig();
                 if (degradedMemory.Reader2AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
-                        cfg2.Masks[index] = degradedMemory.Reader2AccessPointFormatConfig[index].Mask;
+                        reader2Masks.Masks[index] = degradedMemory.Reader2AccessPointFormatConfig[index].Mask;
                     }
                 }
-                ProcessFormatMask(CardReaderPortType.Reader2, cfg2);
+                ProcessFormatMask(CardReaderPortType.Reader2, reader2Masks);
                 if (degradedMemory.Reader1AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         ProcessFormatParity(CardReaderPortType.Reader1, degradedMemory.Reader1AccessPointFormatConfig[index].Parity, index);
                     }
                 }
                 if (degradedMemory.Reader2AccessPointFormatConfig != null)
                 {
-                    for (int index = 0; index < 4; index++)
+                    for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
                     {
                         ProcessFormatParity(CardReaderPortType.Reader2, degradedMemory.Reader2AccessPointFormatConfig[index].Parity, index);
                     }
@@ -2533,7 +2533,7 @@ namespace Solrovia.Peripheral.CardReader
             textWriter.WriteLine("Details for interface 2:");
             cardReaderIndividualInfo(accessPointConfiguration[(int)CardReaderPortType.Reader2], textWriter);
             textWriter.WriteLine("Degraded memory:");
-            textWriter.WriteLine("   Maximum number of cards: " + 5004);
+            textWriter.WriteLine("   Maximum number of cards: " + DegradedMemoryAgent.CardsCapacityThreshold);
             textWriter.WriteLine("   Number of cards in degraded memory buffer: " + degradedMemory.ActiveCards);
             textWriter.WriteLine("   Number of corrupted pages (6 cards/page): " + degradedMemory.CorruptedPages);
             textWriter.WriteLine();
@@ -2650,7 +2650,7 @@ namespace Solrovia.Peripheral.CardReader
             {
                 return;
             }
-            for (int index = 0; index < 4; index++)
+            for (int index = 0; index < AccessPointDeviceLoopConfig.NumberOfFormats; index++)
             {
                 if (accessPointConfiguration[(int)readerNumber].DeviceLoopConfig.AccessPointCardFormats[index].Mask.NumberOfWiegandBits == numberOfDataBits)
                 {
@@ -2869,13 +2869,13 @@ namespace Solrovia.Peripheral.CardReader
                             continue;
                         }
                         
-                        for (int index = degradedMemory.Cards.Count, index2 = 0; index2 < index; index2++)
+                        for (int cardCount = degradedMemory.Cards.Count, cardIndex = 0; cardIndex < cardCount; cardIndex++)
                         {
-                            if (index != degradedMemory.Cards.Count)
+                            if (cardCount != degradedMemory.Cards.Count)
                             {
-                                // index changed! The walk starts again over the new count.
-                                index = degradedMemory.Cards.Count;
-                                index2 = -1;
+                                // cardCount changed! The walk starts again over the new count.
+                                cardCount = degradedMemory.Cards.Count;
+                                cardIndex = -1;
                             }
                             else
                             {
@@ -2889,7 +2889,7 @@ namespace Solrovia.Peripheral.CardReader
                                     lock (degradedMemory.CardsLock)
                                     {
                                         KeyValuePair<byte[], CardMetadataRecord> 
-                                            tempPair = degradedMemory.Cards.ElementAt(index2);
+                                            tempPair = degradedMemory.Cards.ElementAt(cardIndex);
                                         CardReaderUtilityFunctions.ParseCardkey(tempPair.Key, ref currentKey, ref currentKeyLength);
                                     }
                                     CardReaderDataSendDataConfig tempResult;
@@ -2901,7 +2901,7 @@ namespace Solrovia.Peripheral.CardReader
                                         System.Linq.Enumerable.SequenceEqual(tempResult.Issue, currentCard.Issue) &&
                                         System.Linq.Enumerable.SequenceEqual(tempResult.Facility, currentCard.Facility))
                                     {
-                                        if (degradedMemory.DeleteCard(currentKey, currentKeyLength) == DegradedMemoryAgentResultCode.Success)
+                                        if (degradedMemory.DeleteCard(currentKey, currentKeyLength) == DegradedMemoryAgentResultCode.Successful)
                                         {
                                             cardsWereDropped = true;
                                         }
